@@ -1,0 +1,36 @@
+using RenriTec.Pages.Online.Issues;
+using RenriTec.Pages.Online.Cars;
+using RenriTec.Pages.Online.Companies;
+using RenriTec.Pages.Online.Assets;
+using RenriTec.Pages.Online.Dealerships;
+using RenriTec.Pages.Online.Engineers;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace RenriTec.Pages.Online.Activities
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class LinkIssuesTab : TabbedPage
+    {
+       /// <summary>
+       /// The first tab creates a new issue. Key 0 and an empty title are passed for the issue,
+       /// with the activity's key and title passed on to it. The second tab links an existing issue
+       /// to the activity.
+       /// </summary>
+       public LinkIssuesTab(int itemKey, string itemTitle)
+        {
+            InitializeComponent();
+
+            Issues.Edit page1 = new Issues.Edit(0, "", itemKey, itemTitle);
+            page1.Title = "New";
+            this.Children.Add(page1);
+
+            LinkIssuesPicker page2 = new LinkIssuesPicker(itemKey, itemTitle);
+
+            this.Children.Add(page2);
+        }
+        protected override async void OnAppearing()
+        {                       
+        }
+    }
+}
