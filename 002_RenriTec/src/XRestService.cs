@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PriveRa.Offline.Models;
-using ZENRIREN.XRest.Settings;
+using static ZENRIREN.XRest.Settings;
 using Plugin.Connectivity;
 using Plugin.DeviceInfo;
 using Xamarin.Essentials;
@@ -42,10 +42,10 @@ namespace RenriTec
             var values = new[]
             {
                 new KeyValuePair<string, string>("data", JsonConvert.SerializeObject(model)),
-                new KeyValuePair<string, string>("hh", ApriveRaKey)
+                new KeyValuePair<string, string>("hh", App.RestfulApiKey)
             };
             var content = new FormUrlEncodedContent(values);
-            var uri = new Uri(string.Format("{0}/User/Login", ApriveRaUrl));
+            var uri = new Uri(string.Format("{0}/User/Login", App.RestfulApiUrl));
             return await client.PostAsync(uri, content);
         }
 
@@ -56,11 +56,11 @@ namespace RenriTec
             {
                 new KeyValuePair<string, string>("userGuid", userGuid),
                 new KeyValuePair<string, string>("propertyGuid", propertyGuid.ToString()),
-                new KeyValuePair<string, string>("hh", ApriveRaKey),
+                new KeyValuePair<string, string>("hh", App.RestfulApiKey),
                 new KeyValuePair<string, string>("data", JsonConvert.SerializeObject(model))
             };
             var content = new FormUrlEncodedContent(values);
-            var uri = new Uri(string.Format("{0}/Data/GetBasicInfo", ApriveRaUrl));
+            var uri = new Uri(string.Format("{0}/Data/GetBasicInfo", App.RestfulApiUrl));
             return await client.PostAsync(uri, content);
         }
 
@@ -72,11 +72,11 @@ namespace RenriTec
             {
                 new KeyValuePair<string, string>("userGuid", userGuid),
                 new KeyValuePair<string, string>("propertyGuid", propertyGuid.ToString()),
-                new KeyValuePair<string, string>("hh", ApriveRaKey),
+                new KeyValuePair<string, string>("hh", App.RestfulApiKey),
                 new KeyValuePair<string, string>("data", JsonConvert.SerializeObject(model))
             };
             var content = new FormUrlEncodedContent(values);
-            var uri = new Uri(string.Format("{0}/Data/Sync", ApriveRaUrl));
+            var uri = new Uri(string.Format("{0}/Data/Sync", App.RestfulApiUrl));
             return await client.PostAsync(uri, content);
         }
 
@@ -89,9 +89,9 @@ namespace RenriTec
                 new KeyValuePair<string, string>("grant_type", "password")
             };
             var content = new FormUrlEncodedContent(values);
-            // The format string has no placeholder, so ApriveRaUrl is ignored and the token
+            // The format string has no placeholder, so App.RestfulApiUrl is ignored and the token
             // endpoint is fixed.
-            var uri = new Uri(string.Format("https://api.contoso.example/oauth2/token", ApriveRaUrl));
+            var uri = new Uri(string.Format("https://api.contoso.example/oauth2/token", App.RestfulApiUrl));
             return await client.PostAsync(uri, content);
         }
 

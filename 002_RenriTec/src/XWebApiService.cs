@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -12,7 +13,6 @@ using Plugin.DeviceInfo;
 using PriveRa.Offline.Models;
 using PriveRa.Online.Models;
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Settings;
 using Microsoft.AppCenter.Crashes;
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Essentials;
@@ -302,7 +302,7 @@ namespace RenriTec
         {
             // Port 80 is probed with a 5000 ms timeout even when the API URL uses another scheme.
             return CrossConnectivity.Current.IsConnected &&
-                   await CrossConnectivity.Current.IsRemoteReachable(ApriveRaDomain, 80, 5000);
+                   await CrossConnectivity.Current.IsRemoteReachable(App.RestfulApiDomain, 80, 5000);
         }
 
         public async Task<XRelease> GetVersionInfo(Page page, XvmVersion model)
@@ -344,7 +344,7 @@ namespace RenriTec
 
             if (CrossConnectivity.Current.IsConnected)
             {
-                if (await CrossConnectivity.Current.IsRemoteReachable(ApriveRaDomain, 80, 5000))
+                if (await CrossConnectivity.Current.IsRemoteReachable(App.RestfulApiDomain, 80, 5000))
                 {
                     webResponseObj.Response = await this.SendApiCall(uri, action, settings, httpContent);
                     string content = null;
@@ -477,8 +477,8 @@ namespace RenriTec
 
         public Uri GenerateUri(string apiPath)
         {
-            // The API path is appended after a slash, so ApriveRaUrl must not end in one.
-            return new Uri(string.Format("{0}/{1}", ApriveRaUrl, apiPath));
+            // The API path is appended after a slash, so App.RestfulApiUrl must not end in one.
+            return new Uri(string.Format("{0}/{1}", App.RestfulApiUrl, apiPath));
         }
     }
 }

@@ -12,7 +12,7 @@ using PriveRa.Offline.Models;
 using PriveRa.Online.Models;
 using ZENRIREN.XRest;
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Settings;
+using static ZENRIREN.XRest.Settings;
 using SQLite;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -39,7 +39,7 @@ namespace RenriTec.Pages
             {
                 // Probe the API host on port 80 with a 5000 ms timeout, so an unreachable server
                 // fails quickly instead of hanging on the login call.
-                if (await CrossConnectivity.Current.IsRemoteReachable(ApriveRaDomain, 80, 5000))
+                if (await CrossConnectivity.Current.IsRemoteReachable(App.RestfulApiDomain, 80, 5000))
                 {
                     XWebApiService api = new XWebApiService();
 

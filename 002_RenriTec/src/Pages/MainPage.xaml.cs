@@ -1,7 +1,7 @@
 using PriveRa.Offline;
 using PriveRa.Offline.Models;
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Settings;
+using static ZENRIREN.XRest.Settings;
 using Plugin.Connectivity;
 using System;
 using System.Linq;
@@ -126,7 +126,7 @@ namespace RenriTec.Pages
             this.indicator.IsRunning = true;
             if (CrossConnectivity.Current.IsConnected)
             {
-                if (await CrossConnectivity.Current.IsRemoteReachable(ApriveRaDomain, 80, 5000))
+                if (await CrossConnectivity.Current.IsRemoteReachable(App.RestfulApiDomain, 80, 5000))
                 {
                     // Sync needs both a user and a property with positive keys. Without them, stop
                     // the spinner and return early, since the shared cleanup at the end is

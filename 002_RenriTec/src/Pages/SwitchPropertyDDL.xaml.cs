@@ -3,12 +3,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Settings;
-using ZENRIREN.XRest.Offline.Database;
-using ZENRIREN.XRest.Offline.ViewModels;
-using ZENRIREN.XRest.Offline.Models;
 using Plugin.Connectivity;
-using ZENRIREN.XRest.Request.Models;
 using Plugin.FilePicker;
 using PriveRa.Offline.Models;
 using ZXing.Net.Mobile.Forms;

@@ -4,10 +4,8 @@ using System.Net.Http;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Plugin.Connectivity;
-using ZENRIREN.XRest.Offline.ViewModels;
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Request.Models;
-using ZENRIREN.XRest.Settings;
+using static ZENRIREN.XRest.Settings;
 using PriveRa.Offline.Models;
 
 namespace RenriTec.Pages
@@ -44,7 +42,7 @@ namespace RenriTec.Pages
             {
                 // A connected network is not enough; the API host must answer on port 80 within
                 // 5000 ms before any download starts.
-                var accessible = await CrossConnectivity.Current.IsRemoteReachable(ApriveRaDomain, 80, 5000);
+                var accessible = await CrossConnectivity.Current.IsRemoteReachable(App.RestfulApiDomain, 80, 5000);
 
                 if (accessible)
                 {

@@ -15,7 +15,10 @@ namespace ZENRIREN.XRest
 
         public enum AppNames
         {
-            All, Activities, Issues, Assets
+            All, Activities, Issues, Assets,
+            None = All, Every = All, Asset = Assets, mobileLiveApp = All, xVikingWaterMgmt = All,
+            xVikingPlanning = Activities, xVikingPlasant = Issues, xVikingAssetMgmt = Assets,
+            mobileDevApp, patientPledgeApp
         }
 
         /// <summary>
@@ -25,7 +28,9 @@ namespace ZENRIREN.XRest
         public enum SyncStatus
         {
             SendFromDevice, Ok, Invalid_SecurityCode, Invalid_Password, User_Not_Active, Invalid_SyncData,
-            Invalid_PropertyForUser, Error_Synchronization
+            Invalid_PropertyForUser, Error_Synchronization,
+            Processing = SendFromDevice, Draft = SendFromDevice, Success = Ok,
+            NotSecure = Invalid_SecurityCode, InvalidToken = Invalid_SecurityCode
         }
 
         public enum SyncType
@@ -33,7 +38,8 @@ namespace ZENRIREN.XRest
             /// <summary>
             /// Starts at 1, so 0 is not a named SyncType.
             /// </summary>
-            Login = 1, Basic, Main
+            Login = 1, Basic, Main, Asset,
+            BasicInfo = Basic, FullSync = Main
         }
 
         public enum AdminLevel

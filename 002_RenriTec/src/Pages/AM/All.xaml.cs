@@ -1,10 +1,7 @@
 using Acr.UserDialogs;
 using Newtonsoft.Json;
-using PriveRa.Common.Models;
 using PriveRa.Offline;
 using PriveRa.Offline.Models;
-using RenriTec.Helpers;
-using RenriTec.Helpers.Enums;
 using Plugin.Connectivity;
 using Rg.Plugins.Popup.Extensions;
 using System;
@@ -142,7 +139,7 @@ namespace RenriTec.Pages.AM
             List<XAsset> assets = new List<XAsset>();
 
             assets = await App.Database.Assets_SearchAsync(
-                                textToSearch: search,
+                                search: search,
                                 propertyKey: App.CurrentSettings.CurrentPropertyKey
                                 );
 
@@ -186,7 +183,7 @@ namespace RenriTec.Pages.AM
 
             if (assets.Count == 0)
             {
-                await this.Navigation.PushAsync(new Edit(assetVisibleID: scannedCode, xAssetAuditSession: null));
+                await this.Navigation.PushAsync(new Edit(assetVisibleID: scannedCode));
             }
             else if (assets.Count == 1)
             {

@@ -1,10 +1,7 @@
 using Acr.UserDialogs;
 using Newtonsoft.Json;
-using PriveRa.Common;
-using PriveRa.Common.Models;
 using PriveRa.Offline;
 using PriveRa.Offline.Models;
-using RenriTec.Helpers;
 using Rg.Plugins.Popup.Extensions;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -13,7 +10,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing;
 using ZXing.Net.Mobile.Forms;
-using RenriTec.Components;
 
 namespace RenriTec.Pages.AM
 {

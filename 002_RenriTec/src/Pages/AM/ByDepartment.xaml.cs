@@ -9,8 +9,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using PriveRa.Offline;
 using Plugin.Iconize;
-using static RenriTec.Core;
-using static RenriTec.Core.Constants;
 using static Xamarin.Essentials.DeviceInfo;
 using Application = Xamarin.Forms.Application;
 using Button = Xamarin.Forms.Button;
@@ -190,7 +188,7 @@ namespace RenriTec.Pages.AM
 
             // Results are always ordered by Title, so every caller (refresh, typing, picker
             // change, scan) shows the same ordering.
-            Model.Assets = App.Database.Assets_Search(search, App.CurrentSettings.CurrentPropertyKey, department: selectedDept).OrderBy(s => s.Title).ToList();
+            Model.Assets = App.Database.Assets_Search(search, App.CurrentSettings.CurrentPropertyKey, departmentKey: selectedDept).OrderBy(s => s.Title).ToList();
             
             indicatorLogin.IsVisible = false;
             indicatorLogin.IsRunning = false;

@@ -616,6 +616,11 @@ namespace RenriTec.Pages.AM
         /// This is the scanner callback. In audit mode it records the scan against the session.
         /// Otherwise it searches by the code and opens Edit when there are zero or one matches.
         /// </summary>
+        public async Task<bool> SetSerialNumber(string scannedCode)
+        {
+            throw new Exception(nameof(SetSerialNumber));
+        }
+
         public async Task<bool> SetAssetVisibleID(string scannedCode)
         {
             IsComeFromScan = true;

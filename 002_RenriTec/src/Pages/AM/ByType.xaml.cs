@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing.Net.Mobile.Forms;
+using Interfaces = RenriTec.Pages.AM;
 
 namespace RenriTec.Pages.AM
 {

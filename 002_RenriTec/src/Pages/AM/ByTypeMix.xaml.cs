@@ -61,7 +61,7 @@ namespace RenriTec.Pages.AM
             Utils.SetToolBarAssetsIndex(this);
 
             BindingContext = new XvmAssetsMixMode();
-            this.listView.RefreshCommand = new Command(async delegate
+            this.listView.RefreshCommand = new Command(async () =>
         {
             this.listView.IsRefreshing = true;
 

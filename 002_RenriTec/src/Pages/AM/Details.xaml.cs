@@ -1,8 +1,5 @@
 using Acr.UserDialogs;
-using PP.Plugins.Scan;
 using PriveRa.Offline;
-using RenriTec.Behaviours;
-using RenriTec.Effects;
 using RenriTec.Pages.Online.Activities;
 using Rg.Plugins.Popup.Extensions;
 using System;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using PriveRa.Offline;
 using Plugin.FilePicker;
 using Plugin.FilePicker.Abstractions;
-using PriveRa.Standard;
 using Acr.UserDialogs;
 using Microsoft.AppCenter.Crashes;
 

@@ -1,6 +1,5 @@
 using PriveRa.Offline;
 using RenriTec.Pages;
-using RenriTec.Pages.LTA;
 using System;
 using System.Collections.Generic;
 using Xamarin.Essentials;

@@ -7,7 +7,6 @@ using PriveRa.Offline;
 using Plugin.FilePicker;
 using Plugin.FilePicker.Abstractions;
 using Plugin.Media;
-using PriveRa.Standard;
 using Acr.UserDialogs;
 using Microsoft.AppCenter.Crashes;
 

@@ -33,12 +33,12 @@ namespace RenriTec.Pages.AM
             }
             else
             {
-                Children.Add(new Pages.AM.Details(assetKey));
+                Children.Add(new Pages.AM.Details(assetKey, App.Database.Assets_GetByID(assetKey)));
                 Title = "Edit Asset";
             }
 
             Children.Add(new Pages.AM.Notes(assetKey));
-            Children.Add(new Pages.AM.Documents(assetKey));
+            Children.Add(new Pages.AM.Documents(assetKey, App.Database.Assets_GetByID(assetKey)));
             Children.Add(new Pages.AM.Disposals(assetKey));
         }
 

@@ -7,7 +7,6 @@ using System.Net;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using AppResources = RenriTec.Resources.Resources;
 using Plugin.Iconize;
 
 namespace RenriTec.Pages.AM
@@ -144,7 +143,7 @@ namespace RenriTec.Pages.AM
                                                                , null
                                                                , null
                                                                , null
-                                                               , isForSync: true);
+                                                               , forSynced: true);
             indicatorLogin.IsVisible = false;
             indicatorLogin.IsRunning = false;
             return data;

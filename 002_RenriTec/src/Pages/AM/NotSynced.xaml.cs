@@ -1,12 +1,10 @@
 using Acr.UserDialogs;
 using PriveRa.Offline;
-using RenriTec.Resources;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using Xamarin.Forms;
-using AppResources = RenriTec.Resources.Resources;
 
 namespace RenriTec.Pages.AM
 {

@@ -13,6 +13,8 @@ using Xamarin.Forms;
 
 namespace RenriTec.Pages.AM
 {
+    using MasterPage = RenriTec.Pages.Online.MasterPage;
+
     public partial class Sync : ContentPage
     {
         public Sync()

@@ -2,10 +2,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Settings;
-using ZENRIREN.XRest.Offline.Database;
-using ZENRIREN.XRest.Offline.ViewModels;
-using ZENRIREN.XRest.Offline.Models;
 using RenriTec.Pages.Issues;
 
 namespace RenriTec.Pages.Issues

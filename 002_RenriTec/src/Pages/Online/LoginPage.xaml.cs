@@ -49,7 +49,7 @@ namespace RenriTec.Pages.Online
 
             if (CrossConnectivity.Current.IsConnected)
             {
-                if (await CrossConnectivity.Current.IsRemoteReachable(ApriveRaDomain, 80, 5000))
+                if (await CrossConnectivity.Current.IsRemoteReachable(App.RestfulApiDomain, 80, 5000))
                 {
                     // A response that asks for login again is treated the same as bad credentials.
                     var apiResponse = await App.WebApi.DoAuthenticate(txtUserName.Text, txtUserPass.Text, this);
@@ -127,7 +127,7 @@ namespace RenriTec.Pages.Online
                 else
                 {
                     // The scheme is stripped so the message shows the bare host.
-                    var noAppendix = Regex.Replace(ApriveRaDomain, @"http[s]?\://", string.Empty);
+                    var noAppendix = Regex.Replace(App.RestfulApiDomain, @"http[s]?\://", string.Empty);
                     var msg = "Please check your internet connection and try again. Failed to PING " + noAppendix + ".";
                     await DisplayAlert("Unable to connect to the server", msg, "OK");
                     // Reachability failures are sent to App Center as errors, although the app

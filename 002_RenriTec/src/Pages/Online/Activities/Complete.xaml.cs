@@ -13,7 +13,6 @@ using Plugin.Media;
 using Plugin.FilePicker.Abstractions;
 using Plugin.FilePicker;
 using Plugin.Media.Abstractions;
-using RenriTec.Pages.Online.Users;
 using PriveRa.Online.Models;
 using Microsoft.AppCenter.Crashes;
 using Xamarin.Essentials;

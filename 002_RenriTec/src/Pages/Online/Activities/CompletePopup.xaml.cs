@@ -4,15 +4,11 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using PriveRa;
-using PriveRa.OnLine;
 using PriveRa.Online.Models;
-using RenriTec.Pages.Online.MyRisk;
-using RenriTec.process;
 using ZENRIREN.XRest.Models;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using XPlugin;
 
 namespace RenriTec.Pages.Online.Activities {
   /// <summary>

@@ -1,9 +1,4 @@
 using RenriTec.Pages.Online.Issues;
-using RenriTec.Pages.Online.Cars;
-using RenriTec.Pages.Online.Companies;
-using RenriTec.Pages.Online.Assets;
-using RenriTec.Pages.Online.Dealerships;
-using RenriTec.Pages.Online.Engineers;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

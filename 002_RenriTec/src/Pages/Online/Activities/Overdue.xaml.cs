@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Newtonsoft.Json;
-using PriveRa.Online.Interfaces;
 
 namespace RenriTec.Pages.Online.Activities
 {

@@ -8,8 +8,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
-using RenriTec.Helpers;
-using RenriTec.Helpers.Enums;
 using Plugin.Connectivity;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -17,7 +15,6 @@ using Xamarin.Forms.Xaml;
 using ZXing;
 using ZXing.Net.Mobile.Forms;
 using PriveRa.Offline;
-using PriveRa.Common.Models;
 using PriveRa.Offline.Models;
 
 namespace RenriTec.Pages.Online.Activities
@@ -86,7 +83,7 @@ namespace RenriTec.Pages.Online.Activities
             try
             {
                 listView.BeginRefresh();
-                List<XActivityType> searchResults = App.Database.ActivityType_Search(textToSearch: e.NewTextValue);
+                List<XActivityType> searchResults = App.Database.ActivityType_Search(search: e.NewTextValue);
 
                 SetListViewSource(searchResults);
                 this.UpdateItemsCountLabels(searchResults);

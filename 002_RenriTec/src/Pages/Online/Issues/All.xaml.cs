@@ -11,8 +11,6 @@ using Rg.Plugins.Popup.Services;
 using Acr.UserDialogs;
 using PriveRa.Online;
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Responses;
-using ZENRIREN.XRest.Settings;
 using Button = Xamarin.Forms.Button;
 using Newtonsoft.Json;
 using WebUtility = System.Net.WebUtility;

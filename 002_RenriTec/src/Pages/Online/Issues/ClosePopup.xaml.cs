@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Acr.UserDialogs;
 using PriveRa.Online;
 using ZENRIREN.XRest.Models;
-using ZENRIREN.XRest.Objects.API;
 using Rg.Plugins.Popup.Contracts;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;

@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Plugin.Iconize;
 using PriveRa.Online;
 using ZENRIREN.XRest.Models;
-using PP;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Device = Xamarin.Forms.Device;

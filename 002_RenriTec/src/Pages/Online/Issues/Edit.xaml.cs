@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Plugin.FilePicker;
 using Plugin.FilePicker.Abstractions;
 using PriveRa.Online;
-using RenriTec.Common.Base;
 using RenriTec.Pages.Online.Activities;
 using ZENRIREN.XRest.Models;
 using System;

@@ -1,0 +1,7 @@
+namespace PriveRa.Online.Models
+{
+    public enum ActivityStatus
+    {
+        ToDo = 5
+    }
+}
