@@ -25,7 +25,7 @@ namespace Phone
         private readonly Action idle;
         private readonly Action<Exception> error;
         private bool running = true, stopped;
-        private int operations;
+        private int operations, turns;
 
         public UiThread(Action idle, Action<Exception> error)
         {
@@ -39,6 +39,9 @@ namespace Phone
 
         /// <summary>The async void methods started on this thread and not finished yet.</summary>
         public int Operations => Volatile.Read(ref operations);
+
+        /// <summary>How many posted items the thread has run.</summary>
+        public int Turns => Volatile.Read(ref turns);
 
         public bool Idle
         {
@@ -126,6 +129,7 @@ namespace Phone
                 {
                     if (worked)
                     {
+                        Interlocked.Increment(ref turns);
                         item.d(item.state);
                     }
                     else

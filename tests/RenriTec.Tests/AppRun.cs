@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Phone;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenriTec.Tests
+{
+    /// <summary>
+    /// One run of the program as the README starts it: stubs/Api on 127.0.0.1 with a free port and
+    /// the tests' seed, and the app started through the head's registration on the phone stand-in.
+    /// </summary>
+    public sealed class AppRun : IDisposable
+    {
+        public PhoneHost Phone { get; private set; }
+        public string Api { get; }
+        public string Data { get; } = Directory.CreateTempSubdirectory("renritec-test").FullName;
+        readonly Process server;
+
+        public AppRun(params string[] apiArgs)
+        {
+            var port = FreePort();
+            Api = $"http://127.0.0.1:{port}";
+            var bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "RenriTec.Tests"), Path.Combine("stubs", "Api"));
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { Path.Combine(bin, "Api.dll"), "--urls", Api, "--seed", Path.Combine(AppContext.BaseDirectory, "seed.json") })
+                start.ArgumentList.Add(a);
+            foreach (var a in apiArgs) start.ArgumentList.Add(a);
+            server = Process.Start(start);
+            server.OutputDataReceived += (s, e) => { };
+            server.ErrorDataReceived += (s, e) => { };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            for (var i = 0; !Reachable(port); i++)
+            {
+                if (i > 200 || server.HasExited) throw new InvalidOperationException("stubs/Api did not start");
+                System.Threading.Thread.Sleep(100);
+            }
+            Environment.SetEnvironmentVariable("RENRITEC_API", Api);
+            Environment.SetEnvironmentVariable("RENRITEC_DATA", Data);
+            Start();
+        }
+
+        /// <summary>Starts the app afresh on the same data folder, as a new process would.</summary>
+        public void Start()
+        {
+            Phone?.Stop();
+            foreach (var f in typeof(App).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                if (!f.IsLiteral && !f.FieldType.IsValueType) f.SetValue(null, null);
+            Phone = PhoneHost.Start(Head.Program.Register, () => new App());
+        }
+
+        public string Send(string command) => Phone.Send(command);
+        public string WaitFor(string text) => Phone.WaitFor(text);
+
+        /// <summary>Signs in through the login page and waits for the first page after it.</summary>
+        public string SignIn(string user, string password, string expect)
+        {
+            Send($"type txtUserName {user}");
+            Send($"type txtUserPass {password}");
+            Send("tap Login");
+            return WaitFor(expect);
+        }
+
+        public void Dispose()
+        {
+            Phone?.Stop();
+            try { server.Kill(true); } catch (InvalidOperationException) { }
+            try { Directory.Delete(Data, true); } catch (IOException) { }
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static bool Reachable(int port)
+        {
+            try { using var c = new TcpClient(); c.Connect(IPAddress.Loopback, port); return true; }
+            catch (SocketException) { return false; }
+        }
+    }
+}
