@@ -285,14 +285,15 @@ secured.MapGet("/issues/closed", (HttpContext ctx) => IssueList(ctx, (s, i) => i
 secured.MapGet("/issues/AllIssueLog", (HttpContext ctx) => IssueList(ctx, (s, i) => i.StatusKey != Store.Closed && Mine(s, i)));
 secured.MapGet("/issues/ClosedIssueLog", (HttpContext ctx) => IssueList(ctx, (s, i) => i.StatusKey == Store.Closed && Mine(s, i)));
 
-// 0 gives a new issue's template, logged by the caller and owned by the property's default user.
+// 0 gives a new issue's template, logged by the caller and not yet owned (the app assigns the
+// category's default user, else the property's).
 secured.MapGet("/issues/index/{id:int}", (HttpContext ctx, int id) =>
 {
     var s = S(ctx);
     var p = s.Property;
     var issue = id != 0 ? FindIssue(s, id) : new XIssue
     {
-        LoggedByKey = s.User.UserKey, PropertyKey = p.PL1Key, CurrentOwnerKey = p.DefaultUserKey ?? 0,
+        LoggedByKey = s.User.UserKey, PropertyKey = p.PL1Key,
         PriorityKey = store.Priorities.FirstOrDefault(x => x.PropertyKey == p.PL1Key && x.IsDefault)?.Key
     };
     if (issue == null) return Fail(ctx, 404, "Issue not found.");
