@@ -93,8 +93,8 @@ namespace RenriTec.Pages.Online.Activities
             {
                 App.Database.ActivityType_Delete(activityType);
                 await Navigation.PopAsync();
-                ((Button)sender).IsEnabled = true;
             }
+            ((Button)sender).IsEnabled = true;
 
             UserDialogs.Instance.HideLoading();
         }

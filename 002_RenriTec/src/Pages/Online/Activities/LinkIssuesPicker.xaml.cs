@@ -102,7 +102,7 @@ namespace RenriTec.Pages.Online.Activities
 
             // lkey sends the activity key to the server. Each item's link state is also worked out
             // locally from ActivitiesLinked.
-            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/all?lkey={ItemKey}&search={search}"), HttpMethod.Get, this);
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/all?lkey={ItemKey}&search={WebUtility.UrlEncode(search)}"), HttpMethod.Get, this);
             if (response.Status == WebApiResponse.Statuses.Ok)
             {
                 var result = JsonConvert.DeserializeObject<RestfulApi.Online.XvmIssuesList>(response.ResponseContent);

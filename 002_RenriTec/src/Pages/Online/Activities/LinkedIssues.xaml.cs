@@ -75,7 +75,7 @@ namespace RenriTec.Pages.Online.Activities
 
             Utils.SetToolBarOnlineActivityToIssueLink(this, itemKey, itemTitle);
 
-            lblTitle.Text = $"Linked activities to \"{itemTitle}\" issue";
+            lblTitle.Text = $"Linked issues to \"{itemTitle}\" activity";
         }
 
         protected override async void OnAppearing()
@@ -105,10 +105,10 @@ namespace RenriTec.Pages.Online.Activities
         {            
             List<XIssue> elements = new List<XIssue>();
 
-            // The search text is put into the query string as typed, and a null search gives an
+            // The search text is URL-encoded into the query string, and a null search gives an
             // empty value. On a failed call ItemsList keeps its previous value, which may still be
             // null.
-            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?search={search}"), HttpMethod.Get, this);
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?search={WebUtility.UrlEncode(search)}"), HttpMethod.Get, this);
             if (response.Status == WebApiResponse.Statuses.Ok)
             {                
                 // Assigning the ItemsList property raises the change notification for bindings.
