@@ -126,8 +126,8 @@ namespace RenriTec.Pages.Online.Issues
         public async Task<List<XActivityType>> GetData(string search = null)
         {
             // A null search becomes an empty search value in the query string; the text is
-            // inserted without URL encoding.
-            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/all?lkey={this.ItemKey}&search={search}"), System.Net.Http.HttpMethod.Post, this);
+            // URL-encoded.
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/all?lkey={this.ItemKey}&search={WebUtility.UrlEncode(search)}"), System.Net.Http.HttpMethod.Post, this);
 
             if (response.Status == WebApiResponse.Statuses.Ok)
             {

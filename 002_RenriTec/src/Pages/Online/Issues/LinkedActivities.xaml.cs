@@ -123,7 +123,7 @@ namespace RenriTec.Pages.Online.Issues
         public async Task<List<XActivityType>> GetData(string search = null)
         {
             // Returns the activities linked to this issue, optionally filtered by the search text.
-            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?search={search}"), HttpMethod.Get, this);
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?search={WebUtility.UrlEncode(search)}"), HttpMethod.Get, this);
 
             if (response.Status == WebApiResponse.Statuses.Ok)
             {
