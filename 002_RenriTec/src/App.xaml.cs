@@ -107,6 +107,9 @@ namespace RenriTec
 			}
 			CurrentProperty = null;
 
+			// The menu is rebuilt without the user, so it holds only the login entry.
+			((MasterPage) MainPage).RenderMenu();
+
 			/* nav stack to login */
 			await page.Navigation.PushAsync(new Pages.Online.Login());
 

@@ -68,12 +68,13 @@ RouteGroupBuilder Guarded(bool needProperty) => api.MapGroup("").AddEndpointFilt
     var ctx = fc.HttpContext;
     var auth = ctx.Request.Headers.Authorization.ToString();
     var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : "";
-    if (!store.AccessTokens.TryGetValue(token, out var t) || t.Expires < DateTime.Now)
+    var userKey = Store.ReadToken(apiKey, "access", token);
+    if (userKey == null)
     {
         return Fail(ctx, 401, "Authorization has been denied for this request.");
     }
 
-    var user = store.User(t.UserKey);
+    var user = store.User(userKey.Value);
     string ppk = ctx.Request.Query["ppk"].FirstOrDefault() ?? ctx.Request.Headers["ppk"].FirstOrDefault();
     var property = int.TryParse(ppk, out var key) ? store.PropertiesOf(user).FirstOrDefault(p => p.PL1Key == key) : store.DefaultProperty(user);
     if (property == null && needProperty)
@@ -123,25 +124,24 @@ api.MapPost("/oauth2/token", async (HttpContext ctx) =>
         }
 
         userKey = user.UserKey;
-        refresh = Store.NewToken();
-        store.RefreshTokens[refresh] = (userKey, DateTime.Now + refreshLifetime);
+        refresh = Store.NewToken(apiKey, "refresh", userKey, DateTime.Now + refreshLifetime);
     }
     else if (grant == "refresh_token")
     {
-        if (refresh == null || !store.RefreshTokens.TryGetValue(refresh, out var r) || r.Expires < DateTime.Now)
+        var r = Store.ReadToken(apiKey, "refresh", refresh);
+        if (r == null)
         {
             return Json(new { error = "invalid_grant" }, 400);
         }
 
-        userKey = r.UserKey;
+        userKey = r.Value;
     }
     else
     {
         return Json(new { error = "unsupported_grant_type" }, 400);
     }
 
-    var access = Store.NewToken();
-    store.AccessTokens[access] = (userKey, DateTime.Now + tokenLifetime);
+    var access = Store.NewToken(apiKey, "access", userKey, DateTime.Now + tokenLifetime);
     return Json(new { access_token = access, token_type = "bearer", expires_in = (int)tokenLifetime.TotalSeconds, refresh_token = refresh });
 });
 

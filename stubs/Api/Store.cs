@@ -2,7 +2,7 @@
 // (users, properties, pick lists, activities, issues, releases and one property's asset register).
 using System.Net;
 using System.Security.Cryptography;
-using Newtonsoft.Json;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using PriveRa.Offline;
 using PriveRa.Offline.Models;
@@ -66,8 +66,6 @@ namespace RenriTec.Api
         public List<XAssetAuditSessionEntries> AuditSessionEntries { get; set; } = new();
         public List<XError> Errors { get; set; } = new();
 
-        [JsonIgnore] public Dictionary<string, (int UserKey, DateTime Expires)> AccessTokens = new(), RefreshTokens = new();
-
         /// <summary>
         /// Every date written in the seed moves by the days between the seed's Today and the real
         /// today, so due dates stay past or coming whenever the server starts.
@@ -90,7 +88,23 @@ namespace RenriTec.Api
             return store;
         }
 
-        public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        /// <summary>
+        /// A token names its kind, user and expiry, signed with the API key, so it stays valid
+        /// across restarts of this server, as the real server's tokens do.
+        /// </summary>
+        public static string NewToken(string key, string kind, int userKey, DateTime expires)
+        {
+            var body = $"{kind}.{userKey}.{expires.Ticks}";
+            return body + "." + Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(body)));
+        }
+
+        /// <summary>The user of a genuine, unexpired token of this kind, else null.</summary>
+        public static int? ReadToken(string key, string kind, string token)
+        {
+            var parts = (token ?? "").Split('.');
+            return parts.Length == 4 && int.TryParse(parts[1], out var user) && long.TryParse(parts[2], out var ticks)
+                && token == NewToken(key, kind, user, new DateTime(ticks)) && new DateTime(ticks) > DateTime.Now ? user : null;
+        }
 
         public static int NextKey<T>(IEnumerable<T> items, Func<T, int> key) => items.Select(key).DefaultIfEmpty(0).Max() + 1;
 

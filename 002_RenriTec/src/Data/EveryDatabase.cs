@@ -2695,6 +2695,7 @@ namespace RenriTec.Data
             database.CreateTable<XActivityType>();
 
             database.CreateTable<XSettings>();
+            database.CreateTable<XNews>();
 
             if ((App.AppName == AppNames.Every || App.AppName == AppNames.Asset))
             {

@@ -135,6 +135,11 @@ namespace RenriTec.Pages.Online
                             },
                         });
                 }
+                else if (response.RequireLogin)
+                {
+                    // The user was logged off: there is no property left to count.
+                    return 0;
+                }
             }
 
             // xVikingWaterMgmt passes both checks, so it shows the server cards followed by the
