@@ -170,6 +170,7 @@ namespace RenriTec
         {
             syncBase.DeviceInfo = JsonConvert.SerializeObject(CrossDeviceInfo.Current);
             syncBase.DeviceId = CrossDeviceInfo.Current.Id;
+            syncBase.SyncKey = App.Database.Sync_GetLastInsertedID();
             syncBase.SyncGuid = Guid.NewGuid();
             syncBase.Status = SyncStatus.Processing;
             syncBase.Type = type;

@@ -2695,6 +2695,12 @@ namespace RenriTec.Data
             database.CreateTable<XActivityType>();
 
             database.CreateTable<XSettings>();
+            database.CreateTable<XIssueResponse>();
+            database.CreateTable<XIssueCategory>();
+            database.CreateTable<XIssueCategory_UserLink>();
+            database.CreateTable<XSupplierRoot>();
+            database.CreateTable<XUserPropertyLink>();
+            database.CreateTable<XNews>();
 
             if ((App.AppName == AppNames.Every || App.AppName == AppNames.Asset))
             {

@@ -43,14 +43,30 @@ namespace RenriTec.Pages
                 {
                     XWebApiService api = new XWebApiService();
 
-                    // The result is not checked here, so navigation goes ahead after the call
-                    // returns unless it throws.
                     await api.DoAuthenticate(txtUserName.Text, txtUserPass.Text, this);
 
-                    await Navigation.PushAsync(new SwitchProperty());
-                    // Remove the login page once the next page is pushed, so Back cannot return to
-                    // it.
-                    Navigation.RemovePage(this);
+                    // The older sign-in: the user, its property links and properties are stored,
+                    // with the user's own property marked current.
+                    var login = await new XRestService().AuthenticateAsync(txtUserName.Text, txtUserPass.Text);
+                    if (login.Status == XRest.Settings.SyncStatus.Ok)
+                    {
+                        login.Data.User.CurrentlyLoggedIn = true;
+                        App.Database.Users_Save(App.CurrentUser = login.Data.User);
+                        App.Database.UserPropertyLinks_SaveAll(login.Data.UserPropertyLinks);
+                        App.Database.Property_DeleteAll();
+                        login.Data.Properties.ForEach(p => p.CurrentlyLoggedIn = p.PL1Key == login.Data.User.PropertyKey);
+                        App.Database.Property_SaveAll(login.Data.Properties);
+                        App.CurrentProperty = App.Database.Property_GetByID(login.Data.User.PropertyKey);
+
+                        await Navigation.PushAsync(new SwitchProperty());
+                        // Remove the login page once the next page is pushed, so Back cannot return to
+                        // it.
+                        Navigation.RemovePage(this);
+                    }
+                    else
+                    {
+                        lblIncoorectPassword.IsVisible = true;
+                    }
                 }
                 else
                 {
