@@ -11,13 +11,13 @@ namespace RenriTec.Pages.Issues
     public partial class All : ContentPage
     {
         /// <summary>
-        /// BindingContext keeps every stored issue as the source for searching; the title count is
-        /// taken from that full list.
+        /// BindingContext keeps the current property's issues as the source for searching; the
+        /// title count is taken from that list.
         /// </summary>
         public All()
         {
             InitializeComponent();
-            var issues = App.Database.Issues_All();
+            var issues = App.Database.Issues_GetAllByPropertyKey(App.CurrentProperty.PL1Key);
             BindingContext = issues;
             Title = string.Format("All ({0})", issues.Count);
         }
@@ -25,7 +25,7 @@ namespace RenriTec.Pages.Issues
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            // The visible list is limited to the current property, unlike the BindingContext list
+            // The visible list is limited to the current property, like the BindingContext list
             // used by the search.
             listView.ItemsSource = App.Database.Issues_GetAllByPropertyKey(App.CurrentProperty.PL1Key);
         }

@@ -23,10 +23,10 @@ namespace RenriTec.Pages.Issues
             this.BindingContext = responses;
 
             // The title shows the count only when responses exist; otherwise it keeps the XAML
-            // title.
+            // title and shows the empty label.
+            lblEmpty.IsVisible = responses.Count == 0;
             if (responses.Count > 0)
             {
-                lblEmpty.IsVisible = true;
                 Title = string.Format("History ({0})", responses.Count);
             }
         }
