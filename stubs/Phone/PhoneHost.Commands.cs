@@ -27,7 +27,8 @@ namespace Phone
             var (first, second) = split < 0 ? (rest, "") : (rest.Substring(0, split), rest.Substring(split + 1).Trim());
             var chain = Chain();
             var views = Visible(chain.Last(), chain);
-            Element Named(string name) => views.FirstOrDefault(v => v.Item2 == name).Item1;
+            // A view with no x:Name is named by its kind, as the screen shows it.
+            Element Named(string name) => views.FirstOrDefault(v => v.Item2 == name || v.Item2 == null && v.Item1.GetType().Name == name).Item1;
             switch (verb)
             {
                 case "type":
@@ -144,6 +145,11 @@ namespace Phone
         private string Tap(List<(Element, string)> views, string target)
         {
             var item = Chain().SelectMany(p => p.ToolbarItems).FirstOrDefault(t => Same(t.Text, target));
+            // A secondary item sits in the overflow menu; a button on the page showing the same text is the one tapped.
+            if (item?.Order == ToolbarItemOrder.Secondary && TapIn(views, target) is string shown)
+            {
+                return shown.Length == 0 ? null : shown;
+            }
             if (item != null)
             {
                 ((IMenuItemController)item).Activate();
