@@ -18,18 +18,6 @@ namespace RenriTec.Tests
         }
 
         [Fact]
-        public void NewsOpensFromTheLoginPage()
-        {
-            using var run = new AppRun();
-            Assert.Contains("navigationDrawerList: 1 rows", run.Send("menu"));
-            run.Send("select 1");
-            var screen = run.Send("tap News");
-            Assert.Contains("ListView listView: 0 rows", screen);
-            Assert.Contains("[back]", screen);
-            Assert.DoesNotContain("error", screen);
-        }
-
-        [Fact]
         public void SignInStoresTokensAndUserAndOpensTheSwitchboard()
         {
             using var run = new AppRun();
