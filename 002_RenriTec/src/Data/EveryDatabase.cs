@@ -2650,6 +2650,7 @@ namespace RenriTec.Data
             App.Database.AssetDescAssetTypeQuestions_DeleteAll();
             App.Database.AssetAuditSessions_DeleteAll();
             App.Database.AssetAuditSessionEntries_DeleteAll();
+            App.Database.AssetsNotSynced_DeleteAll();
 
             App.Database.XMultiProp_DeleteAll();
             App.Database.Sync_DeleteAll();
@@ -3570,6 +3571,7 @@ namespace RenriTec.Data
 
             if (existing != null)
             {
+                item.SyncKey = existing.SyncKey;
                 database.Update(item);
                 return item.SyncGuid;
             }

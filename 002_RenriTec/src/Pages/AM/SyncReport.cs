@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.AppCenter.Crashes;
 using PriveRa.Offline;
 using RenriTec.ViewModels.AM;
@@ -13,14 +14,14 @@ namespace RenriTec.Pages.AM
         }
 
         /// <summary>
-        /// Selects the given page as the current tab; when it has the same type as the second
-        /// child, that existing child is selected instead.
+        /// Selects the child of the given page's type as the current tab (the given page itself
+        /// is not one of the tabs).
         /// </summary>
         public SyncReport(Page page) : this()
         {
             if (page != null)
             {
-                this.CurrentPage = page;
+                this.CurrentPage = this.Children.FirstOrDefault(c => c.GetType() == page.GetType()) ?? page;
                 // This comparison assumes the tabbed page has at least two children.
                 if (page.GetType() == this.Children[1].GetType())
                 {

@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace RenriTec.Tests
+{
+    /// <summary>Issue 8: the asset register from the menu's "Assets" and "Sync", on the phone against stubs/Api.</summary>
+    public class AssetsTests
+    {
+        /// <summary>Signs Ben in and runs the first sync from the menu's "Assets", ending on the register.</summary>
+        static AppRun Synced(AppRun run = null)
+        {
+            run ??= new AppRun();
+            run.SignIn("ben.okafor@harbourview.example", "Boiler-42", "Switchboard");
+            run.Send("menu");
+            Assert.Contains("First sync needed.", run.Send("select Assets"));
+            run.Send("tap Sync");
+            run.WaitFor("Main Building");
+            return run;
+        }
+
+        /// <summary>The Sync page from the menu, then its Sync button; ends on the register.</summary>
+        static string Sync(AppRun run)
+        {
+            run.Send("menu");
+            var page = run.Send("select Sync");
+            run.Send("tap Sync");
+            run.WaitFor("Main Building");
+            return page;
+        }
+
+        static string Open(AppRun run, string asset)
+        {
+            run.Send("tab All");
+            run.Send("type searchBar");
+            return run.Send("select " + asset);
+        }
+
+        static string Picture(AppRun run)
+        {
+            var path = Path.Combine(run.Data, "label.png");
+            File.WriteAllBytes(path, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
+            return path;
+        }
+
+        static void AddAsset(AppRun run, string name, string code)
+        {
+            run.Send("tap Add Asset");
+            run.Send($"type txtName {name}");
+            run.Send($"type txtAssetID {code}");
+            run.Send("pick pkrAssetTypes ... Chairs");
+            run.Send("pick pkrLocations ... ... Reception");
+            run.Send("tap Save");
+        }
+
+        [Fact]
+        public void SyncFillsTheRegisterSendsOnlyChangesAndClearDataEmptiesIt()
+        {
+            using var run = Synced();
+            Assert.Contains("lblResultsCount: (8)", run.Send("tab All"));
+            var first = App.Database.Sync_GetAll(1).Single();
+            Assert.NotNull(first.ServerTime);
+
+            Open(run, "Meeting table");
+            run.Send("type txtName Board table");
+            run.Send("tap Save");
+            var page = Sync(run);
+            Assert.Contains("Assets | Updated: 1", page);
+            Assert.DoesNotContain("New:", page);
+            var second = App.Database.Sync_GetAll(1).OrderBy(s => s.SyncKey).Last();
+            Assert.Equal(first.ServerTime, second.PreviousSyncServerTime);
+            Assert.True(second.ServerTime > first.ServerTime);
+            Assert.Contains("Board table", run.Send("tab All"));
+
+            run.Send("menu");
+            Assert.Contains("Nothing to sync.", run.Send("select Sync"));
+            run.Send("tap Clear data");
+            Assert.Contains("First sync needed.", run.Send("answer Delete"));
+            Assert.Empty(App.Database.Assets_GetAll(1));
+        }
+
+        /// <summary>
+        /// A new asset's local key is replaced by the server's and its note and document follow it to
+        /// another phone; the same code added on that phone is refused and offered in the not-synced list.
+        /// </summary>
+        [Fact]
+        public void SyncMapsNewKeysAndOffersRejectedRows()
+        {
+            using var run = new AppRun();
+            var phoneA = run.Data;
+            Environment.SetEnvironmentVariable("RENRITEC_DATA", Path.Combine(phoneA, "phoneB"));
+            run.Start();
+            Synced(run);
+
+            Environment.SetEnvironmentVariable("RENRITEC_DATA", phoneA);
+            run.Start();
+            Synced(run);
+            AddAsset(run, "Coat stand", "HV-0100");
+            var local = App.Database.Assets_GetAll(1).Single(a => a.AssetVisibleID == "HV-0100");
+            Assert.True(local.AssetKey < 0);
+            Open(run, "Coat stand");
+            run.Send("tab Notes (0)");
+            run.Send("tap Add Note");
+            run.Send("type txtDescription Bought for reception.");
+            run.Send("tap Save");
+            run.Send("tab Docs (0)");
+            run.Send("tap Add Document");
+            run.Send("tap Gallery");
+            run.Send("file " + Picture(run));
+            run.Send("back");
+            var page = Sync(run);
+            Assert.Contains("Assets | New: 1", page);
+            Assert.Contains("Notes | New: 1", page);
+            Assert.Contains("Documents | New: 1", page);
+            var synced = App.Database.Assets_GetAll(1).Single(a => a.AssetVisibleID == "HV-0100");
+            Assert.Equal(local.GUID, synced.GUID);
+            Assert.True(synced.AssetKey > 0);
+            Assert.False(synced.IsUpdated);
+
+            Environment.SetEnvironmentVariable("RENRITEC_DATA", Path.Combine(phoneA, "phoneB"));
+            run.Start();
+            run.Send("menu");
+            run.Send("select Assets");
+            AddAsset(run, "Coat hooks", "HV-0100");
+            run.Send("menu");
+            run.Send("select Sync");
+            run.Send("tap Sync");
+            run.WaitFor("1 asset(s) are partially or not updated");
+            var list = run.Send("answer Show me the list");
+            Assert.Contains("*Not synced*", list);
+            Assert.Contains("Coat hooks | HV-0100", list);
+            Assert.Contains("\"Coat hooks\"", run.Send("select 1"));
+            run.Send("back");
+            run.Send("back");
+            run.Send("menu");
+            run.Send("select Assets");
+            var stand = Open(run, "Coat stand");
+            Assert.Contains("Notes (1)", stand);
+            Assert.Contains("Docs (1)", stand);
+        }
+
+        [Fact]
+        public void ForSyncListShowsWhatTheNextSyncSends()
+        {
+            using var run = Synced();
+            Open(run, "Meeting table");
+            run.Send("type txtName Board table");
+            run.Send("tap Save");
+            run.Send("menu");
+            run.Send("select Sync");
+            var screen = run.Send("tap Sync Report");
+            Assert.Contains("*For sync*", screen);
+            Assert.Contains("lblResultsCount: (1)", screen);
+            Assert.Contains("Board table | HV-0003", screen);
+            Assert.Contains("txtName: \"Board table\"", run.Send("select 1"));
+        }
+    }
+}
