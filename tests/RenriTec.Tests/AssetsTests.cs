@@ -141,6 +141,74 @@ namespace RenriTec.Tests
         }
 
         [Fact]
+        public void BrowseByLocationTypeDepartmentAndAll()
+        {
+            using var run = Synced();
+            run.Send("select Main Building");
+            var screen = run.Send("select Ground Floor");
+            Assert.Contains("Label: > Ground Floor", screen);
+            Assert.Contains("1.  Reception", screen);
+            Assert.Contains("CO2 extinguisher 2kg - HV-0006", screen);
+            screen = run.Send("tap > Main Building");
+            Assert.DoesNotContain("> Ground Floor", screen);
+            Assert.Contains("First Floor", screen);
+            // A search inside a location covers the locations under it, and only those.
+            screen = run.Send("type searchBar ext");
+            Assert.Contains("lblResultsCount: (2)", screen);
+            Assert.Contains("Foam extinguisher 6L - HV-0007", screen);
+            Assert.Contains("Edit Asset", run.Send("select CO2 extinguisher"));
+            run.Send("back");
+
+            run.Send("tab Types");
+            run.Send("select Furniture");
+            Assert.Contains("Visitor chairs | HV-0002", run.Send("select Chairs"));
+            run.Send("tab Departments");
+            screen = run.Send("select Finance");
+            Assert.Contains("lblResultsCount: (2)", screen);
+            Assert.Contains("Dell Latitude 5440", screen);
+            run.Send("tab All");
+            screen = run.Send("type searchBar dell");
+            Assert.Contains("lblResultsCount: (2)", screen);
+            Assert.Contains("\"Dell Latitude 5440\"", run.Send("select Dell Latitude"));
+            run.Send("back");
+
+            // The older picker forms: a location or type covers those under it.
+            run.Send("tab By location");
+            screen = run.Send("pick pkrLocations ... Ground Floor");
+            Assert.Contains("lblResultsCount: (3)", screen);
+            Assert.Contains("Reception desk", screen);
+            run.Send("tab By type");
+            screen = run.Send("pick pkrSelector >Furniture");
+            Assert.Contains("lblResultsCount: (3)", screen);
+            Assert.Contains("Meeting table", screen);
+            run.Send("tab By department");
+            Assert.Contains("lblResultsCount: (2)", run.Send("pick pkrSelector Finance"));
+            Assert.Contains("Edit Asset", run.Send("select 1"));
+        }
+
+        [Fact]
+        public void ScanOpensOneMatchOffersANewAssetOrListsDuplicates()
+        {
+            using var run = Synced();
+            run.Send("tap Scan Asset");
+            var screen = run.Send("scan HV-0456");
+            Assert.Contains("New Asset", screen);
+            Assert.Contains("txtAssetID: \"HV-0456\"", screen);
+            run.Send("back");
+
+            run.Send("tab All");
+            run.Send("tap Scan Asset");
+            screen = run.Send("scan HV-0004");
+            Assert.Contains("Edit Asset", screen);
+            Assert.Contains("txtName: \"Dell Latitude 5440\"", screen);
+            run.Send("back");
+            run.Send("tap Scan Asset");
+            screen = run.Send("scan HV-0007");
+            Assert.Contains("lblResultsCount: (2)", screen);
+            Assert.Contains("Foam extinguisher 6L spare", screen);
+        }
+
+        [Fact]
         public void ForSyncListShowsWhatTheNextSyncSends()
         {
             using var run = Synced();

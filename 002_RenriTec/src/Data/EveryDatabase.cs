@@ -923,9 +923,7 @@ namespace RenriTec.Data
                 foreach (var item in database.Table<XAssetType>().Where(s => s.AssetTypeParentKey == assetType.AssetTypeKey))
                 {
                     var childResults = this.AssetTypes_GetIDsRecursiveByID(item.AssetTypeKey);
-                    var combinedResult = results.Union(childResults).ToList();
-
-                    return combinedResult;
+                    results = results.Union(childResults).ToList();
                 }
             }
 

@@ -255,7 +255,7 @@ namespace RenriTec.Pages.AM
                 {
                     ChildrenKeys = new List<int>();
 
-                    await App.Database.AssetTypes_GetIDsRecursiveByIDAsync(ParentKey.Value, ChildrenKeys);
+                    await App.Database.XLocation_GetIDsRecursiveByIDAsync(ParentKey.Value, ChildrenKeys);
                 }
 
                 lstAssets = (await App.Database.Assets_SearchAsync(search, App.CurrentSettings.CurrentPropertyKey, ChildrenKeys)).OrderBy(s => s.Title).ToList();
@@ -673,9 +673,8 @@ namespace RenriTec.Pages.AM
                 searchBar.TextChanged -= SearchBar_OnTextChanged;
                 searchBar.Text = scannedCode;
                 searchBar.TextChanged += SearchBar_OnTextChanged;
-                // This requires a ParentKey. Scanning an unknown code at the "Home" level has no
-                // location to pass here.
-                if (Model.Items.Count == 0) await Navigation.PushAsync(new Edit(scannedCode, ParentKey.Value));
+                // At the "Home" level there is no location to pass, so the new asset gets none.
+                if (Model.Items.Count == 0) await Navigation.PushAsync(ParentKey.HasValue ? new Edit(scannedCode, ParentKey.Value) : new Edit(scannedCode));
                 else if (Model.Items.Count == 1) await Navigation.PushAsync(new Edit(Model.Items[0].ItemKey.Value));
             }
 
