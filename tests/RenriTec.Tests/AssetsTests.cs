@@ -209,6 +209,155 @@ namespace RenriTec.Tests
         }
 
         [Fact]
+        public void AuditMarksCheckedAndMovedAssetsAndOffersNewOnes()
+        {
+            using var run = Synced();
+            run.Send("select Main Building");
+            run.Send("select Ground Floor");
+            run.Send("select Reception");
+            run.Send("toggle chbAuditMode");
+            Assert.Contains("lblAssetsCount: 2", run.Send("answer Turn On"));
+            run.Send("tap Scan");
+            run.Send("scan HV-0001");
+            run.Send("tap Scan");
+            var screen = run.Send("scan HV-0006");
+            Assert.Contains("lblAssetsAuditedCount: 2", screen);
+            Assert.Contains("lblAssetsCount: 1", screen);
+            run.Send("tap Scan");
+            screen = run.Send("scan HV-0999");
+            Assert.Contains("pkrLocations: ... ... Reception", screen);
+            run.Send("type txtName Fire blanket");
+            run.Send("pick pkrAssetTypes ... Fire extinguishers");
+            Assert.Contains("lblAssetsAuditedCount: 3", run.Send("tap Save"));
+            run.Send("tap Scan");
+            run.Send("scan HV-0007");
+            Assert.Contains("Duplicate codes", run.Send("answer Preview"));
+            run.Send("back");
+
+            // Entry kinds: checked, still in audit, moved here, added during the audit.
+            var entries = App.Database.AssetAuditSessionEntries_GetAll().ToDictionary(e => e.AssetKey, e => e.TypeOfAction);
+            var added = App.Database.Assets_GetAll(1).Single(a => a.Title == "Fire blanket").AssetKey;
+            Assert.Equal(new[] { (added, 2), (1, 1), (2, 0), (6, 3) }, entries.OrderBy(e => e.Key).Select(e => (e.Key, e.Value)));
+            Assert.Equal(new[] { "Audited.", "Audited. Location changed to Reception" },
+                App.Database.AssetNotes_GetAll(1).Where(n => n.IsUpdated).OrderBy(n => n.AssetKey).Select(n => n.Text));
+            var page = Sync(run);
+            Assert.Contains("Audits | New: 1", page);
+            Assert.Contains("Notes | New: 2", page);
+            run.Send("select Main Building");
+            run.Send("select Ground Floor");
+            screen = run.Send("select Reception");
+            Assert.Contains("lblResultsCount: (4)", screen);
+            Assert.Contains("Fire blanket - HV-0999", screen);
+        }
+
+        [Fact]
+        public void AddAndEditAnAssetWithTheUniqueCodeRule()
+        {
+            using var run = Synced();
+            run.Send("tap Add Asset");
+            run.Send("type txtName Label printer");
+            run.Send("type txtAssetID HV-0001");
+            run.Send("type txtQuantity 3");
+            run.Send("tap imgSerialNumber");
+            run.Send("scan SN-778899");
+            run.Send("type txtUnitCost 120.50");
+            run.Send("pick pkrAssetTypes ... Monitors");
+            run.Send("pick pkrLocations >Grounds");
+            run.Send("pick pkrDepartments Finance");
+            run.Send("toggle chbNotInUse");
+            Assert.Contains("The asset visible id must be unique!", run.Send("tap Save"));
+            run.Send("answer Ok");
+            run.Send("type txtAssetID HV-0200");
+            run.Send("tap Save");
+
+            var screen = Open(run, "Label printer");
+            foreach (var shown in new[] { "txtAssetID: \"HV-0200\"", "txtQuantity: \"3\"", "txtSerialNo: \"SN-778899\"", "txtUnitCost: \"120.5\"",
+                "pkrAssetTypes: ... Monitors", "pkrLocations: >Grounds", "pkrDepartments: Finance", "chbNotInUse: on" })
+                Assert.Contains(shown, screen);
+            run.Send("type txtName Label printer 2");
+            run.Send("type txtAssetID HV-0002");
+            Assert.Contains("The asset visible id must be unique!", run.Send("tap Save"));
+            run.Send("answer Ok");
+            run.Send("type txtAssetID HV-0201");
+            run.Send("tap Save");
+            Assert.Contains("Assets | New: 1", Sync(run));
+            screen = Open(run, "Label printer 2");
+            Assert.Contains("txtAssetID: \"HV-0201\"", screen);
+            Assert.Contains("chbNotInUse: on", screen);
+            Assert.True(App.Database.Assets_GetAll(1).Single(a => a.AssetVisibleID == "HV-0201").AssetKey > 0);
+        }
+
+        [Fact]
+        public void NotesAreListedAndAdded()
+        {
+            using var run = Synced();
+            Open(run, "Dell Latitude 5440");
+            Assert.Contains("Battery replaced under warranty.", run.Send("tab Notes (1)"));
+            run.Send("tap Add Note");
+            run.Send("type txtDescription Keyboard replaced.");
+            var screen = run.Send("tap Save");
+            Assert.Contains("*Notes (2)*", screen);
+            Assert.Contains("Keyboard replaced. |", screen);
+            Assert.Contains("Notes | New: 1", Sync(run));
+            Open(run, "Dell Latitude 5440");
+            Assert.Contains("Keyboard replaced. |", run.Send("tab Notes (2)"));
+        }
+
+        [Fact]
+        public void DocumentsArePreviewedAddedAndRemoved()
+        {
+            using var run = Synced();
+            var picture = Picture(run);
+            var pdf = Path.Combine(run.Data, "manual.pdf");
+            File.WriteAllText(pdf, "%PDF-1.4");
+            Open(run, "Dell Latitude 5440");
+            run.Send("tab Docs (1)");
+            var screen = run.Send("select warranty-label.png");
+            Assert.Contains("Button: All Documents", screen);
+            Assert.Contains("WebView: page", screen);
+            run.Send("tap All Documents");
+            foreach (var (button, file) in new[] { ("Gallery", picture), ("File", pdf), ("Camera", picture) })
+            {
+                run.Send("tap Add Document");
+                run.Send("tap " + button);
+                screen = run.Send("file " + file);
+            }
+            Assert.Contains("*Docs (4)*", screen);
+            Assert.Contains("manual.pdf | 8B", screen);
+            Assert.Contains("AppAssetCamera_", screen);
+            screen = run.Send("tap Remove 1");
+            Assert.Contains("*Docs (3)*", screen);
+            Assert.DoesNotContain("AppAssetCamera_", screen);
+            Assert.Contains("Documents | New: 2", Sync(run));
+            Open(run, "Dell Latitude 5440");
+            screen = run.Send("tab Docs (3)");
+            Assert.Contains("manual.pdf", screen);
+            Assert.Contains("AppAssetDocument_", screen);
+        }
+
+        [Fact]
+        public void DisposalsLowerTheQuantityNotBelowZero()
+        {
+            using var run = Synced();
+            Open(run, "Visitor chairs");
+            Assert.Contains("Quantity: 2 | Proceeds: 20", run.Send("tab Disp. (1)"));
+            run.Send("tap Dispose items");
+            run.Send("type txtQuantity 1");
+            run.Send("type txtDisposalProceeds 15");
+            run.Send("type txtDescription Wobbly leg.");
+            Assert.Contains("Quantity: 1 | Proceeds: 15 | Wobbly leg.", run.Send("tap Save"));
+            Assert.Contains("txtQuantity: \"3\"", run.Send("tab Details"));
+            run.Send("tab Disp. (2)");
+            run.Send("tap Dispose items");
+            run.Send("type txtQuantity 5");
+            run.Send("tap Save");
+            Assert.Contains("txtQuantity: \"0\"", run.Send("tab Details"));
+            Assert.Contains("Disposals | New: 2", Sync(run));
+            // The server archives an asset disposed of to nothing: the register no longer lists it.
+            Assert.DoesNotContain("Visitor chairs", run.Send("tab All"));
+        }
+
+        [Fact]
         public void ForSyncListShowsWhatTheNextSyncSends()
         {
             using var run = Synced();
