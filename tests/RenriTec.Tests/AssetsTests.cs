@@ -78,6 +78,8 @@ namespace RenriTec.Tests
             run.Send("tap Clear data");
             Assert.Contains("First sync needed.", run.Send("answer Delete"));
             Assert.Empty(App.Database.Assets_GetAll(1));
+            run.Send("menu");
+            Assert.Contains("First sync needed.", run.Send("select Assets"));
         }
 
         /// <summary>

@@ -201,6 +201,8 @@ namespace RenriTec.Pages.AM
             {
                 App.Database.ClearAssetData();
                 LoadPageData();
+                // The menu's "Assets" goes back to opening Sync until the next first sync.
+                ((MasterPage)Application.Current.MainPage).RenderMenu(typeof(Sync), null);
             }
         }
     }
