@@ -923,9 +923,7 @@ namespace RenriTec.Data
                 foreach (var item in database.Table<XAssetType>().Where(s => s.AssetTypeParentKey == assetType.AssetTypeKey))
                 {
                     var childResults = this.AssetTypes_GetIDsRecursiveByID(item.AssetTypeKey);
-                    var combinedResult = results.Union(childResults).ToList();
-
-                    return combinedResult;
+                    results = results.Union(childResults).ToList();
                 }
             }
 
@@ -2650,6 +2648,7 @@ namespace RenriTec.Data
             App.Database.AssetDescAssetTypeQuestions_DeleteAll();
             App.Database.AssetAuditSessions_DeleteAll();
             App.Database.AssetAuditSessionEntries_DeleteAll();
+            App.Database.AssetsNotSynced_DeleteAll();
 
             App.Database.XMultiProp_DeleteAll();
             App.Database.Sync_DeleteAll();
@@ -3576,6 +3575,7 @@ namespace RenriTec.Data
 
             if (existing != null)
             {
+                item.SyncKey = existing.SyncKey;
                 database.Update(item);
                 return item.SyncGuid;
             }

@@ -166,6 +166,7 @@ namespace RenriTec.Pages.AM
                     }
                     else await DisplayAlert("No internet connection", "Please check your internet connection and try again", "OK");
                 }
+                else await DisplayAlert("No internet connection", "Please check your internet connection and try again", "OK");
             }
             catch (Exception ex)
             {
@@ -200,6 +201,8 @@ namespace RenriTec.Pages.AM
             {
                 App.Database.ClearAssetData();
                 LoadPageData();
+                // The menu's "Assets" goes back to opening Sync until the next first sync.
+                ((MasterPage)Application.Current.MainPage).RenderMenu(typeof(Sync), null);
             }
         }
     }
