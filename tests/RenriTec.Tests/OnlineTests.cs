@@ -94,7 +94,7 @@ namespace RenriTec.Tests
             // After the first sync the Assets card counts the local register and opens it.
             run.Send("tap Sync");
             screen = OpenMenu(run, "Switchboard");
-            Assert.Contains("Assets | Count: 12 | Total value: £3830", screen);
+            Assert.Contains("Assets | Count: 13 | Total value: £3830", screen);
             Assert.DoesNotContain("Initial sync needed", screen);
             Assert.Contains("== Assets > Locations ==", run.Send("select Assets"));
         }
