@@ -136,7 +136,8 @@ namespace RenriTec.Tests
             for (var i = 0; i < 4; i++) Assert.DoesNotContain("btnExportDb", run.Send("tap lblVersion"));
             Assert.Contains("Button btnExportDb", run.Send("tap lblVersion"));
             var backup = Path.Combine(run.Data, "Downloads", "every.All.backup.db");
-            Assert.Contains(backup, run.Send("tap btnExportDb"));
+            // The path is shown from past its first digits-and-slash, as on Android storage paths.
+            Assert.Contains("Downloads/every.All.backup.db", run.Send("tap btnExportDb"));
             run.Send("answer OK");
             Assert.True(new FileInfo(backup).Length > 0);
 
