@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
@@ -115,8 +114,7 @@ namespace RenriTec.Tests
         public void CompleteOnItsPageLeavesTheOverdueListAndTheServerHoldsIt()
         {
             using var run = Activities();
-            var photo = Path.Combine(run.Data, "meter.jpg");
-            File.WriteAllText(photo, "jpeg bytes");
+            var photo = run.Picture("meter.jpg");
             var screen = run.Send("tap Complete 1");
             Assert.Contains("lblLabel: Mark \"Emergency lighting check\" as completed?", screen);
             Assert.Contains($"dNextDue: {Ymd(Today.AddDays(-10).AddMonths(1))}", screen);

@@ -67,6 +67,14 @@ namespace RenriTec.Tests
             return WaitFor(expect);
         }
 
+        /// <summary>A small picture in the data folder, for the camera, file picker or gallery.</summary>
+        public string Picture(string name)
+        {
+            var path = Path.Combine(Data, name);
+            File.WriteAllBytes(path, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
+            return path;
+        }
+
         public void Dispose()
         {
             Phone?.Stop();

@@ -37,13 +37,6 @@ namespace RenriTec.Tests
             return run.Send("select " + asset);
         }
 
-        static string Picture(AppRun run)
-        {
-            var path = Path.Combine(run.Data, "label.png");
-            File.WriteAllBytes(path, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
-            return path;
-        }
-
         static void AddAsset(AppRun run, string name, string code)
         {
             run.Send("tap Add Asset");
@@ -109,7 +102,7 @@ namespace RenriTec.Tests
             run.Send("tab Docs (0)");
             run.Send("tap Add Document");
             run.Send("tap Gallery");
-            run.Send("file " + Picture(run));
+            run.Send("file " + run.Picture("label.png"));
             run.Send("back");
             var page = Sync(run);
             Assert.Contains("Assets | New: 1", page);
@@ -309,7 +302,7 @@ namespace RenriTec.Tests
         public void DocumentsArePreviewedAddedAndRemoved()
         {
             using var run = Synced();
-            var picture = Picture(run);
+            var picture = run.Picture("label.png");
             var pdf = Path.Combine(run.Data, "manual.pdf");
             File.WriteAllText(pdf, "%PDF-1.4");
             Open(run, "Dell Latitude 5440");

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace RenriTec.Tests
@@ -17,13 +16,6 @@ namespace RenriTec.Tests
             run.SignIn(user, password, "== Switchboard ==");
             run.Send("menu");
             return run.Send("select Issues");
-        }
-
-        static string Photo(AppRun run, string name)
-        {
-            var path = Path.Combine(run.Data, name);
-            File.WriteAllText(path, "picture bytes");
-            return path;
         }
 
         [Fact]
@@ -102,7 +94,7 @@ namespace RenriTec.Tests
             run.Send("pick pkrMySuppliers AquaFlow Plumbing");
             run.Send("toggle chbNotifySupplier");
             run.Send("type txtComments Ordered two new slats.");
-            var photo = Photo(run, "bench.jpg");
+            var photo = run.Picture("bench.jpg");
             foreach (var button in new[] { "Camera", "Gallery", "File" })
             {
                 run.Send("tap " + button);
@@ -200,7 +192,7 @@ namespace RenriTec.Tests
             s = run.Send("pick pkrHints Fixed");
             Assert.Contains("Editor txtComments: \"Fault repaired and tested, working as expected.\"", s);
             run.Send("tap Camera");
-            run.Send("file " + Photo(run, "tap.jpg"));
+            run.Send("file " + run.Picture("tap.jpg"));
             s = run.Send("tap Close issue");
             Assert.Contains("Tabs: New | *My* | All | Closed", s);
             Assert.Contains("lblResultsCount: (1)", s);
