@@ -187,6 +187,19 @@ namespace RenriTec.Tests
         }
 
         [Fact]
+        public void EditOfAnActivityThatCannotBeLoadedStaysOpenWithoutSaving()
+        {
+            using var run = Activities();
+            run.StopApi();
+            run.Send("tap Edit 1");
+            run.WaitFor("Unable to connect to the server");
+            var screen = run.Send("answer OK");
+            Assert.Contains("== Edit Activity ==", screen);
+            Assert.DoesNotContain("error:", screen);
+            Assert.DoesNotContain("Loading:", screen);
+        }
+
+        [Fact]
         public void RefusedSavesShowTheReasonAndLeaveTheFormUsable()
         {
             using var run = Activities();

@@ -55,6 +55,9 @@ namespace RenriTec.Tests
             Phone = PhoneHost.Start(Head.Program.Register, () => new App());
         }
 
+        /// <summary>Stops stubs/Api, as a server that goes away while the app runs.</summary>
+        public void StopApi() => server.Kill(true);
+
         public string Send(string command) => Phone.Send(command);
         public string WaitFor(string text) => Phone.WaitFor(text);
 

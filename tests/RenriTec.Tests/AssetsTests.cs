@@ -331,6 +331,31 @@ namespace RenriTec.Tests
         }
 
         [Fact]
+        public void DocumentsOfANewAssetAreRemovedBeforeItIsSaved()
+        {
+            using var run = Synced();
+            var picture = run.Picture("label.png");
+            run.Send("tap Add Asset");
+            run.Send("type txtName Coat stand");
+            run.Send("type txtAssetID HV-0100");
+            run.Send("pick pkrAssetTypes ... Chairs");
+            run.Send("pick pkrLocations ... ... Reception");
+            run.Send("tab Docs (0)");
+            for (var i = 0; i < 2; i++)
+            {
+                run.Send("tap Add Document");
+                run.Send("tap Gallery");
+                run.Send("file " + picture);
+            }
+            var screen = run.Send("tap Remove 1");
+            Assert.Contains("*Docs (1)*", screen);
+            Assert.Contains("listView: 1 rows", screen);
+            run.Send("tab Details");
+            run.Send("tap Save");
+            Assert.Contains("Docs (1)", Open(run, "Coat stand"));
+        }
+
+        [Fact]
         public void DisposalsLowerTheQuantityNotBelowZero()
         {
             using var run = Synced();

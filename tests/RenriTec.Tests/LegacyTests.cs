@@ -57,13 +57,17 @@ namespace RenriTec.Tests
         public void OlderSignInStoresTheUserAndItsPropertiesWithItsOwnPropertyCurrent()
         {
             using var run = new AppRun();
-            var screen = OlderSignIn(run, Anna, "wrong", "Incorrect user name or password");
-            Assert.Contains("Entry txtUserPass", screen);
+            // A password field left untouched is refused as a wrong one.
+            run.Send("tap News");
+            run.Send("tap Login");
+            run.Send($"type txtUserName {Anna}");
+            run.Send("tap Login");
+            run.WaitFor("Incorrect user name or password");
             Assert.Null(Stored<XUser>(run).FirstOrDefault(u => u.CurrentlyLoggedIn));
 
             run.Send("type txtUserPass Harbour2025");
             run.Send("tap Login");
-            screen = run.WaitFor("listView: 2 rows");
+            var screen = run.WaitFor("listView: 2 rows");
             Assert.Contains("Harbour View House", screen);
             Assert.Contains("Millbrook Business Park", screen);
             var user = Stored<XUser>(run).FirstOrDefault(u => u.CurrentlyLoggedIn);
@@ -95,6 +99,13 @@ namespace RenriTec.Tests
             screen = run.Send("tab All (1)");
             Assert.Contains("Gate stuck", screen);
             Assert.DoesNotContain("Leaking tap", screen);
+
+            // After a new start the property read from the database is the one cleared.
+            run.Start();
+            run.Send("tap News");
+            run.Send("tap Change property");
+            run.Send("select Harbour View House");
+            Assert.Equal(1, Stored<XProperty>(run).Single(p => p.CurrentlyLoggedIn).PL1Key);
         }
 
         [Fact]

@@ -112,6 +112,9 @@ namespace RenriTec.Tests
             Assert.Contains("Issues | Issues: 1 | Cost: £300", screen);
             Assert.Contains("Label: Millbrook Business Park", OpenMenu(run, "Settings"));
             Assert.Equal(2, App.Database.Settings_Get().CurrentPropertyKey);
+            // A new issue on the chosen site is assigned to that site's default user.
+            OpenMenu(run, "Issues");
+            Assert.Contains("Picker pkrAssignTo: emma.shaw@millbrook.example ", run.Send("tab New"));
         }
 
         [Fact]

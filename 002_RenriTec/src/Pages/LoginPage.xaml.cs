@@ -47,11 +47,12 @@ namespace RenriTec.Pages
 
                     // The older sign-in: the user, its property links and properties are stored,
                     // with the user's own property marked current.
-                    var login = await new XRestService().AuthenticateAsync(txtUserName.Text, txtUserPass.Text);
+                    var login = await new XRestService().AuthenticateAsync(txtUserName.Text, txtUserPass.Text ?? string.Empty);
                     if (login.Status == XRest.Settings.SyncStatus.Ok)
                     {
                         login.Data.User.CurrentlyLoggedIn = true;
-                        App.Database.Users_Save(App.CurrentUser = login.Data.User);
+                        App.CurrentUser = login.Data.User;
+                        App.Database.Users_Save(login.Data.User);
                         App.Database.UserPropertyLinks_SaveAll(login.Data.UserPropertyLinks);
                         App.Database.Property_DeleteAll();
                         login.Data.Properties.ForEach(p => p.CurrentlyLoggedIn = p.PL1Key == login.Data.User.PropertyKey);

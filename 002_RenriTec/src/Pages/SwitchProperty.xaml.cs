@@ -36,8 +36,9 @@ namespace RenriTec.Pages
 
             // The old property is cleared and saved before the new one is marked, so only one row
             // ends up with the logged-in flag set.
-            App.CurrentProperty.CurrentlyLoggedIn = false;
-            App.Database.Property_Save(App.CurrentProperty);
+            var property = App.CurrentProperty;
+            property.CurrentlyLoggedIn = false;
+            App.Database.Property_Save(property);
 
             selectedItem.CurrentlyLoggedIn = true;
             App.Database.Property_Save(selectedItem);

@@ -211,14 +211,16 @@ namespace RenriTec.Pages.AM
         {
             ((Button)sender).IsEnabled = false;
             XAssetDocument item = (XAssetDocument)((Button)sender).CommandParameter;
-            // Delete works by DocumentKey in the database, so documents held only in memory for an
-            // unsaved asset are not removed from CurrentAsset.
             App.Database.AssetDocuments_Delete(item.DocumentKey);
-            // BeginRefresh is never ended here, so the refresh indicator may stay shown; the
-            // button also stays disabled, though the list reload replaces its row.
+            if (App.AssetKey == 0 && CurrentAsset!=null && CurrentAsset.AssetDocuments!=null)
+            {
+                CurrentAsset.AssetDocuments = new List<XAssetDocument>(CurrentAsset.AssetDocuments);
+                CurrentAsset.AssetDocuments.Remove(item);
+            }
             listView.BeginRefresh();
             var vm = GetData();
             SetListViewSource(vm.AssetDocuments);
+            listView.EndRefresh();
         }
     }
 }

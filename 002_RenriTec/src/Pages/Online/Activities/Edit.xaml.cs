@@ -105,6 +105,8 @@ namespace RenriTec.Pages.Online.Activities
                 {
                     // If the load fails, saving is disabled so an unloaded activity is never sent.
                     _enableSaving = false;
+                    UserDialogs.Instance.HideLoading();
+                    return;
                 }
 
                 //Set next due if one exists on open

@@ -232,7 +232,7 @@ namespace RenriTec.Pages.Online.Issues
 
                 if (Model.Issue.IssueKey <= 0)
                 {
-                    if (user.UserKey == App.CurrentSettings.CurrentPropertyDefaultUserKey)
+                    if (user.UserKey == (Model.DefaultUserKey ?? App.CurrentSettings.CurrentPropertyDefaultUserKey))
                     {
                         defaultPropertyIndex = i;
                     }
