@@ -13,7 +13,7 @@ namespace RenriTec.Tests
 {
     /// <summary>
     /// One run of the program as the README starts it: stubs/Api on 127.0.0.1 with a free port and
-    /// the tests' seed, and the app started through the head's registration on the phone stand-in.
+    /// its seed, and the app started through the head's registration on the phone stand-in.
     /// </summary>
     public sealed class AppRun : IDisposable
     {
@@ -56,7 +56,11 @@ namespace RenriTec.Tests
         }
 
         /// <summary>Stops stubs/Api, as a server that goes away while the app runs.</summary>
-        public void StopApi() => server.Kill(true);
+        public void StopApi()
+        {
+            server.Kill(true);
+            server.WaitForExit();
+        }
 
         public string Send(string command) => Phone.Send(command);
         public string WaitFor(string text) => Phone.WaitFor(text);
