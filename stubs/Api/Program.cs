@@ -168,7 +168,7 @@ signedIn.MapGet("/properties/multisite", (HttpContext ctx) => Json(store.Propert
 
 // Overdue: due by now and not on a weekly schedule. Weekly: on a weekly schedule and due within
 // the coming seven days (or overdue).
-secured.MapMethods("/activities/overdue", new[] { "POST", "PUT" }, (HttpContext ctx) =>
+secured.MapPost("/activities/overdue", (HttpContext ctx) =>
     Json(OutActivities(ActivitiesOf(S(ctx)).Where(a => a.WeeklySchedule != true && a.NextDue <= DateTime.Now))));
 secured.MapPost("/activities/weekly", (HttpContext ctx) =>
     Json(OutActivities(ActivitiesOf(S(ctx)).Where(a => a.WeeklySchedule == true && a.NextDue <= DateTime.Now.AddDays(7)))));

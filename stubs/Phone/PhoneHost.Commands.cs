@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using ZXing;
@@ -59,9 +58,6 @@ namespace Phone
                     {
                         case Switch toggle:
                             toggle.IsToggled = !toggle.IsToggled;
-                            return null;
-                        case CheckBox check:
-                            check.IsChecked = !check.IsChecked;
                             return null;
                         default:
                             return $"No switch named {first} on the screen.";
@@ -233,7 +229,7 @@ namespace Phone
             return $"No list row \"{text}\" on the screen.";
         }
 
-        /// <summary>The back button: closes a dialog, cancels a camera or file request, then closes a popup, a modal page, the open menu, or the page's own back (a pushed page pops), as Android does.</summary>
+        /// <summary>The back button: closes a dialog, cancels a camera or file request, then closes a modal page, the open menu, or the page's own back (a pushed page pops), as Android does.</summary>
         private string Back()
         {
             object dialog;
@@ -248,15 +244,6 @@ namespace Phone
             if (WaitingForUser)
             {
                 return Run("cancel");
-            }
-            var popup = PopupNavigation.Stack.LastOrDefault();
-            if (popup != null)
-            {
-                if (!popup.SendBackButtonPressed())
-                {
-                    PopupNavigation.Instance.PopAsync();
-                }
-                return null;
             }
             var modal = App.NavigationProxy.ModalStack.LastOrDefault();
             if (modal != null)

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using ZXing.Net.Mobile.Forms;
@@ -28,7 +27,7 @@ namespace Phone
             var nav = chain.OfType<NavigationPage>().LastOrDefault();
             text.Append("== ").Append(title).Append(" ==");
             text.Append(md == null ? "" : md.IsPresented ? "  [menu open]" : "  [menu]");
-            text.AppendLine(App.NavigationProxy.ModalStack.Count > 0 || PopupNavigation.Stack.Count > 0 || nav?.StackDepth > 1 ? "  [back]" : "");
+            text.AppendLine(App.NavigationProxy.ModalStack.Count > 0 || nav?.StackDepth > 1 ? "  [back]" : "");
             var toolbar = chain.SelectMany(p => p.ToolbarItems).ToList();
             if (toolbar.Count > 0)
             {
@@ -158,14 +157,8 @@ namespace Phone
                 case Switch toggle:
                     value = toggle.IsToggled ? "on" : "off";
                     break;
-                case CheckBox check:
-                    value = check.IsChecked ? "checked" : "unchecked";
-                    break;
                 case DatePicker date:
                     value = date.Date.ToString("yyyy-MM-dd");
-                    break;
-                case TimePicker time:
-                    value = time.Time.ToString(@"hh\:mm");
                     break;
                 case ActivityIndicator indicator:
                     value = indicator.IsRunning ? "running" : null;

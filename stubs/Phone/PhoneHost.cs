@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Hooks = Phone.Screen;
@@ -194,8 +193,8 @@ namespace Phone
             }
         }
 
-        /// <summary>The page on top: the top popup, else the top modal page, else the main page.</summary>
-        private Page Top => (Page)PopupNavigation.Stack.LastOrDefault() ?? App.NavigationProxy.ModalStack.LastOrDefault() ?? App.MainPage;
+        /// <summary>The page on top: the top modal page, else the main page.</summary>
+        private Page Top => App.NavigationProxy.ModalStack.LastOrDefault() ?? App.MainPage;
 
         /// <summary>The pages shown, outermost first: the top page, then through master/detail, navigation and tabs.</summary>
         private List<Page> Chain()
@@ -221,12 +220,7 @@ namespace Phone
             }
             Mark();
             var now = new List<Page>();
-            var under = App.NavigationProxy.ModalStack.LastOrDefault() ?? App.MainPage;
-            Appear(under, now);
-            if (PopupNavigation.Stack.Count > 0)
-            {
-                Appear(PopupNavigation.Stack.Last(), now);
-            }
+            Appear(Top, now);
             var before = shown;
             shown = now;
             foreach (var page in before.Except(now).Reverse())
@@ -244,7 +238,6 @@ namespace Phone
         {
             var roots = new List<Page> { App.MainPage };
             roots.AddRange(App.NavigationProxy.ModalStack);
-            roots.AddRange(PopupNavigation.Stack);
             foreach (var page in roots.SelectMany(Pages))
             {
                 page.IsPlatformEnabled = true;

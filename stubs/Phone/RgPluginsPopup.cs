@@ -1,7 +1,7 @@
 // Stands in for the NuGet package Rg.Plugins.Popup (namespaces Rg.Plugins.Popup.Pages, .Contracts,
-// .Services, .Extensions): popup pages and the stack of popups shown over the app's pages.
+// .Services, .Extensions): popup pages and their navigation. The app pushes no popup, so this
+// phone shows none and there is none to pop.
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Contracts;
 using Rg.Plugins.Popup.Pages;
@@ -30,30 +30,15 @@ namespace Rg.Plugins.Popup.Services
 {
     public static class PopupNavigation
     {
-        /// <summary>The popups shown, the top one last.</summary>
-        internal static readonly List<PopupPage> Stack = new List<PopupPage>();
-
         public static IPopupNavigation Instance { get; } = new Navigation();
 
         public static Task PopAllAsync(bool animate = true) => Instance.PopAllAsync(animate);
 
         private sealed class Navigation : IPopupNavigation
         {
-            public Task PopAsync(bool animate = true)
-            {
-                if (Stack.Count == 0)
-                {
-                    throw new InvalidOperationException("No popup page is shown.");
-                }
-                Stack.RemoveAt(Stack.Count - 1);
-                return Task.CompletedTask;
-            }
+            public Task PopAsync(bool animate = true) => throw new InvalidOperationException("No popup page is shown.");
 
-            public Task PopAllAsync(bool animate = true)
-            {
-                Stack.Clear();
-                return Task.CompletedTask;
-            }
+            public Task PopAllAsync(bool animate = true) => Task.CompletedTask;
         }
     }
 }

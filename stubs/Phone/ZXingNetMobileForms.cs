@@ -1,6 +1,6 @@
 // Stands in for the NuGet package ZXing.Net.Mobile.Forms (namespace ZXing.Net.Mobile.Forms), built
 // on the real ZXing.Net: the scanner view (the phone hands it the code the user types), its
-// default overlay, and the barcode image view (its value encoded by ZXing.Net).
+// default overlay, and the barcode image view.
 using System;
 using Xamarin.Forms;
 using ZXing.Common;
@@ -77,11 +77,5 @@ namespace ZXing.Net.Mobile.Forms
         public EncodingOptions BarcodeOptions { get; set; } = new EncodingOptions();
 
         public string BarcodeValue { get; set; }
-
-        /// <summary>The barcode of BarcodeValue in BarcodeFormat and BarcodeOptions.</summary>
-        internal BitMatrix Encode()
-        {
-            return new BarcodeWriterGeneric { Format = BarcodeFormat, Options = BarcodeOptions }.Encode(BarcodeValue);
-        }
     }
 }

@@ -8,8 +8,8 @@ using Xunit;
 namespace RenriTec.Tests
 {
     /// <summary>
-    /// Issue 6: the online Activities module driven from the menu as ben.okafor (level 20) of the
-    /// tests' seed, whose dates the server moves to today: Emergency lighting check (key 2, monthly)
+    /// Issue 6: the online Activities module driven from the menu as ben.okafor (level 20) of
+    /// stubs/Api's seed, whose dates the server moves to today: Emergency lighting check (key 2, monthly)
     /// is due today-10, Legionella water temperature check (key 5, monthly, linked to issue 1
     /// "Leaking tap") today-3; weekly: Fire alarm weekly test (today-2), Car park lighting (today+3).
     /// </summary>

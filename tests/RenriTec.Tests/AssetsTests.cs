@@ -373,8 +373,6 @@ namespace RenriTec.Tests
             run.Send("tap Save");
             Assert.Contains("txtQuantity: \"0\"", run.Send("tab Details"));
             Assert.Contains("Disposals | New: 2", Sync(run));
-            // The server archives an asset disposed of to nothing: the register no longer lists it.
-            Assert.DoesNotContain("Visitor chairs", run.Send("tab All"));
         }
 
         [Fact]

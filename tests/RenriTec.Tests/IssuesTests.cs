@@ -3,8 +3,8 @@ using Xunit;
 namespace RenriTec.Tests
 {
     /// <summary>
-    /// The online Issues module as a user drives it from the menu's "Issues", against stubs/Api and
-    /// the tests' seed (Harbour View House: open issues 1-3, closed 4-5; issue 1 linked to activity 5).
+    /// The online Issues module as a user drives it from the menu's "Issues", against stubs/Api and its
+    /// seed (Harbour View House: open issues 1-3, closed 4-5; issue 1 linked to activity 5).
     /// </summary>
     public class IssuesTests
     {

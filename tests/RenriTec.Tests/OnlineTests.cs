@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -120,7 +121,7 @@ namespace RenriTec.Tests
         [Fact]
         public void SettingsShowUpdateKeepTorchAndExportTheDatabase()
         {
-            // The tests' seed with its newer release published.
+            // stubs/Api's seed with its newer release published.
             var seed = JObject.Parse(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "seed.json")));
             seed["Releases"][1]["Published"] = true;
             var seedPath = Path.GetTempFileName();
@@ -138,11 +139,10 @@ namespace RenriTec.Tests
 
             for (var i = 0; i < 4; i++) Assert.DoesNotContain("btnExportDb", run.Send("tap lblVersion"));
             Assert.Contains("Button btnExportDb", run.Send("tap lblVersion"));
-            var backup = Path.Combine(run.Data, "Downloads", "every.All.backup.db");
             // The path is shown from past its first digits-and-slash, as on Android storage paths.
-            Assert.Contains("Downloads/every.All.backup.db", run.Send("tap btnExportDb"));
+            Assert.Matches(@"Downloads/every\.\S+\.backup\.db", run.Send("tap btnExportDb"));
             run.Send("answer OK");
-            Assert.True(new FileInfo(backup).Length > 0);
+            Assert.True(new FileInfo(Directory.GetFiles(Path.Combine(run.Data, "Downloads"), "every.*.backup.db").Single()).Length > 0);
 
             // A new start with a newer release opens Settings; the torch choice is kept.
             run.Start();

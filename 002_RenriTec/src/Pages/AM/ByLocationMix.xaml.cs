@@ -612,15 +612,15 @@ namespace RenriTec.Pages.AM
             return true;
         }
 
-        /// <summary>
-        /// This is the scanner callback. In audit mode it records the scan against the session.
-        /// Otherwise it searches by the code and opens Edit when there are zero or one matches.
-        /// </summary>
         public async Task<bool> SetSerialNumber(string scannedCode)
         {
             throw new Exception(nameof(SetSerialNumber));
         }
 
+        /// <summary>
+        /// This is the scanner callback. In audit mode it records the scan against the session.
+        /// Otherwise it searches by the code and opens Edit when there are zero or one matches.
+        /// </summary>
         public async Task<bool> SetAssetVisibleID(string scannedCode)
         {
             IsComeFromScan = true;

@@ -166,7 +166,6 @@ namespace RenriTec.Pages.AM
                     }
                     else await DisplayAlert("No internet connection", "Please check your internet connection and try again", "OK");
                 }
-                else await DisplayAlert("No internet connection", "Please check your internet connection and try again", "OK");
             }
             catch (Exception ex)
             {
