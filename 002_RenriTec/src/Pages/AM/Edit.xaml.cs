@@ -16,6 +16,7 @@ namespace RenriTec.Pages.AM
         {
             InitializeComponent();
 
+            XAsset asset;
             if (assetKey == 0)
             {
                 // Details and Documents get the same model instance, so both tabs work on one
@@ -33,12 +34,13 @@ namespace RenriTec.Pages.AM
             }
             else
             {
-                Children.Add(new Pages.AM.Details(assetKey, App.Database.Assets_GetByID(assetKey)));
+                asset = App.Database.Assets_GetByID(assetKey);
+                Children.Add(new Pages.AM.Details(assetKey, asset));
                 Title = "Edit Asset";
             }
 
             Children.Add(new Pages.AM.Notes(assetKey));
-            Children.Add(new Pages.AM.Documents(assetKey, App.Database.Assets_GetByID(assetKey)));
+            Children.Add(new Pages.AM.Documents(assetKey, asset));
             Children.Add(new Pages.AM.Disposals(assetKey));
         }
 
