@@ -54,14 +54,12 @@ namespace Phone
                     picker.SelectedIndex = index;
                     return null;
                 case "toggle":
-                    switch (Named(first))
+                    if (!(Named(first) is Switch toggle))
                     {
-                        case Switch toggle:
-                            toggle.IsToggled = !toggle.IsToggled;
-                            return null;
-                        default:
-                            return $"No switch named {first} on the screen.";
+                        return $"No switch named {first} on the screen.";
                     }
+                    toggle.IsToggled = !toggle.IsToggled;
+                    return null;
                 case "date":
                     if (!(Named(first) is DatePicker datePicker))
                     {
