@@ -271,8 +271,8 @@ IResult IssueList(HttpContext ctx, Func<Session, XIssue, bool> which)
     {
         Issues = store.Issues.Where(i => i.PropertyKey == s.Property.PL1Key && which(s, i) && Store.Matches(Search(ctx), i.Title, i.Description, i.Location))
             .OrderByDescending(i => i.DateDue).Select(store.Out).ToList(),
-        SubStatuses = store.SubStatuses.Where(x => x.PropertyKey == s.Property.PL1Key).ToList(),
-        Priorities = store.Priorities.Where(x => x.PropertyKey == s.Property.PL1Key).OrderBy(x => x.Weight).ToList(),
+        SubStatuses = store.SubStatusesOf(s.Property),
+        Priorities = store.PrioritiesOf(s.Property),
         HintsForCompletion = store.Hints,
         EnablePriorities = store.PrioritiesOn(s),
         EnableSubStatuses = s.Property.EnableSubStatuses
@@ -313,8 +313,8 @@ secured.MapGet("/issues/index/{id:int}", (HttpContext ctx, int id) =>
         EnableIssueKeyVisibleToUser = p.EnableIssueKeyVisibleToUser,
         AdminLevel = s.User.AdminLevel,
         ShowDueDateToIssueOnly = p.ShowDueDateToIssueOnly,
-        SubStatuses = store.SubStatuses.Where(x => x.PropertyKey == p.PL1Key).ToList(),
-        Priorities = store.Priorities.Where(x => x.PropertyKey == p.PL1Key).OrderBy(x => x.Weight).ToList()
+        SubStatuses = store.SubStatusesOf(p),
+        Priorities = store.PrioritiesOf(p)
     });
 });
 
@@ -455,11 +455,7 @@ api.MapPost("/Data/Sync", async (HttpContext ctx) =>
         store.SaveIssue(issue, s);
     }
 
-    foreach (var e in model.Errors ?? new List<XError>())
-    {
-        (e.ErrorKey, e.UserKey, e.PropertyKey) = (Store.NextKey(store.Errors, x => x.ErrorKey), s.User.UserKey, s.Property.PL1Key);
-        store.Errors.Add(e);
-    }
+    store.Record(model.Errors, s);
 
     Basic(model.Data, s);
     model.Data.Issues = store.Issues.Where(i => i.PropertyKey == s.Property.PL1Key && (model.PreviousSyncServerTime == null || i.DateAmended >= model.PreviousSyncServerTime))

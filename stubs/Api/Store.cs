@@ -162,6 +162,10 @@ namespace RenriTec.Api
         public List<XSupplierRoot> SuppliersOf(Property p) => Suppliers.Where(s => s.PropertyKey == p.PL1Key)
             .Select(s => new XSupplierRoot { SupplierRootKey = s.SupplierRootKey, CompanyName = s.CompanyName, Email = s.Email, SupplierPropertyConnectionKey = s.SupplierPropertyConnectionKey }).ToList();
 
+        public List<XIssueSubStatus> SubStatusesOf(Property p) => SubStatuses.Where(x => x.PropertyKey == p.PL1Key).ToList();
+
+        public List<XIssuePriority> PrioritiesOf(Property p) => Priorities.Where(x => x.PropertyKey == p.PL1Key).OrderBy(x => x.Weight).ToList();
+
         public bool PrioritiesOn(Session s) => s.Property.EnablePriorities && (s.User.AdminLevel > 10 || s.Property.EnablePrioritiesIssueOnly);
 
         /// <summary>
@@ -256,13 +260,29 @@ namespace RenriTec.Api
             return null;
         }
 
+        /// <summary>The errors a client posted, stored for the caller's user and property.</summary>
+        public void Record(List<XError> errors, Session s)
+        {
+            foreach (var e in errors ?? new List<XError>())
+            {
+                (e.ErrorKey, e.UserKey, e.PropertyKey) = (NextKey(Errors, x => x.ErrorKey), s.User.UserKey, s.Property.PL1Key);
+                Errors.Add(e);
+            }
+        }
+
+        /// <summary>An audit text with the names of the documents posted with it.</summary>
+        static string WithAttachments(string text, List<XDocument> documents) =>
+            documents?.Count > 0 ? text + "\r\nAttached: " + string.Join(", ", documents.Select(d => d.Name)) : text;
+
+        static string Html(string text) => WebUtility.HtmlEncode(text).Replace("\r\n", "<br/>");
+
         public void Note(Activity a, XUser by, string text, List<XDocument> documents)
         {
-            if (documents?.Count > 0) text += "\r\nAttached: " + string.Join(", ", documents.Select(d => d.Name));
+            text = WithAttachments(text, documents);
             ActivityNotes.Add(new XActivityNote
             {
                 ActivityNotesKey = NextKey(ActivityNotes, n => n.ActivityNotesKey), ActivityRecordKey = a.ActivityKey, ActivityNotes = text,
-                ActivityNotesHtml = WebUtility.HtmlEncode(text).Replace("\r\n", "<br/>"), OwnerFullName = by.FullName, DOE = DateTime.Now
+                ActivityNotesHtml = Html(text), OwnerFullName = by.FullName, DOE = DateTime.Now
             });
         }
 
@@ -301,13 +321,12 @@ namespace RenriTec.Api
             }
 
             Fill(issue);
-            var text = !string.IsNullOrWhiteSpace(issue.Response) ? issue.Response
-                : isNew ? "Issue logged." : issue.StatusKey == Closed && stored.StatusKey != Closed ? "Issue closed." : "Issue updated.";
-            if (issue.Documents?.Count > 0) text += "\r\nAttached: " + string.Join(", ", issue.Documents.Select(d => d.Name));
+            var text = WithAttachments(!string.IsNullOrWhiteSpace(issue.Response) ? issue.Response
+                : isNew ? "Issue logged." : issue.StatusKey == Closed && stored.StatusKey != Closed ? "Issue closed." : "Issue updated.", issue.Documents);
             IssueResponses.Add(new XIssueResponse
             {
                 IssueResponseKey = NextKey(IssueResponses, r => r.IssueResponseKey), IssueKey = issue.IssueKey, Response = text,
-                ResponseHtml = WebUtility.HtmlEncode(text).Replace("\r\n", "<br/>"), RespondeeKey = s.User.UserKey,
+                ResponseHtml = Html(text), RespondeeKey = s.User.UserKey,
                 StatusKey = issue.StatusKey, DateLogged = issue.DateAmended, EstCost = issue.EstCost, LoggedByName = s.User.FullName
             });
             issue.Response = null;
@@ -447,11 +466,7 @@ namespace RenriTec.Api
                 if (disposal != null) (a.Archived, a.DisposalInfo) = (true, $"Disposed on {disposal.DateOfOperation:dd MMM yyyy}");
             }
 
-            foreach (var e in sync.Errors ?? new List<XError>())
-            {
-                (e.ErrorKey, e.UserKey, e.PropertyKey) = (NextKey(Errors, x => x.ErrorKey), s.User.UserKey, pk);
-                Errors.Add(e);
-            }
+            Record(sync.Errors, s);
 
             var assetKeysOfProperty = Assets.Where(a => a.PropertyKey == pk).Select(a => a.AssetKey).ToHashSet();
             var sessionsOfProperty = AuditSessions.Where(a => a.PropertyKey == pk).Select(a => a.AuditSessionKey).ToHashSet();
