@@ -23,8 +23,7 @@ namespace RenriTec.Tests
         {
             var run = new AppRun();
             run.SignIn("ben.okafor@harbourview.example", "Boiler-42", "== Switchboard ==");
-            run.Send("menu");
-            Assert.Contains("== Activities > Overdue ==", run.Send("select Activities"));
+            Assert.Contains("== Activities > Overdue ==", run.OpenMenu("Activities"));
             return run;
         }
 

@@ -65,6 +65,13 @@ namespace RenriTec.Tests
         public string Send(string command) => Phone.Send(command);
         public string WaitFor(string text) => Phone.WaitFor(text);
 
+        /// <summary>Opens the side menu and taps one of its entries.</summary>
+        public string OpenMenu(string entry)
+        {
+            Send("menu");
+            return Send("select " + entry);
+        }
+
         /// <summary>Signs in through the login page and waits for the first page after it.</summary>
         public string SignIn(string user, string password, string expect)
         {

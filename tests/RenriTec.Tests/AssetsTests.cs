@@ -13,8 +13,7 @@ namespace RenriTec.Tests
         {
             run ??= new AppRun();
             run.SignIn("ben.okafor@harbourview.example", "Boiler-42", "Switchboard");
-            run.Send("menu");
-            Assert.Contains("First sync needed.", run.Send("select Assets"));
+            Assert.Contains("First sync needed.", run.OpenMenu("Assets"));
             run.Send("tap Sync");
             run.WaitFor("Main Building");
             return run;
@@ -23,8 +22,7 @@ namespace RenriTec.Tests
         /// <summary>The Sync page from the menu, then its Sync button; ends on the register.</summary>
         static string Sync(AppRun run)
         {
-            run.Send("menu");
-            var page = run.Send("select Sync");
+            var page = run.OpenMenu("Sync");
             run.Send("tap Sync");
             run.WaitFor("Main Building");
             return page;
@@ -66,13 +64,11 @@ namespace RenriTec.Tests
             Assert.True(second.ServerTime > first.ServerTime);
             Assert.Contains("Board table", run.Send("tab All"));
 
-            run.Send("menu");
-            Assert.Contains("Nothing to sync.", run.Send("select Sync"));
+            Assert.Contains("Nothing to sync.", run.OpenMenu("Sync"));
             run.Send("tap Clear data");
             Assert.Contains("First sync needed.", run.Send("answer Delete"));
             Assert.Empty(App.Database.Assets_GetAll(1));
-            run.Send("menu");
-            Assert.Contains("First sync needed.", run.Send("select Assets"));
+            Assert.Contains("First sync needed.", run.OpenMenu("Assets"));
         }
 
         /// <summary>
@@ -115,11 +111,9 @@ namespace RenriTec.Tests
 
             Environment.SetEnvironmentVariable("RENRITEC_DATA", Path.Combine(phoneA, "phoneB"));
             run.Start();
-            run.Send("menu");
-            run.Send("select Assets");
+            run.OpenMenu("Assets");
             AddAsset(run, "Coat hooks", "HV-0100");
-            run.Send("menu");
-            run.Send("select Sync");
+            run.OpenMenu("Sync");
             run.Send("tap Sync");
             run.WaitFor("1 asset(s) are partially or not updated");
             var list = run.Send("answer Show me the list");
@@ -128,8 +122,7 @@ namespace RenriTec.Tests
             Assert.Contains("\"Coat hooks\"", run.Send("select 1"));
             run.Send("back");
             run.Send("back");
-            run.Send("menu");
-            run.Send("select Assets");
+            run.OpenMenu("Assets");
             var stand = Open(run, "Coat stand");
             Assert.Contains("Notes (1)", stand);
             Assert.Contains("Docs (1)", stand);
@@ -382,8 +375,7 @@ namespace RenriTec.Tests
             Open(run, "Meeting table");
             run.Send("type txtName Board table");
             run.Send("tap Save");
-            run.Send("menu");
-            run.Send("select Sync");
+            run.OpenMenu("Sync");
             var screen = run.Send("tap Sync Report");
             Assert.Contains("*For sync*", screen);
             Assert.Contains("lblResultsCount: (1)", screen);

@@ -14,8 +14,7 @@ namespace RenriTec.Tests
         static string OpenIssues(AppRun run, string user, string password)
         {
             run.SignIn(user, password, "== Switchboard ==");
-            run.Send("menu");
-            return run.Send("select Issues");
+            return run.OpenMenu("Issues");
         }
 
         [Fact]
@@ -142,11 +141,9 @@ namespace RenriTec.Tests
             Assert.Contains("Dripping radiator valve | ", s);
 
             // Raised by Carla: her issue log holds it, not the one she neither raised nor owns.
-            run.Send("menu");
-            run.Send("select Log out");
+            run.OpenMenu("Log out");
             run.SignIn(Carla, CarlaPass, "== Switchboard ==");
-            run.Send("menu");
-            run.Send("select Issues");
+            run.OpenMenu("Issues");
             s = run.Send("tab Opened");
             Assert.Contains("Dripping radiator valve", s);
             Assert.DoesNotContain("Window latch broken", s);

@@ -12,12 +12,6 @@ namespace RenriTec.Tests
         const string Ben = "ben.okafor@harbourview.example", Anna = "anna.fletcher@harbourview.example";
         const string HarbourCounts = "Activities | Overdue: 3 | 4 Weeks: 2 | 12 Weeks: 3", MillbrookCounts = "Activities | Overdue: 1 | 4 Weeks: 1 | 12 Weeks: 1";
 
-        static string OpenMenu(AppRun run, string entry)
-        {
-            run.Send("menu");
-            return run.Send("select " + entry);
-        }
-
         [Fact]
         public void SignInStoresTokensAndUserAndOpensTheSwitchboard()
         {
@@ -56,7 +50,7 @@ namespace RenriTec.Tests
             run.Start();
             Assert.Contains(HarbourCounts, run.WaitFor("== Switchboard =="));
 
-            OpenMenu(run, "Log out");
+            run.OpenMenu("Log out");
             run.SignIn(Anna, "Harbour2025", "== Multisite ==");
             run.Start();
             Assert.Contains("Millbrook Business Park", run.WaitFor("== Multisite =="));
@@ -73,7 +67,7 @@ namespace RenriTec.Tests
                 ("Activities", "== Activities > Overdue =="), ("Issues", "== Issues > My =="), ("Assets", "First sync needed."),
                 ("Sync", "== Sync =="), ("Settings", "== Settings =="), ("Log out", "== Login ==") })
             {
-                Assert.Contains(page, OpenMenu(run, entry));
+                Assert.Contains(page, run.OpenMenu(entry));
             }
         }
 
@@ -87,14 +81,14 @@ namespace RenriTec.Tests
             Assert.Contains("Assets | Count: 0 | Total value: £0 | Initial sync needed", screen);
 
             Assert.Contains("== Activities > Overdue ==", run.Send("select Activities"));
-            OpenMenu(run, "Switchboard");
+            run.OpenMenu("Switchboard");
             Assert.Contains("== Issues > My ==", run.Send("select Issues"));
-            OpenMenu(run, "Switchboard");
+            run.OpenMenu("Switchboard");
             Assert.Contains("First sync needed.", run.Send("select Assets"));
 
             // After the first sync the Assets card counts the local register and opens it.
             run.Send("tap Sync");
-            screen = OpenMenu(run, "Switchboard");
+            screen = run.OpenMenu("Switchboard");
             Assert.Contains("Assets | Count: 13 | Total value: £3830", screen);
             Assert.DoesNotContain("Initial sync needed", screen);
             Assert.Contains("== Assets > Locations ==", run.Send("select Assets"));
@@ -111,10 +105,10 @@ namespace RenriTec.Tests
             screen = run.Send("select Millbrook");
             Assert.Contains(MillbrookCounts, screen);
             Assert.Contains("Issues | Issues: 1 | Cost: £300", screen);
-            Assert.Contains("Label: Millbrook Business Park", OpenMenu(run, "Settings"));
+            Assert.Contains("Label: Millbrook Business Park", run.OpenMenu("Settings"));
             Assert.Equal(2, App.Database.Settings_Get().CurrentPropertyKey);
             // A new issue on the chosen site is assigned to that site's default user.
-            OpenMenu(run, "Issues");
+            run.OpenMenu("Issues");
             Assert.Contains("Picker pkrAssignTo: emma.shaw@millbrook.example ", run.Send("tab New"));
         }
 
@@ -129,7 +123,7 @@ namespace RenriTec.Tests
             using var run = new AppRun("--seed", seedPath);
             run.SignIn(Ben, "Boiler-42", "== Switchboard ==");
 
-            var screen = OpenMenu(run, "Settings");
+            var screen = run.OpenMenu("Settings");
             Assert.Contains("Label lblVersion: Version 1.0.0", screen);
             Assert.Contains("Label: (1)", screen);
             Assert.Contains("Label lblNewVersion:  (new version 1.1.0 available)", screen);
@@ -178,7 +172,7 @@ namespace RenriTec.Tests
             run.SignIn(Anna, "Harbour2025", "== Multisite ==");
             run.Send("select Millbrook");
             Thread.Sleep(3000);
-            Assert.Contains(MillbrookCounts, OpenMenu(run, "Switchboard"));
+            Assert.Contains(MillbrookCounts, run.OpenMenu("Switchboard"));
             Assert.Equal((2, "Millbrook Business Park"), (App.Database.Settings_Get().CurrentPropertyKey, App.Database.Settings_Get().CurrentPropertyName));
         }
 
@@ -199,15 +193,15 @@ namespace RenriTec.Tests
         {
             using var run = new AppRun();
             run.SignIn(Ben, "Boiler-42", "== Switchboard ==");
-            OpenMenu(run, "Activities");
-            OpenMenu(run, "Issues");
-            OpenMenu(run, "Sync");
+            run.OpenMenu("Activities");
+            run.OpenMenu("Issues");
+            run.OpenMenu("Sync");
             run.Send("tap Sync");
             Assert.NotEmpty(App.Database.Issues_All());
             Assert.NotEmpty(App.Database.ActivityType_Search(null));
             Assert.NotEmpty(App.Database.Assets_GetAll(1));
 
-            Assert.Contains("== Login ==", OpenMenu(run, "Log out"));
+            Assert.Contains("== Login ==", run.OpenMenu("Log out"));
             Assert.Contains("navigationDrawerList: 1 rows", run.Send("menu"));
             Assert.Null(App.Database.Settings_Get().CurrentUserKey);
             Assert.Empty(App.Database.Issues_All());
