@@ -30,7 +30,7 @@ namespace PriveRa.Online.Models
             get {
                 if (!string.IsNullOrEmpty(ActivityNotes))
                 {
-                    if (ActivityNotes.LastIndexOf("\r\n") == (ActivityNotes.Length - 2))
+                    if (ActivityNotes.EndsWith("\r\n"))
                     {
                         return ActivityNotes.Substring(0, ActivityNotes.LastIndexOf("\r\n"));
                     }

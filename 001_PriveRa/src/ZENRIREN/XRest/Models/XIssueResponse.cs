@@ -75,7 +75,7 @@ namespace ZENRIREN.XRest.Models
                 {
                     // Only one trailing CRLF is removed, so "a\r\n\r\n" becomes "a\r\n". Null or
                     // empty is returned unchanged.
-                    if (Response.LastIndexOf("\r\n") == Response.Length - 2) // if the last 2 chars are 'new line' then remove them... 
+                    if (Response.EndsWith("\r\n")) // if the last 2 chars are 'new line' then remove them... 
                     {
                         return Response.Substring(0, Response.LastIndexOf("\r\n"));
                     }
