@@ -274,8 +274,8 @@ namespace RenriTec
                 {
                     CancellationToken.Token.ThrowIfCancellationRequested();
                     // ContinueWith runs even when the delay is cancelled; the check inside keeps
-                    // the sync from running then. The inner async lambda is not awaited, so
-                    // exceptions from AutoSync do not reach the catch below.
+                    // the sync from running then. Unwrap awaits the inner async lambda, so
+                    // exceptions from AutoSync reach the catch below.
                     await Task.Delay(30000, CancellationToken.Token).ContinueWith(async (arg) =>
                     {
                         if (!CancellationToken.Token.IsCancellationRequested)
@@ -290,7 +290,7 @@ namespace RenriTec
                             });
                         }
 
-                    });
+                    }).Unwrap();
                 }
                 catch (Exception ex)
                 {

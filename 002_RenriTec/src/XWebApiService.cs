@@ -279,11 +279,11 @@ namespace RenriTec
 
                         case SocketError.AccessDenied:
                         case SocketError.ConnectionRefused:
-                            // Refused or denied connections become 401, which sends MakeApiCall
-                            // into the token refresh path.
+                            // Refused or denied connections are network failures too, so they
+                            // are reported as 408 and do not end the login.
                             return new HttpResponseMessage()
                             {
-                                StatusCode = System.Net.HttpStatusCode.Unauthorized,
+                                StatusCode = System.Net.HttpStatusCode.RequestTimeout,
                                 ReasonPhrase = "Access to the Contoso server denied."
                             };
                     }
@@ -364,7 +364,7 @@ namespace RenriTec
                         if (!isRecursiveCall && settings.RefreshToken != null && settings.RefreshToken.Length > 0)
                         {
                             var responseRefresh = await this.DoIssueAccessToken(settings.RefreshToken, page);
-                            var responseStringRefresh = await responseRefresh.Content.ReadAsStringAsync();
+                            var responseStringRefresh = responseRefresh.Content == null ? null : await responseRefresh.Content.ReadAsStringAsync();
 
                             try
                             {

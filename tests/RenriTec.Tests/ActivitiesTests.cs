@@ -19,9 +19,9 @@ namespace RenriTec.Tests
         static string D(DateTime d) => d.ToString("dd MMM yyyy");
         static string Ymd(DateTime d) => d.ToString("yyyy-MM-dd");
 
-        static AppRun Activities()
+        static AppRun Activities(params string[] apiArgs)
         {
-            var run = new AppRun();
+            var run = new AppRun(apiArgs);
             run.SignIn("ben.okafor@harbourview.example", "Boiler-42", "== Switchboard ==");
             Assert.Contains("== Activities > Overdue ==", run.OpenMenu("Activities"));
             return run;
@@ -61,6 +61,13 @@ namespace RenriTec.Tests
             Assert.Contains("2.  Car park lighting walk round", screen);
             Assert.Contains("lblResultsCount: (1)", run.Send("type searchBar car park"));
             Assert.Contains("2.  Car park lighting", run.Send("refresh"));
+
+            // A reload the server does not answer keeps the cached activities for a search.
+            run.StopApi();
+            run.Send("refresh");
+            run.WaitFor("Unable to connect to the server");
+            run.Send("answer OK");
+            Assert.Contains("1.  Fire alarm weekly test", run.Send("type searchBar Fire alarm"));
         }
 
         [Fact]
@@ -140,16 +147,28 @@ namespace RenriTec.Tests
         [Fact]
         public void AuditTrailOfAnActivity()
         {
-            using var run = Activities();
+            // Older notes of one letter, and with a link that is not an address.
+            using var run = Activities(AppRun.Seed(seed =>
+            {
+                foreach (var (key, text, html) in new[] { (3, "x", "x"), (4, "Plan attached", "Plan <a href=\"docs/plan.pdf\">attached</a>") })
+                    ((JArray)seed["ActivityNotes"]).Add(JObject.FromObject(new
+                    {
+                        ActivityNotesKey = key, ActivityRecordKey = 2, ActivityNotes = text, ActivityNotesHtml = html,
+                        OwnerFullName = "Ben Okafor", DOE = new DateTime(2025, 1, key)
+                    }));
+            }));
             run.Send("tap Edit 1");
             run.Send("tap Save");
             run.Send("tap Edit 1");
             var screen = run.Send("tap Audit Trail");
-            Assert.Contains("listView: 2 rows", screen);
+            Assert.Contains("listView: 4 rows", screen);
             Assert.Contains("1.  Activity updated. - ", screen);
             Assert.Contains("2.  Completed. All fittings lit for the full three hour test. - ", screen);
+            Assert.Contains("4.  x - ", screen);
             Assert.Contains("by Ben Okafor", screen);
             Assert.Contains("Alert \"Note\": Completed. All fittings lit", run.Send("select 2"));
+            run.Send("answer OK");
+            Assert.Contains("Alert \"Note\": Plan attached", run.Send("select 3"));
         }
 
         [Fact]
@@ -186,7 +205,7 @@ namespace RenriTec.Tests
         }
 
         [Fact]
-        public void EditOfAnActivityThatCannotBeLoadedStaysOpenWithoutSaving()
+        public void EditOfAnActivityThatCannotBeLoadedStaysOpenWithoutSavingUntilItLoads()
         {
             using var run = Activities();
             run.StopApi();
@@ -196,6 +215,12 @@ namespace RenriTec.Tests
             Assert.Contains("== Edit Activity ==", screen);
             Assert.DoesNotContain("error:", screen);
             Assert.DoesNotContain("Loading:", screen);
+
+            // Back from another page with the server up, the activity loads and saves.
+            run.StartApi();
+            run.Send("tap Audit Trail");
+            run.Send("back");
+            Assert.Contains("== Activities > Overdue ==", run.Send("tap Save"));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using Newtonsoft.Json.Linq;
 using Phone;
 using Xunit;
 
@@ -20,12 +21,23 @@ namespace RenriTec.Tests
         public PhoneHost Phone { get; private set; }
         public string Api { get; }
         public string Data { get; } = Directory.CreateTempSubdirectory("renritec-test").FullName;
-        readonly Process server;
+        readonly string[] apiArgs;
+        Process server;
 
         public AppRun(params string[] apiArgs)
         {
-            var port = FreePort();
-            Api = $"http://127.0.0.1:{port}";
+            this.apiArgs = apiArgs;
+            Api = $"http://127.0.0.1:{FreePort()}";
+            StartApi();
+            Environment.SetEnvironmentVariable("RENRITEC_API", Api);
+            Environment.SetEnvironmentVariable("RENRITEC_DATA", Data);
+            Start();
+        }
+
+        /// <summary>Starts stubs/Api on the run's address, as at the start or back after StopApi.</summary>
+        public void StartApi()
+        {
+            var port = new Uri(Api).Port;
             var bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "RenriTec.Tests"), Path.Combine("stubs", "Api"));
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var a in new[] { Path.Combine(bin, "Api.dll"), "--urls", Api, "--seed", Path.Combine(AppContext.BaseDirectory, "seed.json") })
@@ -41,9 +53,6 @@ namespace RenriTec.Tests
                 if (i > 200 || server.HasExited) throw new InvalidOperationException("stubs/Api did not start");
                 System.Threading.Thread.Sleep(100);
             }
-            Environment.SetEnvironmentVariable("RENRITEC_API", Api);
-            Environment.SetEnvironmentVariable("RENRITEC_DATA", Data);
-            Start();
         }
 
         /// <summary>Starts the app afresh on the same data folder, as a new process would.</summary>
@@ -79,6 +88,16 @@ namespace RenriTec.Tests
             Send($"type txtUserPass {password}");
             Send("tap Login");
             return WaitFor(expect);
+        }
+
+        /// <summary>The --seed arguments of stubs/Api's seed with a change of the test's own.</summary>
+        public static string[] Seed(Action<JObject> change)
+        {
+            var seed = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")));
+            change(seed);
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, seed.ToString());
+            return new[] { "--seed", path };
         }
 
         /// <summary>A small picture in the data folder, for the camera, file picker or gallery.</summary>

@@ -69,6 +69,10 @@ namespace RenriTec.Tests
             Assert.Contains("First sync needed.", run.Send("answer Delete"));
             Assert.Empty(App.Database.Assets_GetAll(1));
             Assert.Contains("First sync needed.", run.OpenMenu("Assets"));
+
+            run.StopApi();
+            run.Send("tap Sync");
+            run.WaitFor("Alert \"No internet connection\"");
         }
 
         /// <summary>
@@ -238,6 +242,45 @@ namespace RenriTec.Tests
             Assert.Contains("Fire blanket - HV-0999", screen);
         }
 
+        /// <summary>
+        /// Each audit, turned on again after one is turned off, has its own session for the
+        /// location audited then, on the drill-down page and on the older picker form; an asset
+        /// with no location is moved to the audited one.
+        /// </summary>
+        [Fact]
+        public void EachAuditHasASessionOfItsOwnLocation()
+        {
+            using var run = Synced(new AppRun(AppRun.Seed(seed => seed["Assets"][4]["LocationKey"] = null)));
+            foreach (var room in new[] { "Ground Floor|Reception|HV-0001", "First Floor|Meeting Room 1|HV-0005" })
+            {
+                var path = room.Split('|');
+                run.Send("select Main Building");
+                run.Send("select " + path[0]);
+                run.Send("select " + path[1]);
+                run.Send("toggle chbAuditMode");
+                run.Send("answer Turn On");
+                run.Send("tap Scan");
+                Assert.Contains("lblAssetsAuditedCount: 1", run.Send("scan " + path[2]));
+                run.Send("toggle chbAuditMode");
+                run.Send("tap > Home");
+            }
+            run.Send("tab By location");
+            foreach (var room in new[] { "... ... Reception|HV-0002", "... ... Meeting Room 1|HV-0003" })
+            {
+                var path = room.Split('|');
+                run.Send("pick pkrLocations " + path[0]);
+                run.Send("toggle chbAuditMode");
+                run.Send("answer Turn On");
+                run.Send("tap Scan Asset");
+                run.Send("scan " + path[1]);
+                run.Send("answer OK");
+                run.Send("toggle chbAuditMode");
+            }
+
+            Assert.Equal(new[] { 3, 5, 3, 5 }, App.Database.AssetAuditSessions_GetAll().OrderByDescending(a => a.AuditSessionKey).Select(a => a.LocationKey));
+            Assert.Equal(5, App.Database.Assets_GetByID(5).LocationKey);
+        }
+
         [Fact]
         public void AddAndEditAnAssetWithTheUniqueCodeRule()
         {
@@ -264,14 +307,20 @@ namespace RenriTec.Tests
                 Assert.Contains(shown, screen);
             run.Send("type txtName Label printer 2");
             run.Send("type txtAssetID HV-0002");
-            Assert.Contains("The asset visible id must be unique!", run.Send("tap Save"));
+            run.Send("type txtUnitCost 12O");
+            screen = run.Send("tap Save");
+            Assert.Contains("The asset visible id must be unique!", screen);
+            Assert.Contains("Please enter valid unit cost!", screen);
             run.Send("answer Ok");
             run.Send("type txtAssetID HV-0201");
+            run.Send("type txtUnitCost 120.50");
+            run.Send("pick pkrDepartments No Department");
             run.Send("tap Save");
             Assert.Contains("Assets | New: 1", Sync(run));
             screen = Open(run, "Label printer 2");
             Assert.Contains("txtAssetID: \"HV-0201\"", screen);
             Assert.Contains("chbNotInUse: on", screen);
+            Assert.Contains("pkrDepartments: No Department", screen);
             Assert.True(App.Database.Assets_GetAll(1).Single(a => a.AssetVisibleID == "HV-0201").AssetKey > 0);
         }
 
@@ -355,6 +404,11 @@ namespace RenriTec.Tests
             Open(run, "Visitor chairs");
             Assert.Contains("Quantity: 2 | Proceeds: 20", run.Send("tab Disp. (1)"));
             run.Send("tap Dispose items");
+            run.Send("type txtQuantity -1");
+            run.Send("type txtDisposalProceeds 15 pounds");
+            var screen = run.Send("tap Save").Replace("\r", "");
+            Assert.Contains("Please enter valid quantity!\nPlease enter valid proceeds!", screen);
+            run.Send("answer Ok");
             run.Send("type txtQuantity 1");
             run.Send("type txtDisposalProceeds 15");
             run.Send("type txtDescription Wobbly leg.");

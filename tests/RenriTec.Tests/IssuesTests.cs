@@ -43,6 +43,19 @@ namespace RenriTec.Tests
             Assert.Contains("lblResultsCount: (2)", s);
             Assert.Contains("Blocked drain by the main entrance", s);
             Assert.DoesNotContain("[Close]", s);
+
+            // Reloads the server does not answer keep the cached issues for a search.
+            run.Send("tab All");
+            run.Send("refresh");
+            run.StopApi();
+            run.Send("refresh");
+            run.WaitFor("Unable to connect to the server");
+            run.Send("answer OK");
+            Assert.Contains("lblResultsCount: (1)", run.Send("type searchBar Leak"));
+            run.Send("tab My");
+            run.WaitFor("Unable to connect to the server");
+            run.Send("answer OK");
+            Assert.Contains("lblResultsCount: (1)", run.Send("type searchBar Leak"));
         }
 
         [Fact]
@@ -249,6 +262,36 @@ namespace RenriTec.Tests
             Assert.Matches(@"3\.  Issue logged\. - .* by Anna Fletcher", s);
             s = run.Send("select 2");
             Assert.Contains("Alert \"Info\": Electrician booked for Monday.", s);
+
+            // A one-letter comment, and one whose link is not an address, are listed and shown.
+            run.Send("answer OK");
+            run.Send("back");
+            foreach (var comment in new[] { "K", "Plan at href=docs/plan.pdf" })
+            {
+                run.Send("type txtComments " + comment);
+                run.Send("tap Save");
+                run.Send("select Flickering lights in reception");
+            }
+            s = run.Send("tap Audit Trail");
+            Assert.Contains("2.  K - ", s);
+            Assert.Contains("Alert \"Info\": Plan at href=docs/plan.pdf", run.Send("select 1"));
+        }
+
+        [Fact]
+        public void EditThatCannotBeLoadedSavesOnceItLoadsOnReturn()
+        {
+            using var run = new AppRun();
+            OpenIssues(run, Ben, BenPass);
+            run.Send("tab All");
+            run.StopApi();
+            run.Send("select Flickering lights in reception");
+            run.WaitFor("Unable to connect to the server");
+            run.Send("answer OK");
+            run.StartApi();
+            run.Send("tap Audit Trail");
+            run.Send("back");
+            run.Send("type txtComments Loaded on the second try.");
+            Assert.Contains("== Issues > All ==", run.Send("tap Save"));
         }
 
         [Fact]

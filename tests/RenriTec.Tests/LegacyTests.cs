@@ -142,18 +142,26 @@ namespace RenriTec.Tests
         public void OlderIssuesListsSearchEditAndHistory()
         {
             using var run = new AppRun();
+            var uncategorised = Issue(14, "Lift noise", "Lift hums", 1, 3);
+            uncategorised.CategoryKey = 9;
             OnPhone(run, new XIssueCategory { CategoryKey = 1, Name = "Plumbing", PropertyKey = 1 },
                 new XUser { UserKey = 3, Email = "carla.diaz@harbourview.example", FirstName = "Carla", LastName = "Diaz", PropertyKey = 1 },
                 Issue(11, "Leaking tap", "Kitchen tap drips", 1, 2), Issue(12, "Broken window", "Lobby window cracked", 1, 3),
-                Issue(13, "Gate stuck", "Car park gate", 2, 5),
+                Issue(13, "Gate stuck", "Car park gate", 2, 5), uncategorised,
                 new XIssueResponse { IssueResponseKey = 21, IssueKey = 11, Response = "Issue logged by Carla Diaz", StatusKey = 5 });
             OlderSignIn(run, Ben, "Boiler-42", "Harbour View House");
             run.Send("select 1");
             var screen = run.Send("select Issues");
-            Assert.Contains("Tabs: *My (1)* | All (2)", screen);
+            Assert.Contains("Tabs: *My (1)* | All (3)", screen);
             Assert.Contains("Leaking tap - Kitchen tap drips", screen);
 
-            run.Send("tab All (2)");
+            // An issue whose category is not on the phone asks for one instead of saving.
+            run.Send("tab All (3)");
+            run.Send("select Lift noise");
+            Assert.Contains("Alert \"Missing fields\": Category field is not set.", run.Send("tap Save"));
+            run.Send("answer OK");
+            run.Send("back");
+
             screen = run.Send("type SearchBar Gate");
             Assert.Contains("All (0)", screen);
             screen = run.Send("type SearchBar window");
@@ -177,7 +185,7 @@ namespace RenriTec.Tests
             screen = run.Send("tap Save");
             Assert.Contains("Cracked lobby window - Glass split", screen);
             var saved = Stored<XIssue>(run).First(i => i.IssueKey == 12);
-            Assert.Equal((2, 2, true), (saved.CurrentOwnerKey, saved.LoggedByKey, saved.IsUpdated));
+            Assert.Equal((2, 3, true), (saved.CurrentOwnerKey, saved.LoggedByKey, saved.IsUpdated));
 
             run.Send("back");
             run.Send("select Issues");

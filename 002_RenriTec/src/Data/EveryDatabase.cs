@@ -530,8 +530,8 @@ namespace RenriTec.Data
 
         /// <summary>
         /// Looks up the existing row in XAssetNotSynced but checks for a GUID match in the main
-        /// XAsset table. A match deletes that device-only XAsset row, and the new key also comes
-        /// from the XAsset sequence.
+        /// XAsset table. A match deletes that device-only XAsset row; a new key comes from the
+        /// XAssetNotSynced sequence.
         /// </summary>
         public int AssetsNotSynced_Save(XAssetNotSynced item)
         {
@@ -554,7 +554,7 @@ namespace RenriTec.Data
 
                 if (item.AssetKey == 0)
                 {
-                    item.AssetKey = Assets_GetLastInsertedID();
+                    item.AssetKey = AssetsNotSynced_GetLastInsertedID();
                 }
                 database.Insert(item);
                 return item.AssetKey;
@@ -851,7 +851,7 @@ namespace RenriTec.Data
                 foreach (var item in database.Table<XAssetType>().Where(s => s.AssetTypeParentKey == assetType.AssetTypeKey))
                 {
                     var childResults = this.AssetTypes_GetRecursiveByID(item.AssetTypeKey);
-                    results.Union(childResults);
+                    results = results.Union(childResults).ToList();
                 }
             }
 
@@ -1066,7 +1066,7 @@ namespace RenriTec.Data
         {
             var existing = database.Table<XAssetNotes>().FirstOrDefault(x => x.AssetNotesKey == item.AssetNotesKey);
 
-            if (existing != null && existing.AssetNotesKey > 0)
+            if (existing != null && existing.AssetNotesKey != 0)
             {
                 if (!skipUpdateField) item.IsUpdated = true;
                 database.Update(item);
@@ -1074,8 +1074,8 @@ namespace RenriTec.Data
             }
             else
             {
-                // A new note with a key of 0 or below always gets a fresh negative key. A positive
-                // key that is not yet in the table is inserted unchanged.
+                // A new note with a key of 0, or a negative key not in the table, gets a fresh
+                // negative key. A positive key that is not yet in the table is inserted unchanged.
                 if (item.AssetNotesKey <= 0)
                 {
                     if (!skipUpdateField) item.IsUpdated = true;
@@ -1321,7 +1321,7 @@ namespace RenriTec.Data
         {
             var existing = database.Table<XAssetAuditSessions>().FirstOrDefault(x => x.AuditSessionKey == item.AuditSessionKey);
 
-            if (existing != null && existing.AuditSessionKey > 0)
+            if (existing != null && existing.AuditSessionKey != 0)
             {
                 item.IsUpdated = true;
                 database.Update(item);
@@ -3049,7 +3049,7 @@ namespace RenriTec.Data
             {
                 if (item.Key == 0)
                 {
-                    item.Key = IssueCategory_GetLastInsertedID();
+                    item.Key = IssueCategory_UserLink_GetLastInsertedID();
                 }
                 database.Insert(item);
                 return item.Key;
@@ -3475,7 +3475,7 @@ namespace RenriTec.Data
         {
             lock (locker)
             {
-                return database.DeleteAll<XProperty>();
+                return database.DeleteAll<XUserPropertyLink>();
             }
         }
 
@@ -3672,7 +3672,7 @@ namespace RenriTec.Data
         {
             lock (locker)
             {
-                return database.Table<XError>().FirstOrDefault(x => x.ErrorKey == id);
+                return database.Table<XError>().FirstOrDefault(x => x.UserKey == id);
             }
         }
 

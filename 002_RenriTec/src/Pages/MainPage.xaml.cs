@@ -110,9 +110,8 @@ namespace RenriTec.Pages
         #region Log an Issue - button handler
         private async void OnLogIssues(object sender, EventArgs e)
         {
-            // FirstOrDefault returns null when no categories are stored, so CategoryKey then
-            // throws a NullReferenceException.
-            await this.Navigation.PushAsync(new Issues.Details(new XIssue(App.Database.IssueCategories_All().FirstOrDefault().CategoryKey)));
+            // With no categories stored yet the new issue has no category (key 0) to preselect.
+            await this.Navigation.PushAsync(new Issues.Details(new XIssue(App.Database.IssueCategories_All().FirstOrDefault()?.CategoryKey ?? 0)));
         }
         #endregion
 

@@ -61,8 +61,8 @@ namespace RenriTec.Pages
 
         private void OnMenuItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
-            // SelectedItem can be null, for example when the selection is cleared, and then
-            // item.TargetType throws.
+            // SelectedItem is null when the selection is cleared; there is no page to open then.
+            if (e.SelectedItem == null) return;
             var item = e.SelectedItem as MasterPageItem;
 
 

@@ -17,7 +17,8 @@ namespace RenriTec.Pages
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                IsTorchOn = true
+                IsTorchOn = true,
+                IsScanning = true
             };
             // ZXing raises OnScanResult off the UI thread, so the UI work is marshalled to the
             // main thread.

@@ -32,6 +32,7 @@ namespace RenriTec.Pages
 
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var selectedItem = (XProperty)e.SelectedItem;
 
             // The old property is cleared and saved before the new one is marked, so only one row

@@ -19,6 +19,9 @@ namespace RenriTec.Pages
 
         void OnSave(object sender, EventArgs e)
         {
+            // With no user chosen (the current one may not belong to this property) nothing
+            // changes.
+            if (pkrSwithcUsers.SelectedIndex < 0) return;
             // The user is found by the email shown in the picker, so emails are the key that links
             // the picker to the database row.
             var selectedUser =  App.Database.Users_GetByEmail(pkrSwithcUsers.Items[pkrSwithcUsers.SelectedIndex]);

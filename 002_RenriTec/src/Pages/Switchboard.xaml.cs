@@ -140,6 +140,7 @@ namespace RenriTec.Pages
 
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             XSwitchboardItems item = (XSwitchboardItems)e.SelectedItem;
 
             // Dispatch matches on the Title text, so renaming an item also means changing its case

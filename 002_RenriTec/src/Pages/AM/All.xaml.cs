@@ -83,6 +83,7 @@ namespace RenriTec.Pages.AM
 
         void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
             XAsset eSelectedAsset = (XAsset)e.SelectedItem;
 
@@ -105,7 +106,7 @@ namespace RenriTec.Pages.AM
             }
         }
 
-        public void OnEdit(object sender, EventArgs e)
+        public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
             Button button = ((Button)sender);
@@ -115,7 +116,7 @@ namespace RenriTec.Pages.AM
             string scannedID = ((Button)sender).CommandParameter.ToString();
             int scannedAssetKey = int.Parse(scannedID);
 
-            _ = this.Navigation.PushAsync(new Edit(assetKey: scannedAssetKey));
+            await this.Navigation.PushAsync(new Edit(assetKey: scannedAssetKey));
             button.IsEnabled = true;
         }
 

@@ -93,15 +93,14 @@ namespace RenriTec.Pages.AM
                 var animationParent = new Animation();
                 var widthChange = new Animation(changeWidth =>
                 {
-                    // Always moves the last child, which assumes crumbs are only appended at the
-                    // end.
-                    _breadcrumbStackLayout.Children.Last().TranslationX = changeWidth;
+                    // Moves the crumb that was added, even when another is added meanwhile.
+                    ((View)e.Element).TranslationX = changeWidth;
                 }, halfDeviceWidth, 0, Easing.Linear);
 
                 animationParent.Add(0, 1, widthChange);
                 // With 800 ms at a 16 ms tick, the slide runs in about 50 steps from the page
                 // width down to 0.
-                animationParent.Commit(_breadcrumbStackLayout.Children.Last(),
+                animationParent.Commit(((View)e.Element),
                     "RightToLeftAnimation",
                     16, // Fps
                     (uint)animationDuration);

@@ -94,6 +94,7 @@ namespace RenriTec.Pages.AM
         
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
              
             var asset = (XAsset)e.SelectedItem;
@@ -121,7 +122,7 @@ namespace RenriTec.Pages.AM
             }
         }
 
-        public void OnEdit(object sender, EventArgs e)
+        public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
             
@@ -131,7 +132,7 @@ namespace RenriTec.Pages.AM
             // CommandParameter must hold the asset key as integer text; anything else makes
             // int.Parse throw.
             int assetKey = (int)int.Parse(btnComplete.CommandParameter.ToString()); 
-            Navigation.PushAsync(new Edit(assetKey));
+            await Navigation.PushAsync(new Edit(assetKey));
             
             btnComplete.IsEnabled = true;
         }

@@ -141,6 +141,7 @@ namespace RenriTec.Pages.AM
 
       private async void OnSelect(object sender, SelectedItemChangedEventArgs e)
       {
+         if (e.SelectedItem == null) return;
          AssetsMixModeItem menuItem = (AssetsMixModeItem)e.SelectedItem;
          if (menuItem.Type == AssetFilterTypes.Asset)
          {
@@ -322,7 +323,7 @@ namespace RenriTec.Pages.AM
             var rightAnimation = new Animation(
                 v =>
                 {
-                   breadcrumbStackLayout.Children.Last().TranslationX = v;
+                   ((View)e.Element).TranslationX = v;
                 }, someWideValue, 0, 
                 Easing.Linear);
 
@@ -330,7 +331,7 @@ namespace RenriTec.Pages.AM
             parentAnimation.Add(0, 1, rightAnimation);
             // The animation runs in 16 ms steps for 400 ms, moving the newest breadcrumb from the
             // page width back to 0.
-            parentAnimation.Commit(breadcrumbStackLayout.Children.Last(), "RightToLeftAnimation", 16,400);
+            parentAnimation.Commit(((View)e.Element), "RightToLeftAnimation", 16,400);
          });
       }
 

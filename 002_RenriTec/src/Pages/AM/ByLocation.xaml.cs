@@ -75,7 +75,8 @@ namespace RenriTec.Pages.AM
             var model = new XvmAssetsList();
             model = GetData(searchBar.Text);
 
-            Locations = App.Database.XLocation_GetAll(App.CurrentSettings.CurrentPropertyKey);
+            // Read once, like the picker that CurrentLocation maps onto it.
+            Locations = Locations ?? App.Database.XLocation_GetAll(App.CurrentSettings.CurrentPropertyKey);
 
             // The picker is filled only once so the user's selection survives returning to this
             // page, but locations added later will not appear.
@@ -93,6 +94,7 @@ namespace RenriTec.Pages.AM
         #region View Methods
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
             var assetKey = (XAsset)e.SelectedItem;
             Navigation.PushAsync(new Edit(assetKey.AssetKey));
@@ -118,7 +120,7 @@ namespace RenriTec.Pages.AM
         }
 
         //DataTemplate, button Edit
-        public void OnEdit(object sender, EventArgs e)
+        public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
 
@@ -127,7 +129,7 @@ namespace RenriTec.Pages.AM
             // CommandParameter holds the asset key, bound in the item template; it must parse as
             // an int or this throws.
             var assetKey = Int32.Parse(btnComplete.CommandParameter.ToString());
-            Navigation.PushAsync(new Edit(assetKey));
+            await Navigation.PushAsync(new Edit(assetKey));
             btnComplete.IsEnabled = true;
         }
 
@@ -202,6 +204,8 @@ namespace RenriTec.Pages.AM
                 // Clearing the start date here is why the audit filters must only run while
                 // IsAuditMode is true.
                 AuditStartDate = null;
+                // The next audit starts its own session, for the location chosen then.
+                CurrentAuditSession = null;
 
                 IsAuditMode = e.Value;
             }
@@ -360,7 +364,7 @@ namespace RenriTec.Pages.AM
                 // start a new session if just started an Audit
                 var newSession = false;
                 // The session is created lazily on the first scan in audit mode and then reused
-                // for the rest of the page's life. It is saved first so its generated key is
+                // until audit mode is turned off. It is saved first so its generated key is
                 // available for the entries.
                 if (CurrentAuditSession == null)
                 {
@@ -447,8 +451,8 @@ namespace RenriTec.Pages.AM
                 {
                     //Otherwise if the record that's found is NOT in the currently selected location, show prompt "Asset XXXX - {get name of asset} found in another location ( {get name of current location} ) Change this asset location to {get the selected location}  YES/NO (default YES)
 
-                    var otherLocation = App.Database.XLocation_GetByID(assets[0].LocationKey.Value);
-                    if (await DisplayAlert("Asset location changed?", string.Format("Asset with code {0} - '{3}' was found in another location({1}). Change this asset location to {2}?", scannedCode, otherLocation.FullName, CurrentLocation.FullName, currentAsset.Title), "Change", "Ignore"))
+                    var otherLocation = App.Database.XLocation_GetByID(assets[0].LocationKey ?? 0);
+                    if (await DisplayAlert("Asset location changed?", string.Format("Asset with code {0} - '{3}' was found in another location({1}). Change this asset location to {2}?", scannedCode, otherLocation?.FullName, CurrentLocation.FullName, currentAsset.Title), "Change", "Ignore"))
                     {
                         currentAsset.LocationKey = CurrentLocation.LocationKey;
                         currentAsset.IsUpdated = true;

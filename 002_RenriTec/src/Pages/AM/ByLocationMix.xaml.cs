@@ -179,6 +179,7 @@ namespace RenriTec.Pages.AM
 
         async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var myItem = (AssetsMixModeItem)e.SelectedItem; // get SelectedItem
 
             if (myItem.Type == AssetFilterTypes.Asset)
@@ -204,6 +205,7 @@ namespace RenriTec.Pages.AM
 
         async void OnSelectAsset(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var myItem = (XAsset)e.SelectedItem; // get SelectedItem
             UserDialogs.Instance.ShowLoading("loading...");
             await Navigation.PushAsync(new Edit(myItem.AssetKey));
@@ -347,10 +349,10 @@ namespace RenriTec.Pages.AM
 
                 // Slides the newest crumb in from the right edge of the screen to its resting
                 // place over 400 ms, in 16 ms steps.
-                Animation steppedAnimation = new Animation(v => breadcrumbStackLayout.Children.Last().TranslationX = v, width, 0, Easing.Linear);
+                Animation steppedAnimation = new Animation(v => ((View)e.Element).TranslationX = v, width, 0, Easing.Linear);
                 animation.Add(0, 1, steppedAnimation);
 
-                animation.Commit(breadcrumbStackLayout.Children.Last(), "RightToLeftAnimation", 16, 400);
+                animation.Commit(((View)e.Element), "RightToLeftAnimation", 16, 400);
             });
         }
 
@@ -493,6 +495,8 @@ namespace RenriTec.Pages.AM
             else
             {
                 AuditStartDate = null;
+                // The next audit starts its own session, for the location current then.
+                CurrentAuditSession = null;
                 IsAuditMode = e.Value;
                 await GetModel(searchBar.Text);
             }
@@ -517,11 +521,10 @@ namespace RenriTec.Pages.AM
                 var currentAsset = lstScanned[0];
                 var userInfo = string.Empty;
 
-                // LocationKey is read through .Value on the next line, so an asset here is
-                // expected to already have a location.
+                // An asset with no location is moved here like one from another location.
                 if (currentAsset.LocationKey != CurrentLocation.LocationKey)
                 {
-                    var originalLocation = App.Database.XLocation_GetByID(lstScanned[0].LocationKey.Value);
+                    var originalLocation = App.Database.XLocation_GetByID(lstScanned[0].LocationKey ?? 0);
 
                     currentAsset.LocationKey = CurrentLocation.LocationKey;
                     currentAsset.IsUpdated = true;

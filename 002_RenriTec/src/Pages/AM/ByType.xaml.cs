@@ -97,6 +97,7 @@ namespace RenriTec.Pages.AM
 
         private void OnSelect(Object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
 
             var selectedItem = (XAsset)e.SelectedItem;
@@ -124,7 +125,7 @@ namespace RenriTec.Pages.AM
             }
         }
 
-        public void OnEdit(Object sender, System.EventArgs e)
+        public async void OnEdit(Object sender, System.EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
 
@@ -134,7 +135,7 @@ namespace RenriTec.Pages.AM
             // CommandParameter must hold an integer asset key; anything else makes Int32.Parse
             // throw.
             var id = Int32.Parse(((Button)sender).CommandParameter.ToString());
-            Navigation.PushAsync(new Edit(id));
+            await Navigation.PushAsync(new Edit(id));
 
             btnComplete.IsEnabled = true;
         }

@@ -151,6 +151,7 @@ namespace RenriTec.Pages.AM
 
         private async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var mode = ((AssetsMixModeItem)e.SelectedItem);
 
             if (mode.Type == AssetFilterTypes.Asset)
@@ -380,12 +381,11 @@ namespace RenriTec.Pages.AM
                 var deviceWidth = Application.Current.MainPage.Width;
 
                 var parentAnimation = new Animation();
-                // This always animates the last child, which is assumed to be the crumb just
-                // added.
-                var childAnimation = new Animation(d => this.breadcrumbStackLayout.Children.Last().TranslationX = d, deviceWidth, 0);
+                // This animates the crumb just added.
+                var childAnimation = new Animation(d => ((View)e.Element).TranslationX = d, deviceWidth, 0);
 
                 parentAnimation.Add(0, 1, childAnimation);
-                parentAnimation.Commit(this.breadcrumbStackLayout.Children.Last(), "RightToLeftAnimation", 16, 400);
+                parentAnimation.Commit(((View)e.Element), "RightToLeftAnimation", 16, 400);
             });
         }
 

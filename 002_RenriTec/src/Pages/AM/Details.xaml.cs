@@ -54,11 +54,12 @@ namespace RenriTec.Pages.AM
                 this._isInitialLoad = App.AssetEditReload = false;
                 _isAppearanceLoaded = true;
                 UserDialogs.Instance.HideLoading();
-                // Lets the activity edit page save this asset through the same path as the Save
-                // button. The subscription is removed in OnDisappearing.
-                MessagingCenter.Subscribe<Pages.Online.Activities.Edit>(this, "onEditActivitySave", async (Pages.Online.Activities.Edit sender) => await Save());
 
             }
+            // Lets the activity edit page save this asset through the same path as the Save
+            // button. The subscription is removed in OnDisappearing, so it is added on every
+            // appearance.
+            MessagingCenter.Subscribe<Pages.Online.Activities.Edit>(this, "onEditActivitySave", async (Pages.Online.Activities.Edit sender) => await Save());
         }
         protected override void OnDisappearing()
         {
@@ -190,6 +191,11 @@ namespace RenriTec.Pages.AM
                         // Picker item 0 is the "No Department" placeholder, so list entries are
                         // shifted by one. For example, picker index 2 maps to Departments[1].
                         item.DepartmentKey = Model.Departments[pkrDepartments.SelectedIndex - 1].DepartmentKey;
+                    }
+                    else
+                    {
+                        // "No Department" clears the asset's department.
+                        item.DepartmentKey = null;
                     }
                     if (this.pkrLocations.SelectedIndex > 0)
                     {
@@ -401,6 +407,11 @@ namespace RenriTec.Pages.AM
             if (string.IsNullOrEmpty(txtQuantity.Text) || !int.TryParse(txtQuantity.Text, out quantity) || quantity < 0)
             {
                 requiredFiledForms.Add(string.Format("Please enter valid quantity!"));
+            }
+            // An empty cost is allowed; any other text must read as a number.
+            if (!string.IsNullOrEmpty(txtUnitCost.Text.Trim()) && !decimal.TryParse(txtUnitCost.Text.Trim(), out _))
+            {
+                requiredFiledForms.Add(string.Format("Please enter valid unit cost!"));
             }
 
             return requiredFiledForms;

@@ -48,15 +48,14 @@ namespace RenriTec.Pages.AM
         {
             UserDialogs.Instance.ShowLoading("Saving data...");
             var item = (((XvmAssetDisposal)BindingContext).Disposal);
-            // Validation only checks that quantity parses as an integer; proceeds and date are
-            // read unchecked below.
+            // Validation checks that quantity is a whole number above zero and that proceeds, when
+            // given, are a number; the date is read unchecked below.
             var validationErrors = await ValidateInput(item);
             if (validationErrors.Count == 0)
             {
 
 
-                // Empty proceeds become null, not zero; non-numeric text makes decimal.Parse throw
-                // here with the loading dialog still shown.
+                // Empty proceeds become null, not zero; ValidateInput rejected non-numeric text.
                 item.DisposalProceeds = !string.IsNullOrEmpty(txtDisposalProceeds.Text) ? decimal.Parse(txtDisposalProceeds.Text) : (decimal?)null;
                 // Safe to parse because ValidateInput rejected anything Int32.TryParse could not
                 // read.
@@ -125,9 +124,13 @@ namespace RenriTec.Pages.AM
             List<string> result = new List<string>();
             
             int outNt = -1;
-            if (string.IsNullOrEmpty(txtQuantity.Text) || !Int32.TryParse(txtQuantity.Text, out outNt))
+            if (string.IsNullOrEmpty(txtQuantity.Text) || !Int32.TryParse(txtQuantity.Text, out outNt) || outNt <= 0)
             { 
                 result.Add(string.Format("Please enter valid quantity!"));
+            }
+            if (!string.IsNullOrEmpty(txtDisposalProceeds.Text) && !decimal.TryParse(txtDisposalProceeds.Text, out _))
+            {
+                result.Add(string.Format("Please enter valid proceeds!"));
             }
             return result;
         }

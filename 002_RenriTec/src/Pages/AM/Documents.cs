@@ -140,6 +140,7 @@ namespace RenriTec.Pages.AM
 
         public async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
 
             XAssetDocument tapped = (XAssetDocument)e.SelectedItem;
             // Only a server document has a link in ResponseHtml; the index must be above zero, so

@@ -54,7 +54,7 @@ namespace RenriTec.Pages.AM
                 btnPickLocal.IsEnabled = false;
                 // The picker returns null when the user cancels, in which case nothing is saved
                 // and the page stays open.
-                var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+                using var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
                 if (stream != null)
                 {
                     byte[] dataArray = null;

@@ -88,7 +88,13 @@ namespace RenriTec.Pages.AM
             {
                 // update the results
                 listView.BeginRefresh();
-                SetListViewSource(await GetData(e.NewTextValue));
+                var items = await GetData(e.NewTextValue);
+                // A search that ends after a newer one has started keeps the newer one's list.
+                if (e.NewTextValue != searchBar.Text)
+                {
+                    items = (List<XAsset>)listView.ItemsSource;
+                }
+                SetListViewSource(items);
                 listView.EndRefresh();
             }
             finally
@@ -100,14 +106,14 @@ namespace RenriTec.Pages.AM
         /// <summary>
         /// The button's CommandParameter must hold an integer asset key, or int.Parse throws.
         /// </summary>
-        public void OnEdit(object sender, EventArgs e)
+        public async void OnEdit(object sender, EventArgs e)
         {
             // Edit.OnAppearing hides this dialog once the page is shown.
             UserDialogs.Instance.ShowLoading("loading...");
 
             ((Button)sender).IsEnabled = false;
             var item = int.Parse(((Button)sender).CommandParameter.ToString());
-            Navigation.PushAsync(new Edit(item));
+            await Navigation.PushAsync(new Edit(item));
 
             ((Button)sender).IsEnabled = true;
         }
@@ -125,6 +131,7 @@ namespace RenriTec.Pages.AM
 
         void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
 
             XAsset item = (XAsset)e.SelectedItem;

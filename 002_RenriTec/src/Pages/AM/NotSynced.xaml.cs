@@ -104,6 +104,7 @@ namespace RenriTec.Pages.AM
 
         void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
 
             XAssetNotSynced item = (XAssetNotSynced)e.SelectedItem;

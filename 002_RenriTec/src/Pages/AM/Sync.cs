@@ -164,8 +164,9 @@ namespace RenriTec.Pages.AM
                             ((MasterPage)Application.Current.MainPage).RenderMenu(typeof(Index), null);
                         }
                     }
-                    else await DisplayAlert("No internet connection", "Please check your internet connection and try again", "OK");
+                    // A refused post was already reported by MakeApiCall with the server's reason.
                 }
+                else await DisplayAlert("No internet connection", "Please check your internet connection and try again", "OK");
             }
             catch (Exception ex)
             {

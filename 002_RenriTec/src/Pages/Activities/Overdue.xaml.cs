@@ -99,9 +99,9 @@ namespace RenriTec.Pages.Activities
 
         void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var activity = (XActivity)e.SelectedItem;
-            // Casting a null SelectedItem gives null, which is then passed to Edit; the selection
-            // is not cleared, so tapping the same row again raises no new event.
+            // The selection is not cleared, so tapping the same row again raises no new event.
             Navigation.PushAsync(new Edit(activity));
         }
 

@@ -80,8 +80,8 @@ namespace RenriTec.Pages.Activities
 
         void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
-            // A null selection is passed to Edit unchecked; the row stays selected, so tapping it
-            // again fires nothing.
+            if (e.SelectedItem == null) return;
+            // The row stays selected, so tapping it again fires nothing.
             var activity = (XActivity)e.SelectedItem;
             Navigation.PushAsync(new Edit(activity));
         }

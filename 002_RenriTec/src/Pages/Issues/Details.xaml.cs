@@ -54,6 +54,22 @@ namespace RenriTec.Pages.Issues
                 sb.Append("Cost field is not valid.\n");
             }
 
+            // Each picker text is mapped back to a row on save, so each needs a selection.
+            if (pkrAssignTo.SelectedIndex < 0)
+            {
+                sb.Append("Assign to field is not set.\n");
+            }
+
+            if (pkrStatuses.SelectedIndex < 0)
+            {
+                sb.Append("Status field is not set.\n");
+            }
+
+            if (pkrCategories.SelectedIndex < 0)
+            {
+                sb.Append("Category field is not set.\n");
+            }
+
             return sb.ToString();
         }
 
@@ -73,9 +89,10 @@ namespace RenriTec.Pages.Issues
                 var category = App.Database.IssueCategories_GetByName(pkrCategories.Items[pkrCategories.SelectedIndex]);
                 currentIssue.CategoryKey = category.CategoryKey;
 
-                // Every save records the current user as the logger and the current property as
-                // the issue's property, including edits.
-                currentIssue.LoggedByKey = App.CurrentUser.UserKey;
+                // A new issue is logged by the current user; an edit keeps its logger. Every save
+                // records the current property as the issue's property.
+                var isNew = currentIssue.IssueKey == 0;
+                if (isNew) currentIssue.LoggedByKey = App.CurrentUser.UserKey;
                 currentIssue.PropertyKey = App.CurrentProperty.PL1Key;
 
                 // Marked as changed so the row is distinguishable from unchanged synced data.
@@ -83,7 +100,7 @@ namespace RenriTec.Pages.Issues
                 currentIssue.IssueKey = App.Database.Issues_Save(currentIssue);
 
                 // new issue logged
-                if (currentIssue.IssueKey == 0)
+                if (isNew)
                 {
                     // Initial history entry copying the issue's cost, status and logger.
                     var issueResponse = new XIssueResponse

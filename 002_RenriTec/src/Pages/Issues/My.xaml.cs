@@ -31,6 +31,7 @@ namespace RenriTec.Pages.Issues
 
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var selectedItem = (XIssue)e.SelectedItem;
             Navigation.PushAsync(new Edit(selectedItem));
         }

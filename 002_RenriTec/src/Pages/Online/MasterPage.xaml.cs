@@ -21,6 +21,7 @@ namespace RenriTec.Pages.Online
 
         private void OnMenuItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var page = new NavigationPage((Page) Activator.CreateInstance(((MasterPageItem) e.SelectedItem).TargetType));
             Detail = page;
 

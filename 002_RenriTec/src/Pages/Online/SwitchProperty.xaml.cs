@@ -55,6 +55,7 @@ namespace RenriTec.Pages.Online
 
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var item = (XMultiProp)e.SelectedItem;
             //Save the selection to settings.
             var propSettings = App.Database.Settings_Get();

@@ -185,6 +185,7 @@ namespace RenriTec.Pages.Online
 
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var item = (XSwitchboardItems)e.SelectedItem;
             var menu = (MasterPage)Application.Current.MainPage;
 
@@ -203,11 +204,10 @@ namespace RenriTec.Pages.Online
                     break;
             }
 
-            // This runs for every selection, not only Assets, so it also needs a current property
-            // key on those paths.
-            var syncRequired = App.Database.Sync_IsInitializationNeeded(App.CurrentSettings.CurrentPropertyKey.Value);
+            // Only the Assets card needs the sync check, and with it a current property key.
             if (item.Title == "Assets")
             {
+                var syncRequired = App.Database.Sync_IsInitializationNeeded(App.CurrentSettings.CurrentPropertyKey.Value);
                 if (syncRequired)
                     menu.RenderMenu(typeof(Pages.AM.Sync));
                 else

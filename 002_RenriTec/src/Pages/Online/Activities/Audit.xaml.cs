@@ -75,7 +75,7 @@ namespace RenriTec.Pages.Online.Activities
             listView.RefreshCommand = new Command(async () =>
             {
                 listView.IsRefreshing = true;
-                listView.ItemsSource = await GetData();
+                SetListViewSource(await GetData());
                 listView.IsRefreshing = false;
             });
         }
@@ -116,6 +116,7 @@ namespace RenriTec.Pages.Online.Activities
 
         public async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             var auditTrail = (XActivityNote)e.SelectedItem;
 
             if (auditTrail.ActivityNotesHtml.IndexOf(" href=") > 0)
@@ -125,7 +126,16 @@ namespace RenriTec.Pages.Online.Activities
                 const string linkRegex = "href\\s*=\\s*(?:\"(?<1>[^\"]*)\"|(?<1>\\S+))";
                 var match = Regex.Match(auditTrail.ActivityNotesHtml, linkRegex);
                 var url = match.Groups[1].Value;
-                Device.OpenUri(new Uri(url));
+                // A value that is not an absolute address shows the note, as a note without a
+                // link does.
+                if (Uri.TryCreate(url, UriKind.Absolute, out var link))
+                {
+                    Device.OpenUri(link);
+                }
+                else
+                {
+                    await DisplayAlert("Note", System.Net.WebUtility.HtmlDecode(auditTrail.ActivityNotes), "OK");
+                }
             }
             else
             {

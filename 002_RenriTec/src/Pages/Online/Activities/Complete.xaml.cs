@@ -174,7 +174,7 @@ namespace RenriTec.Pages.Online.Activities
                 // attached.
                 if (file != null)
                 {
-                    var stream = file.GetStream();
+                    using var stream = file.GetStream();
                     if (stream != null)
                     {
                         var activity = Model;
@@ -218,7 +218,7 @@ namespace RenriTec.Pages.Online.Activities
             // the general file picker, and only that path catches exceptions.
             if (DeviceInfo.Platform == DevicePlatform.iOS)
             {
-                var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+                using var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
                 if (stream != null)
                 {
                     byte[] dataArray = null;

@@ -191,7 +191,7 @@ namespace RenriTec.Pages.Online.Activities {
         Acr.UserDialogs.UserDialogs.Instance.ShowLoading("Saving image...");
 
         if (mediaFile != null) {
-          var stream = mediaFile.GetStream();
+          using var stream = mediaFile.GetStream();
           if (stream != null) {
             byte[] dataArray;
             var activity = Model;
@@ -226,7 +226,7 @@ namespace RenriTec.Pages.Online.Activities {
       // iOS picks an image through the platform service. Other platforms use the general file
       // picker, whose errors are caught and reported.
       if (DeviceInfo.Platform == DevicePlatform.iOS) {
-        var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+        using var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
         if (stream != null) {
           byte[] dataArray;
           dataArray = null;

@@ -126,14 +126,17 @@ namespace RenriTec.Pages.Online.Activities
                 // next due date until then.
                 _isInitialLoad = false;
                 _isAppearanceLoaded = true;
+                // A load that succeeds after a failed one enables saving again.
+                _enableSaving = true;
 
                 UserDialogs.Instance.HideLoading();
-
-                // Save is triggered through MessagingCenter as well as by the save button.
-                MessagingCenter.Subscribe<Edit>(this, "onEditActivitySave", async (sender) => {
-                    await Save();
-                });
             }
+
+            // Save is triggered through MessagingCenter as well as by the save button. The
+            // subscription is removed in OnDisappearing, so it is added on every appearance.
+            MessagingCenter.Subscribe<Edit>(this, "onEditActivitySave", async (sender) => {
+                await Save();
+            });
         }
 
         protected override void OnDisappearing()
@@ -625,7 +628,7 @@ namespace RenriTec.Pages.Online.Activities
                 // cancelled.
                 if (file != null)
                 {
-                    Stream mediaStream = file.GetStream();
+                    using Stream mediaStream = file.GetStream();
                     if (mediaStream != null)
                     {
                         byte[] myByteArray = null;
@@ -657,7 +660,7 @@ namespace RenriTec.Pages.Online.Activities
         private async void OnPickDocument(object sender, EventArgs e)
         {
             ((Button)(sender)).IsEnabled = false;
-            var streamImage = await Xamarin.Forms.DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+            using var streamImage = await Xamarin.Forms.DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
             if (streamImage != null)
             {
                 byte[] myByteArray = null;

@@ -198,10 +198,16 @@ namespace RenriTec.Pages.Online.Activities
                 indicatorLogin.IsRunning = true;
 
                 var queryResult = await GetData(e.NewTextValue);                
+                // A search that ends after a newer one has started keeps the newer one's list and
+                // count.
+                if (e.NewTextValue != searchBar.Text)
+                {
+                    queryResult = (List<XIssue>)listView.ItemsSource;
+                }
                 SetListViewSource(queryResult);
                 UpdateItemsCountLabels(queryResult);
 
-                indicatorLogin.IsRunning = true;
+                indicatorLogin.IsRunning = false;
 
                 listView.EndRefresh();
             }

@@ -178,6 +178,12 @@ namespace RenriTec.Pages.Online.Activities
             {
                 listView.BeginRefresh();
                 var queryResult = await GetData(e.NewTextValue);
+                // A search that ends after a newer one has started keeps the newer one's list and
+                // count.
+                if (e.NewTextValue != searchBar.Text)
+                {
+                    queryResult = (List<XIssue>)listView.ItemsSource;
+                }
                 SetListViewSource(queryResult);
                 UpdateItemsCountLabels(queryResult);
                 listView.EndRefresh();

@@ -66,6 +66,7 @@ namespace RenriTec.Pages.Online.Activities
 
         private async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             Acr.UserDialogs.UserDialogs.Instance.ShowLoading("loading...");
             var activity = (XActivityType)e.SelectedItem;
             await Navigation.PushAsync(new Pages.Online.Activities.Edit(activity.ActivityKey, activity.Title, null, null));
@@ -133,10 +134,8 @@ namespace RenriTec.Pages.Online.Activities
                 return App.Database.ActivityType_Search(search);
             }
 
-            // The cache is cleared before the request is made. If the call fails, the cache stays
-            // empty and the method returns an empty list, so a later search finds nothing until a
-            // successful reload.
-            App.Database.ActivityType_DeleteAll();
+            // The cache is replaced only when the call succeeds. If it fails, the method returns an
+            // empty list and a later search still finds the cached activities.
             List<XActivityType> elements = new List<XActivityType>();
             var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri("activities/overdue"), HttpMethod.Post, this);                       
                 if (response.Status == WebApiResponse.Statuses.Ok)
@@ -144,6 +143,7 @@ namespace RenriTec.Pages.Online.Activities
                     elements = JsonConvert.DeserializeObject<List<XActivityType>>(response.ResponseContent);
                     var elements2 = JsonConvert.DeserializeObject<List<XActivityType>>(response.ResponseContent);
                     
+                    App.Database.ActivityType_DeleteAll();
                     App.Database.ActivityType_SaveAll(elements);
                     // Results are read back from the cache after saving, so server data and search
                     // results go through the same filter.

@@ -34,8 +34,8 @@ namespace RenriTec.Pages.Online.Activities
         }
 
         /// <summary>
-        /// Each appearance clears the cached activities and reloads them from the web service,
-        /// filtered by the current search text.
+        /// Each appearance reloads the cached activities from the web service, filtered by the
+        /// current search text.
         /// </summary>
         protected async override void OnAppearing()
         {
@@ -67,6 +67,7 @@ namespace RenriTec.Pages.Online.Activities
 
         async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
             XActivityType eSelectedActivityType = (XActivityType)e.SelectedItem;
 
@@ -137,8 +138,8 @@ namespace RenriTec.Pages.Online.Activities
 
         /// <summary>
         /// With cachedItemsOnly set, only the local database is read. Otherwise the cache is
-        /// emptied before the call, so a failed call returns an empty list and leaves the cache
-        /// empty until the next success.
+        /// replaced only when the call succeeds, so a failed call returns an empty list and leaves
+        /// the cache for searching.
         /// </summary>
         public async Task<List<XActivityType>> GetData(String search = null, bool cachedItemsOnly = false)
         {
@@ -147,14 +148,13 @@ namespace RenriTec.Pages.Online.Activities
                 return App.Database.ActivityType_Search(search);
             }
 
-            App.Database.ActivityType_DeleteAll();
-
             List<XActivityType> activities = new List<XActivityType>();
             WebApiResponse loginResponse = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri("activities/weekly"), HttpMethod.Post, this);
 
             if (loginResponse.Status == WebApiResponse.Statuses.Ok)
             {
                 activities = JsonConvert.DeserializeObject<List<XActivityType>>(value: loginResponse.ResponseContent);
+                App.Database.ActivityType_DeleteAll();
                 App.Database.ActivityType_SaveAll(activities);
 
                 // The saved list is read back through the search so the results honour the filter

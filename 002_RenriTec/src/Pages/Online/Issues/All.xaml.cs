@@ -78,6 +78,7 @@ namespace RenriTec.Pages.Online.Issues
 
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
 
             var item = (XIssue)e.SelectedItem;
@@ -113,7 +114,7 @@ namespace RenriTec.Pages.Online.Issues
             }
         }
 
-        public void OnEdit(object sender, EventArgs e)
+        public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
 
@@ -121,7 +122,7 @@ namespace RenriTec.Pages.Online.Issues
             btn.IsEnabled = false;
             var item = (XIssue)btn.CommandParameter;
 
-            Navigation.PushAsync(new Edit(item.IssueKey, item.Title));
+            await Navigation.PushAsync(new Edit(item.IssueKey, item.Title));
 
             btn.IsEnabled = true;
         }
@@ -169,9 +170,8 @@ namespace RenriTec.Pages.Online.Issues
             }
 
 
-            // The cache is cleared before the call, so a failed request leaves searches with no
-            // cached issues.
-            App.Database.Issues_DeleteAll();
+            // The cache is replaced only after a successful call, so a failed request leaves
+            // searches with the cached issues.
 
             
 
@@ -198,6 +198,7 @@ namespace RenriTec.Pages.Online.Issues
 
                 // Issues are saved, then re-read through search so ordering and filtering match
                 // the search path.
+                App.Database.Issues_DeleteAll();
                 App.Database.Issues_SaveAll(Model.Issues);
 
                 Model.Issues = App.Database.Issues_Search(search).OrderByDescending(s => s.DateDue).ToList();

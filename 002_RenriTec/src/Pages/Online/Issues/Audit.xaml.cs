@@ -66,9 +66,9 @@ namespace RenriTec.Pages.Online.Issues
             listView.RefreshCommand = new Command(async () =>
             {
                 listView.IsRefreshing = true;
-                // A pull-to-refresh sets ItemsSource directly, so the empty-list footer is not
-                // updated here.
-                listView.ItemsSource = (await GetData());
+                // A pull-to-refresh goes through SetListViewSource too, so the empty-list footer
+                // follows the new list.
+                SetListViewSource(await GetData());
                 listView.IsRefreshing = false;
             });
         }
@@ -114,6 +114,7 @@ namespace RenriTec.Pages.Online.Issues
 
         public async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             // Test for the existing of an ahref value in the HTML, and pick it up and navigate to that Link
             XIssueResponse obj = (XIssueResponse)e.SelectedItem;
 
@@ -126,7 +127,16 @@ namespace RenriTec.Pages.Online.Issues
                 // first match is used.
                 string hrefValue = Regex.Match(obj.ResponseHtml, @"href\s*=\s*(?:""(?<1>[^""]*)""|(?<1>\S+))").Groups[1].Value;
 
-                Device.OpenUri(new Uri(hrefValue));
+                // A value that is not an absolute address shows the text, as an entry without a
+                // link does.
+                if (Uri.TryCreate(hrefValue, UriKind.Absolute, out var link))
+                {
+                    Device.OpenUri(link);
+                }
+                else
+                {
+                    await DisplayAlert("Info", WebUtility.HtmlDecode(obj.Response), "OK");
+                }
             }
             else
             {

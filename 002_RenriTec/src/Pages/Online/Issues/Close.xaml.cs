@@ -157,7 +157,7 @@ namespace RenriTec.Pages.Online.Issues
             byte[] dataArray;
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
-                var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+                using var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
 
                 if (stream != null)
                 {
@@ -372,7 +372,7 @@ namespace RenriTec.Pages.Online.Issues
                 if (file != null)
                 {
                     // DataArray
-                    var stream = file.GetStream();
+                    using var stream = file.GetStream();
                     byte[] dataArray;
 
                     if (stream != null)

@@ -121,7 +121,7 @@ namespace RenriTec.Pages.Online.Issues
                     MessagingCenter.Send(this, "issue_grid_refresh_closed", "");
 
                     // On iOS the popup was pushed as a normal page, so it is popped through
-                    // Navigation, and the loading dialog has to be hidden by hand first.
+                    // Navigation. The loading dialog is hidden by hand first on both paths.
                     if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.iOS)
                     {
                         UserDialogs.Instance.HideLoading();
@@ -129,6 +129,7 @@ namespace RenriTec.Pages.Online.Issues
                     }
                     else
                     {
+                        UserDialogs.Instance.HideLoading();
                         await PopupNavigation.Instance.PopAsync();
                     }
 
@@ -138,6 +139,7 @@ namespace RenriTec.Pages.Online.Issues
             }
             else
             {
+                UserDialogs.Instance.HideLoading();
                 await DisplayAlert("Missing or incorrect fields",
                     string.Join("\n", missingMessages),
                     "Ok");
@@ -145,6 +147,7 @@ namespace RenriTec.Pages.Online.Issues
 
             // Reached on a validation failure or a failed save; the popup stays open so the user
             // can retry.
+            UserDialogs.Instance.HideLoading();
             indicator.IsVisible = indicator.IsRunning = false;
             return false;
         }
@@ -179,7 +182,7 @@ namespace RenriTec.Pages.Online.Issues
         {
             if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
             {
-                var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+                using var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
 
                 if (stream != null)
                 {
@@ -363,7 +366,7 @@ namespace RenriTec.Pages.Online.Issues
 
                     byte[] dataArray = null;
 
-                    var stream = file.GetStream();
+                    using var stream = file.GetStream();
                     if (stream != null)
                     {
                         // Same pattern as the Android picker: dataArray is set in a main-thread

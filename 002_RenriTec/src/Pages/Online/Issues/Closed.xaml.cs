@@ -73,6 +73,7 @@ namespace RenriTec.Pages.Online.Issues
 
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
             var item = (XIssue)e.SelectedItem;
             Navigation.PushAsync(new RenriTec.Pages.Online.Issues.Edit(item.IssueKey, item.Title));
@@ -100,13 +101,13 @@ namespace RenriTec.Pages.Online.Issues
             }
         }
 
-        public void OnEdit(object sender, EventArgs e)
+        public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
             var b = (Button)sender;
             b.IsEnabled = false;
             var s = (XIssue)b.CommandParameter;
-            Navigation.PushAsync(new RenriTec.Pages.Online.Issues.Edit(s.IssueKey, s.Title));
+            await Navigation.PushAsync(new RenriTec.Pages.Online.Issues.Edit(s.IssueKey, s.Title));
             b.IsEnabled = true;
         }
 

@@ -148,21 +148,10 @@ namespace RenriTec.Pages.Online.Issues
                     SetPanelsVisibility();
 
                     // Both flags are set only after a successful load, so a failed load is retried
-                    // the next time the page appears.
+                    // the next time the page appears; a successful retry enables saving again.
                     _isAppearanceLoaded = true;
                     _isInitialLoad = false;
-
-                    // This subscription is removed in OnDisappearing, while the load guard above
-                    // stops it from being added again. A return to this page after it has
-                    // disappeared therefore leaves it unsubscribed.
-                    MessagingCenter.Subscribe<Activities.Edit>(this, "onEditActivitySave",
-                        (sender) =>
-                        {
-                            // OnSave casts its sender to Button, so the sender passed along here
-                            // must be castable to Button.
-                            OnSave(sender, new EventArgs());
-                        }
-                    );
+                    _enableSaving = true;
                 }
                 else
                 {
@@ -172,6 +161,14 @@ namespace RenriTec.Pages.Online.Issues
                 }
                 UserDialogs.Instance.HideLoading();
             }
+
+            // This subscription is removed in OnDisappearing, so it is added on every appearance.
+            MessagingCenter.Subscribe<Activities.Edit>(this, "onEditActivitySave",
+                async (sender) =>
+                {
+                    await Save();
+                }
+            );
         }
 
         protected override void OnDisappearing()
@@ -370,7 +367,7 @@ namespace RenriTec.Pages.Online.Issues
         {
                     btnPickLocal.IsEnabled = false;
                
-                    var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+                    using var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
 
                               if (stream != null)
                     {
@@ -400,7 +397,7 @@ namespace RenriTec.Pages.Online.Issues
 
         private async void OnPickDocument(object sender, EventArgs e)
         {
-                var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+                using var stream = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
 
                 if (stream != null)
                 {

@@ -201,6 +201,12 @@ namespace RenriTec.Pages.Online.Issues
                 // own reload.
                 this.listView.BeginRefresh();
                 var items = await this.GetData(e.NewTextValue);
+                // A search that ends after a newer one has started keeps the newer one's list and
+                // count.
+                if (e.NewTextValue != this.searchBar.Text)
+                {
+                    items = (List<XActivityType>)this.listView.ItemsSource;
+                }
                 this.SetListViewSource(items);
                 this.UpdateItemsCountLabels(items);
                 this.listView.EndRefresh();

@@ -106,6 +106,7 @@ namespace RenriTec.Pages.Online.Issues
         /// <param name="e">SelectedItemChangedEventArgs.</param>
         private void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null) return;
             // The loading dialog opened here is closed by the next OnAppearing call on this page.
             UserDialogs.Instance.ShowLoading("loading...");
             var item = (XIssue)e.SelectedItem;
@@ -143,14 +144,14 @@ namespace RenriTec.Pages.Online.Issues
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">EventArgs.</param>
-        public void OnEdit(object sender, EventArgs e)
+        public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
             Button btnEdit = (Button)sender;
             btnEdit.IsEnabled = false;
             var item = (XIssue)btnEdit.CommandParameter;
 
-            this.Navigation.PushAsync(new Edit(item.IssueKey, item.Title));
+            await this.Navigation.PushAsync(new Edit(item.IssueKey, item.Title));
             btnEdit.IsEnabled = true;
         }
 
@@ -196,8 +197,8 @@ namespace RenriTec.Pages.Online.Issues
                 return App.Database.Issues_Search(search).OrderByDescending(s => s.DateDue).ToList();
             }
 
-            // The cache is cleared before the request is sent, so a failed call leaves it empty.
-            App.Database.Issues_DeleteAll();
+            // The cache is replaced only after a successful call, so a failed call leaves it as it
+            // was.
             var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri("issues/my"), HttpMethod.Get, this);
 
             if (response.Status == WebApiResponse.Statuses.Ok)
@@ -205,6 +206,7 @@ namespace RenriTec.Pages.Online.Issues
                 this.Model = JsonConvert.DeserializeObject<XvmIssuesList>(response.ResponseContent);
                 // Results are saved and then read back through the cache, so the search filter and
                 // due-date ordering match local searches.
+                App.Database.Issues_DeleteAll();
                 App.Database.Issues_SaveAll(this.Model.Issues);
                 this.Model.Issues = App.Database.Issues_Search(search).OrderByDescending(s => s.DateDue).ToList();
                 this.SetListViewSource(this.Model.Issues);
