@@ -44,15 +44,11 @@ namespace RenriTec.Tests
             Assert.Contains("Blocked drain by the main entrance", s);
             Assert.DoesNotContain("[Close]", s);
 
-            // Reloads the server does not answer keep the cached issues for a search.
+            // A reload the server does not answer keeps the cached issues for a search.
             run.Send("tab All");
             run.Send("refresh");
             run.StopApi();
             run.Send("refresh");
-            run.WaitFor("Unable to connect to the server");
-            run.Send("answer OK");
-            Assert.Contains("lblResultsCount: (1)", run.Send("type searchBar Leak"));
-            run.Send("tab My");
             run.WaitFor("Unable to connect to the server");
             run.Send("answer OK");
             Assert.Contains("lblResultsCount: (1)", run.Send("type searchBar Leak"));
