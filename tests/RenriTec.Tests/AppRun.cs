@@ -90,7 +90,7 @@ namespace RenriTec.Tests
             return WaitFor(expect);
         }
 
-        /// <summary>The --seed arguments of stubs/Api's seed with a change of the test's own.</summary>
+        /// <summary>The --seed arguments of stubs/Api's seed with a change of the test's own; the run deletes the file.</summary>
         public static string[] Seed(Action<JObject> change)
         {
             var seed = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")));
@@ -113,6 +113,8 @@ namespace RenriTec.Tests
             Phone?.Stop();
             try { server.Kill(true); } catch (InvalidOperationException) { }
             try { Directory.Delete(Data, true); } catch (IOException) { }
+            for (var i = 0; i + 1 < apiArgs.Length; i++)
+                if (apiArgs[i] == "--seed") File.Delete(apiArgs[i + 1]);
         }
 
         static int FreePort()

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace RenriTec.Tests
@@ -116,11 +115,7 @@ namespace RenriTec.Tests
         public void SettingsShowUpdateKeepTorchAndExportTheDatabase()
         {
             // stubs/Api's seed with its newer release published.
-            var seed = JObject.Parse(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "seed.json")));
-            seed["Releases"][1]["Published"] = true;
-            var seedPath = Path.GetTempFileName();
-            File.WriteAllText(seedPath, seed.ToString());
-            using var run = new AppRun("--seed", seedPath);
+            using var run = new AppRun(AppRun.Seed(seed => seed["Releases"][1]["Published"] = true));
             run.SignIn(Ben, "Boiler-42", "== Switchboard ==");
 
             var screen = run.OpenMenu("Settings");
@@ -143,7 +138,6 @@ namespace RenriTec.Tests
             screen = run.WaitFor("Please update the app.");
             Assert.Contains("== Settings ==", screen);
             Assert.Contains("Switch chbTourchOnDefault: off", screen);
-            File.Delete(seedPath);
         }
 
         [Fact]
