@@ -90,7 +90,7 @@ namespace PriveRa.Offline
         /// <summary>
         /// Not stored in SQLite or sent as JSON; it is filled on demand.
         /// </summary>
-        [JsonIgnore,SQLite.Ignore,]
+        [JsonIgnore, SQLite.Ignore]
         public List<XAssetDocument> AssetDocuments {get;set;}
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace ZENRIREN.XRest.Models
             this.DateDue = this.DateAmended = DateTime.Now;
             this.DateLogged = this.DateDue;
             this.StatusKey = 5;
-            this.Documents = new List<ZENRIREN.XRest.Models.XDocument>();
+            this.Documents = new List<XDocument>();
         }
 
         /// <summary>
@@ -79,17 +79,17 @@ namespace ZENRIREN.XRest.Models
         {
             get
             {
-                if ((this.DateDue <= DateTime.Now))
+                if (this.DateDue <= DateTime.Now)
                 {
                     return "DarkRed";
                 }
 
-                if ((this.DateDue <= DateTime.Now.AddDays(28)))
+                if (this.DateDue <= DateTime.Now.AddDays(28))
                 {
                     return "Orange";
                 }
 
-                if ((this.DateDue <= DateTime.Now.AddDays(84)))
+                if (this.DateDue <= DateTime.Now.AddDays(84))
                 {
                     return "Green";
                 }
@@ -105,7 +105,7 @@ namespace ZENRIREN.XRest.Models
             {
                 // Null names format as empty and Trim removes the spare space. Example: "Ann" with
                 // no last name gives "Ann".
-                return string.Format("{0} {1}", new object[] { this.CurrentOwnerFirstName, this.CurrentOwnerLastName }).Trim();
+                return string.Format("{0} {1}", this.CurrentOwnerFirstName, this.CurrentOwnerLastName).Trim();
             }
         }
 
@@ -120,7 +120,7 @@ namespace ZENRIREN.XRest.Models
             {
                 if (string.IsNullOrEmpty(_LoggedByName))
                 {
-                    return string.Format("{0} {1}", new object[] { this.LoggedByFirstName, this.LoggedByLastName }).Trim();
+                    return string.Format("{0} {1}", this.LoggedByFirstName, this.LoggedByLastName).Trim();
                 }
 
                 return _LoggedByName;

@@ -42,7 +42,7 @@ namespace ZENRIREN.XRest.Models
         {
             get
             {
-                return (new Random().Next(0, 150));
+                return new Random().Next(0, 150);
             }
         }
 
@@ -51,7 +51,7 @@ namespace ZENRIREN.XRest.Models
         {
             get
             {
-                return (new Random().Next(0, 150));
+                return new Random().Next(0, 150);
             }
         }
 
