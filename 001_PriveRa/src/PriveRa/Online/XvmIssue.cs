@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ZENRIREN.XRest;
 using ZENRIREN.XRest.Models;
 using Newtonsoft.Json;
 
@@ -40,7 +41,7 @@ namespace PriveRa.Online
         [JsonIgnore]
         public bool IsLoggedByPickerVisible
         {
-            get { return IsNew && AdminLevel > 10; }
+            get { return IsNew && AdminLevel > (int)Settings.AdminLevel.IssuesOnly; }
         }
 
         [JsonIgnore]
@@ -48,13 +49,13 @@ namespace PriveRa.Online
         {
             // True for any existing issue, and for a new one when the admin level is 10 or less.
             // It is the complement of IsLoggedByPickerVisible while Issue is set.
-            get { return !IsNew || IsNew && AdminLevel <= 10; }
+            get { return !IsNew || IsNew && AdminLevel <= (int)Settings.AdminLevel.IssuesOnly; }
         }
 
         [JsonIgnore]
         public bool IsLoggedByTextBoxReadonly
         {
-            get { return IsNew && AdminLevel <= 10; }
+            get { return IsNew && AdminLevel <= (int)Settings.AdminLevel.IssuesOnly; }
         }
 
         public IList<XIssueSubStatus> SubStatuses { get; set; }
