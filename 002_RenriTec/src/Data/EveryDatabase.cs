@@ -76,7 +76,7 @@ namespace RenriTec.Data
         /// Exposes the synchronous connection directly, so callers can run their own queries
         /// outside this class's lock.
         /// </summary>
-        public SQLiteConnection Opts => database;
+        public SQLiteConnection Connection => database;
         #endregion
 
         #region XAsset CRUD DB Methods
@@ -282,21 +282,21 @@ namespace RenriTec.Data
                 // Department, location and type filters run in memory after the SQL query, so the
                 // whole property's non-archived assets are loaded first. Example: locationKeys [3]
                 // and assetTypeKeys null keeps every asset at location 3.
-                return (Assets_SearchMainQuery(search, propertyKey))
+                return Assets_SearchMainQuery(search, propertyKey)
                     .ToList()
-                    .Where(x1 =>
+                    .Where(asset =>
                     {
                         if (departmentKey != null &&
-                            departmentKey != x1.DepartmentKey)
+                            departmentKey != asset.DepartmentKey)
                         {
                             return false;
                         }
 
                         if (locationKeys == null
-                            || locationKeys.Any(p => p == x1.LocationKey))
+                            || locationKeys.Any(p => p == asset.LocationKey))
                         {
                             return assetTypeKeys == null
-                                || assetTypeKeys.Any(p => p == x1.AssetTypeKey);
+                                || assetTypeKeys.Any(p => p == asset.AssetTypeKey);
                         }
 
                         return false;
@@ -317,19 +317,19 @@ namespace RenriTec.Data
             assetTypeKeys = (assetTypeKeys != null && assetTypeKeys.Count > 0) ? assetTypeKeys : null;
             locationKeys = (locationKeys != null && locationKeys.Count > 0) ? locationKeys : null;
             return (await Assets_SearchMainQueryAsync(search, propertyKey, forSynced).OrderBy(s => s.Title).ToListAsync())
-                .Where(x1 =>
+                .Where(asset =>
                 {
                     if (departmentKey != null &&
-                        departmentKey != x1.DepartmentKey)
+                        departmentKey != asset.DepartmentKey)
                     {
                         return false;
                     }
 
                     if (locationKeys == null
-                        || locationKeys.Any(p => p == x1.LocationKey))
+                        || locationKeys.Any(p => p == asset.LocationKey))
                     {
                         return assetTypeKeys == null
-                            || assetTypeKeys.Any(p => p == x1.AssetTypeKey);
+                            || assetTypeKeys.Any(p => p == asset.AssetTypeKey);
                     }
 
                     return false;
@@ -349,21 +349,21 @@ namespace RenriTec.Data
         {
             lock (locker)
             {
-                return (Assets_SearchMainScanQuery(scannedCode, propertyKey))
+                return Assets_SearchMainScanQuery(scannedCode, propertyKey)
                     .ToList()
-                    .Where(x1 =>
+                    .Where(asset =>
                     {
                         if (departmentKey != null &&
-                            departmentKey != x1.DepartmentKey)
+                            departmentKey != asset.DepartmentKey)
                         {
                             return false;
                         }
 
                         if (locationKeys == null
-                            || locationKeys.Any(p => p == x1.LocationKey))
+                            || locationKeys.Any(p => p == asset.LocationKey))
                         {
                             return assetTypeKeys == null
-                                || assetTypeKeys.Any(p => p == x1.AssetTypeKey);
+                                || assetTypeKeys.Any(p => p == asset.AssetTypeKey);
                         }
 
                         return false;
@@ -2426,7 +2426,7 @@ namespace RenriTec.Data
 
         #region Sync Related DB Methods
 
-        /* Use this to get the objects to be synced, put it in XvmSync model to send via RestShot */
+        /* Use this to get the objects to be synced, put it in XvmSync model to send via RestSharp */
         public XvmAssetSync GetAssetObjectsForSync(bool invokeSyncReset = false)
         {
             /* Generate new sync and save early to the database */
@@ -2441,7 +2441,7 @@ namespace RenriTec.Data
 
             // Every list is limited to the current property. CurrentPropertyKey and CurrentUserKey
             // must be set, or .Value throws.
-            var res = new XvmAssetSync(syncBase)
+            return new XvmAssetSync(syncBase)
             {
                 Assets = App.Database.Assets_GetAllForSyncByPropertyKey(App.CurrentSettings.CurrentPropertyKey.Value),
                 AssetNotes = App.Database.AssetNotes_GetAllForSyncByPropertyKey(App.CurrentSettings.CurrentPropertyKey.Value),
@@ -2457,8 +2457,6 @@ namespace RenriTec.Data
                 // Invoke a reset of sync on the server
                 InvokeSyncReset = this.database.Table<XAsset>().Where(s => s.PropertyKey == App.CurrentSettings.CurrentPropertyKey.Value).Count() == 0
             };
-
-            return res;
         }
 
         /// <summary>
@@ -2701,7 +2699,7 @@ namespace RenriTec.Data
             database.CreateTable<XUserPropertyLink>();
             database.CreateTable<XNews>();
 
-            if ((App.AppName == AppNames.Every || App.AppName == AppNames.Asset))
+            if (App.AppName == AppNames.Every || App.AppName == AppNames.Asset)
             {
                 database.CreateTable<XSync>();
                 database.CreateTable<XAsset>();
@@ -2847,7 +2845,6 @@ namespace RenriTec.Data
         /// </summary>
         public List<XIssue> Issue_GetAllForSyncByUserKey(int userKey)
         {
-            var type = new XIssue();
             return database.Query<XIssue>("select * from XIssue i inner join XUserPropertyLink up on i.PropertyKey = up.PropertyKey where i.IsUpdated = 1 and up.UserKey = ?", userKey);
         }
 
@@ -3534,8 +3531,6 @@ namespace RenriTec.Data
             {
                 try
                 {
-                    var minDate = DateTime.MinValue;
-
                     // Filters in memory over all sync rows. Any failure is reported to App Center
                     // and treated as "never synced" by returning null.
                     var syncs = database.Table<XSync>().ToList().Where(s => s.PropertyKey == propertyKey && s.Type == SyncType.Asset && s.ServerTime != null);
@@ -3547,9 +3542,9 @@ namespace RenriTec.Data
 
                     return null;
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    Crashes.TrackError(x, null);
+                    Crashes.TrackError(ex, null);
                     return null;
                 }
             }
