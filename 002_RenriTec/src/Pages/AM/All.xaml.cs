@@ -109,25 +109,23 @@ namespace RenriTec.Pages.AM
         public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
-            Button button = ((Button)sender);
+            Button button = (Button)sender;
             button.IsEnabled = false;
 
             // CommandParameter must be an integer asset key or int.Parse throws.
-            string scannedID = ((Button)sender).CommandParameter.ToString();
-            int scannedAssetKey = int.Parse(scannedID);
+            int assetKey = int.Parse(button.CommandParameter.ToString());
 
-            await this.Navigation.PushAsync(new Edit(assetKey: scannedAssetKey));
+            await this.Navigation.PushAsync(new Edit(assetKey: assetKey));
             button.IsEnabled = true;
         }
 
         public async void OnInfoClicked(object sender, EventArgs e)
         {
-            Plugin.Iconize.IconButton btnComplete = ((Plugin.Iconize.IconButton)sender);
+            Plugin.Iconize.IconButton btnComplete = (Plugin.Iconize.IconButton)sender;
             btnComplete.IsEnabled = false;
 
-            Plugin.Iconize.IconButton button = ((Plugin.Iconize.IconButton)sender);
             // A null CommandParameter shows an empty message instead of throwing.
-            await this.DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter == null ? string.Empty : button.CommandParameter.ToString()), "OK");
+            await this.DisplayAlert("Info", WebUtility.HtmlDecode(btnComplete.CommandParameter == null ? string.Empty : btnComplete.CommandParameter.ToString()), "OK");
             btnComplete.IsEnabled = true;
         }
 
@@ -137,9 +135,7 @@ namespace RenriTec.Pages.AM
         /// </summary>
         public async Task<List<XAsset>> GetData(string search = null)
         {
-            List<XAsset> assets = new List<XAsset>();
-
-            assets = await App.Database.Assets_SearchAsync(
+            List<XAsset> assets = await App.Database.Assets_SearchAsync(
                                 search: search,
                                 propertyKey: App.CurrentSettings.CurrentPropertyKey
                                 );

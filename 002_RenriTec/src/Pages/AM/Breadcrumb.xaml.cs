@@ -8,10 +8,10 @@ namespace RenriTec.Pages.AM
 {
     public partial class Breadcrumb : ContentPage
     {
-        Xamarin.Forms.StackLayout _breadcrumbStackLayout;
-        Xamarin.Forms.ScrollView _breadCrumbsScrollView;
-        Xamarin.Forms.Button _addNewBreadcrumbButton;
-        Xamarin.Forms.Button _clearAllBreadcrumbsButton;
+        StackLayout _breadcrumbStackLayout;
+        ScrollView _breadCrumbsScrollView;
+        Button _addNewBreadcrumbButton;
+        Button _clearAllBreadcrumbsButton;
 
         public Breadcrumb()
         {
@@ -85,9 +85,8 @@ namespace RenriTec.Pages.AM
             // animated.
             Device.BeginInvokeOnMainThread(() =>
             {
-                // Uses the full page width despite the name, so each crumb starts one screen width
-                // to the right.
-                double halfDeviceWidth = App.Current.MainPage.Width;
+                // Uses the full page width, so each crumb starts one screen width to the right.
+                double deviceWidth = App.Current.MainPage.Width;
                 var animationDuration = 800;
 
                 var animationParent = new Animation();
@@ -95,12 +94,12 @@ namespace RenriTec.Pages.AM
                 {
                     // Moves the crumb that was added, even when another is added meanwhile.
                     ((View)e.Element).TranslationX = changeWidth;
-                }, halfDeviceWidth, 0, Easing.Linear);
+                }, deviceWidth, 0, Easing.Linear);
 
                 animationParent.Add(0, 1, widthChange);
                 // With 800 ms at a 16 ms tick, the slide runs in about 50 steps from the page
                 // width down to 0.
-                animationParent.Commit(((View)e.Element),
+                animationParent.Commit((View)e.Element,
                     "RightToLeftAnimation",
                     16, // Fps
                     (uint)animationDuration);
@@ -110,12 +109,12 @@ namespace RenriTec.Pages.AM
         void AddNewBreadcrumbButtonOnClicked(object sender, EventArgs e)
         {
             _addNewBreadcrumbButton.IsEnabled = false;
-            double halfDeviceWidth = App.Current.MainPage.Width;
+            double deviceWidth = App.Current.MainPage.Width;
             // The number is only a label for the demo and can repeat between crumbs.
             var randString = new Random().Next(10000, 100000).ToString();
             // It starts off screen at the same offset the animation begins from, so it does not
             // flash in place before sliding.
-            var newBC = new Label { Text = "/ Type_" + randString, FontSize = 15, TextColor = Color.Black, TranslationX = halfDeviceWidth };
+            var newBC = new Label { Text = "/ Type_" + randString, FontSize = 15, TextColor = Color.Black, TranslationX = deviceWidth };
 
             var tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.Tapped += (s, eA) =>

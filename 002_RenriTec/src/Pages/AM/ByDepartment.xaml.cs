@@ -131,7 +131,7 @@ namespace RenriTec.Pages.AM
             
             // CommandParameter must hold the asset key as integer text; anything else makes
             // int.Parse throw.
-            int assetKey = (int)int.Parse(btnComplete.CommandParameter.ToString()); 
+            int assetKey = int.Parse(btnComplete.CommandParameter.ToString()); 
             await Navigation.PushAsync(new Edit(assetKey));
             
             btnComplete.IsEnabled = true;
@@ -250,9 +250,7 @@ namespace RenriTec.Pages.AM
             searchBar.Text = scannedCode;
            
             var model = GetData(searchBar.Text);
-            var items = model.Assets;
-            
-            SetListViewSource(items);
+            SetListViewSource(model.Assets);
             
             return true;
         }

@@ -177,7 +177,7 @@ namespace RenriTec.Pages.AM
       {
          Model = new XvmAssetsMixMode();
          List<XAssetDepartment> departments = null;
-         List<PriveRa.Offline.XAsset> assetRecords = null;
+         List<XAsset> assetRecords = null;
          if (string.IsNullOrEmpty(search))
          {
             if (ParentKey == null)
@@ -224,7 +224,7 @@ namespace RenriTec.Pages.AM
       {
          Model = new XvmAssetsMixMode();
          List<XAssetDepartment> departments = null;
-         List<PriveRa.Offline.XAsset> assetRecords = null;
+         List<XAsset> assetRecords = null;
          if (string.IsNullOrEmpty(search))
          {
             if (ParentKey == null)
@@ -318,20 +318,20 @@ namespace RenriTec.Pages.AM
       {
          Device.BeginInvokeOnMainThread(() =>
          {
-            var someWideValue = Xamarin.Forms.Application.Current.MainPage.Width;
+            var deviceWidth = Application.Current.MainPage.Width;
             var parentAnimation = new Animation();
             var rightAnimation = new Animation(
                 v =>
                 {
                    ((View)e.Element).TranslationX = v;
-                }, someWideValue, 0, 
+                }, deviceWidth, 0, 
                 Easing.Linear);
 
 
             parentAnimation.Add(0, 1, rightAnimation);
             // The animation runs in 16 ms steps for 400 ms, moving the newest breadcrumb from the
             // page width back to 0.
-            parentAnimation.Commit(((View)e.Element), "RightToLeftAnimation", 16,400);
+            parentAnimation.Commit((View)e.Element, "RightToLeftAnimation", 16,400);
          });
       }
 
@@ -341,7 +341,7 @@ namespace RenriTec.Pages.AM
       /// </summary>
       private void AddNewBreadcrumb(AssetsMixModeItem item)
       {
-         var someWideValue = Xamarin.Forms.Application.Current.MainPage.Width;
+         var deviceWidth = Application.Current.MainPage.Width;
 
 
          for (int i = 0; i < breadcrumbStackLayout.Children.Count; i++)
@@ -363,13 +363,12 @@ namespace RenriTec.Pages.AM
             FontSize = 17,
             FontAttributes = FontAttributes.Bold,
             TextColor = Color.Black,
-            TranslationX = someWideValue,
+            TranslationX = deviceWidth,
          };
          var gesture = new TapGestureRecognizer();
          gesture.Tapped += (s, eA) =>
          {
             var found = false;
-            var count = breadcrumbStackLayout.Children.Count;
             List<Label> labels = new List<Label>();
             // Children are copied into a list first so that removing crumbs does not shift indexes
             // during the scan.

@@ -72,8 +72,7 @@ namespace RenriTec.Pages.AM
         {
             Utils.SetToolBarAssetsIndex(this);
 
-            var model = new XvmAssetsList();
-            model = GetData(searchBar.Text);
+            var model = GetData(searchBar.Text);
 
             // Read once, like the picker that CurrentLocation maps onto it.
             Locations = Locations ?? App.Database.XLocation_GetAll(App.CurrentSettings.CurrentPropertyKey);
@@ -96,8 +95,8 @@ namespace RenriTec.Pages.AM
         {
             if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
-            var assetKey = (XAsset)e.SelectedItem;
-            Navigation.PushAsync(new Edit(assetKey.AssetKey));
+            var asset = (XAsset)e.SelectedItem;
+            Navigation.PushAsync(new Edit(asset.AssetKey));
         }
 
         //binded from .xaml
@@ -124,7 +123,7 @@ namespace RenriTec.Pages.AM
         {
             UserDialogs.Instance.ShowLoading("loading...");
 
-            var btnComplete = ((Button)sender);
+            var btnComplete = (Button)sender;
             btnComplete.IsEnabled = false;
             // CommandParameter holds the asset key, bound in the item template; it must parse as
             // an int or this throws.
@@ -406,7 +405,7 @@ namespace RenriTec.Pages.AM
                             ,
                             LastUpdated = DateTime.Now
                             ,
-                            TypeOfAction = 0
+                            TypeOfAction = AssetAuditSessionStatuses.InAudit
                         };
                         App.Database.AssetAuditSessionEntries_Save(auditSessionEntry);
                     }
@@ -492,7 +491,7 @@ namespace RenriTec.Pages.AM
                             ,
                             LastUpdated = DateTime.Now
                             ,
-                            TypeOfAction = 3 // moved
+                            TypeOfAction = AssetAuditSessionStatuses.LocationChanged // moved
                         };
 
                         App.Database.AssetAuditSessionEntries_Save(auditSessionEntry);
@@ -545,7 +544,7 @@ namespace RenriTec.Pages.AM
                             ,
                             LastUpdated = DateTime.Now
                             ,
-                            TypeOfAction = 1 // checked
+                            TypeOfAction = AssetAuditSessionStatuses.Verified // checked
                         };
 
                         App.Database.AssetAuditSessionEntries_Save(auditSessionEntry);

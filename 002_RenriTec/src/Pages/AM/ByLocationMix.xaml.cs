@@ -278,12 +278,12 @@ namespace RenriTec.Pages.AM
             {
                 // In audit mode, AuditStartDate must already be set. OnToggled sets it before
                 // switching IsAuditMode on.
-                var DOE = AuditStartDate.Value;
+                var auditStart = AuditStartDate.Value;
                 // An asset counts as audited if it was checked after audit mode began, or if it
                 // was never checked but its DOE is later than that time. Assets that have neither
                 // value fall into neither list.
-                Model.AssetsAudited = lstAssets.Where(s => (s.LastChecked > DOE) || (!s.LastChecked.HasValue && s.DOE > DOE)).ToList();
-                Model.Assets = lstAssets.Where(s => (s.LastChecked <= DOE) || (!s.LastChecked.HasValue && s.DOE <= DOE)).ToList();
+                Model.AssetsAudited = lstAssets.Where(s => (s.LastChecked > auditStart) || (!s.LastChecked.HasValue && s.DOE > auditStart)).ToList();
+                Model.Assets = lstAssets.Where(s => (s.LastChecked <= auditStart) || (!s.LastChecked.HasValue && s.DOE <= auditStart)).ToList();
             }
             SetListViewSource();
 
@@ -312,7 +312,7 @@ namespace RenriTec.Pages.AM
                 // The source is cleared first so the ListView fully rebinds even when given a new
                 // list of the same shape.
                 listView.ItemsSource = null;
-                listView.ItemsSource = (IEnumerable)Model.Items;
+                listView.ItemsSource = Model.Items;
                 if (Model.Items != null && Model.Items.Count > 0)
                 {
                     listView.Footer = string.Empty;
@@ -352,7 +352,7 @@ namespace RenriTec.Pages.AM
                 Animation steppedAnimation = new Animation(v => ((View)e.Element).TranslationX = v, width, 0, Easing.Linear);
                 animation.Add(0, 1, steppedAnimation);
 
-                animation.Commit(((View)e.Element), "RightToLeftAnimation", 16, 400);
+                animation.Commit((View)e.Element, "RightToLeftAnimation", 16, 400);
             });
         }
 
@@ -441,19 +441,19 @@ namespace RenriTec.Pages.AM
             IsContinuesScanning = e.Value;
             if (IsContinuesScanning)
             {
-                ScanCustom possPage = new ScanCustom(this, ScanModes.AssetVisibleID);
-                await Navigation.PushAsync(possPage);
+                ScanCustom customScanPage = new ScanCustom(this, ScanModes.AssetVisibleID);
+                await Navigation.PushAsync(customScanPage);
                 return;
             }
         }
 
         async void OnScan(object sender, EventArgs e)
         {
-            var myButton = ((Button)sender);
+            var myButton = (Button)sender;
             myButton.IsEnabled = false;
 
-            ScanCustom possPage = new ScanCustom(this, ScanModes.AssetVisibleID);
-            await Navigation.PushAsync(possPage);
+            ScanCustom customScanPage = new ScanCustom(this, ScanModes.AssetVisibleID);
+            await Navigation.PushAsync(customScanPage);
 
             myButton.IsEnabled = true;
         }
@@ -559,8 +559,8 @@ namespace RenriTec.Pages.AM
 
                     if (IsContinuesScanning)
                     {
-                        ScanCustom possPage = new ScanCustom(this, ScanModes.AssetVisibleID);
-                        await Navigation.PushAsync(possPage);
+                        ScanCustom customScanPage = new ScanCustom(this, ScanModes.AssetVisibleID);
+                        await Navigation.PushAsync(customScanPage);
                         return true;
                     }
                 }
@@ -596,8 +596,8 @@ namespace RenriTec.Pages.AM
 
                     if (IsContinuesScanning)
                     {
-                        ScanCustom possPage = new ScanCustom(this, ScanModes.AssetVisibleID);
-                        await Navigation.PushAsync(possPage);
+                        ScanCustom customScanPage = new ScanCustom(this, ScanModes.AssetVisibleID);
+                        await Navigation.PushAsync(customScanPage);
                         return true;
                     }
                 }

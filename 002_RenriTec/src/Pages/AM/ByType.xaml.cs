@@ -9,12 +9,11 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing.Net.Mobile.Forms;
-using Interfaces = RenriTec.Pages.AM;
 
 namespace RenriTec.Pages.AM
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class ByType : ContentPage, Interfaces.IScannablePage
+    public partial class ByType : ContentPage, IScannablePage
     {
         public ByType()
         {
@@ -125,7 +124,7 @@ namespace RenriTec.Pages.AM
             }
         }
 
-        public async void OnEdit(Object sender, System.EventArgs e)
+        public async void OnEdit(Object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
 
@@ -146,12 +145,12 @@ namespace RenriTec.Pages.AM
             btnComplete.IsEnabled = false;
 
             // A null parameter shows an empty message. The text is HTML-decoded before display.
-            await DisplayAlert("Info", (System.Net.WebUtility.HtmlDecode(btnComplete.CommandParameter == null ? String.Empty : btnComplete.CommandParameter.ToString())), "OK");
+            await DisplayAlert("Info", System.Net.WebUtility.HtmlDecode(btnComplete.CommandParameter == null ? String.Empty : btnComplete.CommandParameter.ToString()), "OK");
 
             btnComplete.IsEnabled = true;
         }
 
-        void OnAssetTypeIndexChanged(object sender, System.EventArgs e)
+        void OnAssetTypeIndexChanged(object sender, EventArgs e)
         {
             // Index 0 is the placeholder, so choosing it neither reloads the list nor shows the
             // description panel.
@@ -181,14 +180,14 @@ namespace RenriTec.Pages.AM
                 // Example: with three types and picker index 2, the second type (list index 1) is
                 // used. The picker order must match Model.AssetTypes order for this lookup to be
                 // right.
-                Int32? iAssetTypes = this.Model.AssetTypes.ToArray()[pkrSelector.SelectedIndex - 1].AssetTypeKey;
-                XAssetType at = App.Database.AssetTypes_GetByID(iAssetTypes.Value);
+                Int32? assetTypeKey = this.Model.AssetTypes.ToArray()[pkrSelector.SelectedIndex - 1].AssetTypeKey;
+                XAssetType assetType = App.Database.AssetTypes_GetByID(assetTypeKey.Value);
 
-                lblSelectedItem.Text = App.Database.AssetTypes_BuildFullName(at);
+                lblSelectedItem.Text = App.Database.AssetTypes_BuildFullName(assetType);
 
                 // The filter uses the selected type's key plus the keys that this call returns for
                 // it, not only the one key.
-                inIDs = App.Database.AssetTypes_GetIDsRecursiveByID(at.AssetTypeKey);
+                inIDs = App.Database.AssetTypes_GetIDsRecursiveByID(assetType.AssetTypeKey);
             }
 
             // An empty search box is passed on as null, the same as no text.
@@ -220,7 +219,7 @@ namespace RenriTec.Pages.AM
             }
             else
             {
-                listView.Footer = ("No assets.");
+                listView.Footer = "No assets.";
             }
 
         }
@@ -267,9 +266,7 @@ namespace RenriTec.Pages.AM
             // Set Value
 
             XvmAssetsList model = this.GetData(searchBar.Text);
-            List<XAsset> f = model.Assets;
-
-            this.SetListViewSource(f);
+            this.SetListViewSource(model.Assets);
 
             return true;
         }

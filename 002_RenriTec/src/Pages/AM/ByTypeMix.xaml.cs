@@ -152,20 +152,20 @@ namespace RenriTec.Pages.AM
         private async void OnSelect(object sender, SelectedItemChangedEventArgs e)
         {
             if (e.SelectedItem == null) return;
-            var mode = ((AssetsMixModeItem)e.SelectedItem);
+            var selectedItem = (AssetsMixModeItem)e.SelectedItem;
 
-            if (mode.Type == AssetFilterTypes.Asset)
+            if (selectedItem.Type == AssetFilterTypes.Asset)
             {
                 UserDialogs.Instance.ShowLoading("loading...");
 
                 // Only asset rows carry a key that opens Edit. Any other row type drills one level
                 // deeper.
-                await Navigation.PushAsync(new Edit(mode.ItemKey.Value));
+                await Navigation.PushAsync(new Edit(selectedItem.ItemKey.Value));
             }
             else
             {
-                AddNewBreadcrumb(mode);
-                ParentKey = mode.ItemKey;
+                AddNewBreadcrumb(selectedItem);
+                ParentKey = selectedItem.ItemKey;
                 // Clearing the search text before refreshing makes the reload list the new level's
                 // types and assets instead of search results.
                 this.searchBar.Text = string.Empty;
@@ -193,17 +193,17 @@ namespace RenriTec.Pages.AM
         {
             Model = new XvmAssetsMixMode();
 
-            List<XAssetType> k = null;
-            List<XAsset> a = null;
+            List<XAssetType> assetTypes = null;
+            List<XAsset> assets = null;
 
             if (string.IsNullOrEmpty(search))
             {
-                k = await App.Database.AssetTypes_GetByParentIDAsync(ParentKey, App.CurrentSettings.CurrentPropertyKey);
+                assetTypes = await App.Database.AssetTypes_GetByParentIDAsync(ParentKey, App.CurrentSettings.CurrentPropertyKey);
 
-                if (k != null && k.Count > 0)
+                if (assetTypes != null && assetTypes.Count > 0)
                 {
                     Model.Items.AddRange(
-                    k.Select(x => new AssetsMixModeItem()
+                    assetTypes.Select(x => new AssetsMixModeItem()
                     {
                         ItemKey = x.AssetTypeKey,
                         Title = x.Title,
@@ -213,7 +213,7 @@ namespace RenriTec.Pages.AM
                      .ToList());
                 }
 
-                a = await App.Database.Assets_GetAllByTypeByPropertyKeyAsync(ParentKey, App.CurrentSettings.CurrentPropertyKey);
+                assets = await App.Database.Assets_GetAllByTypeByPropertyKeyAsync(ParentKey, App.CurrentSettings.CurrentPropertyKey);
             }
             else
             {
@@ -226,7 +226,7 @@ namespace RenriTec.Pages.AM
                     await App.Database.AssetTypes_GetIDsRecursiveByIDAsync(ParentKey.Value, ChildrenKeys);
                 }
 
-                a = (await App.Database.Assets_SearchAsync(search,
+                assets = (await App.Database.Assets_SearchAsync(search,
                                                            App.CurrentSettings.CurrentPropertyKey,
                                                            null,
                                                            ChildrenKeys))
@@ -234,10 +234,10 @@ namespace RenriTec.Pages.AM
                                                            .ToList();
             }
 
-            if (a != null && a.Count > 0)
+            if (assets != null && assets.Count > 0)
             {
                 Model.Items.AddRange(
-                a.Select(x => new AssetsMixModeItem()
+                assets.Select(x => new AssetsMixModeItem()
                 {
                     ItemKey = x.AssetKey,
                     Title = x.Title,
@@ -259,17 +259,17 @@ namespace RenriTec.Pages.AM
         {
             Model = new XvmAssetsMixMode();
 
-            List<XAssetType> k = null;
-            List<XAsset> a = null;
+            List<XAssetType> assetTypes = null;
+            List<XAsset> assets = null;
 
             if (string.IsNullOrEmpty(search))
             {
-                k = App.Database.AssetTypes_GetByParentID(ParentKey, App.CurrentSettings.CurrentPropertyKey);
+                assetTypes = App.Database.AssetTypes_GetByParentID(ParentKey, App.CurrentSettings.CurrentPropertyKey);
 
-                if (k != null && k.Count > 0)
+                if (assetTypes != null && assetTypes.Count > 0)
                 {
                     Model.Items.AddRange(
-                    k.Select(x => new AssetsMixModeItem()
+                    assetTypes.Select(x => new AssetsMixModeItem()
                     {
                         ItemKey = x.AssetTypeKey,
                         Title = x.Title,
@@ -279,7 +279,7 @@ namespace RenriTec.Pages.AM
                      .ToList());
                 }
 
-                a = App.Database.Assets_GetAllByTypeByPropertyKey(ParentKey, App.CurrentSettings.CurrentPropertyKey);
+                assets = App.Database.Assets_GetAllByTypeByPropertyKey(ParentKey, App.CurrentSettings.CurrentPropertyKey);
             }
             else
             {
@@ -289,7 +289,7 @@ namespace RenriTec.Pages.AM
                     App.Database.AssetTypes_GetIDsRecursiveByID(ParentKey.Value, ChildrenKeys);
                 }
 
-                a = App.Database.Assets_Search(search,
+                assets = App.Database.Assets_Search(search,
                                                App.CurrentSettings.CurrentPropertyKey,
                                                null,
                                                ChildrenKeys)
@@ -297,10 +297,10 @@ namespace RenriTec.Pages.AM
                                                .ToList();
             }
 
-            if (a != null && a.Count > 0)
+            if (assets != null && assets.Count > 0)
             {
                 Model.Items.AddRange(
-                 a.Select(x => new AssetsMixModeItem()
+                 assets.Select(x => new AssetsMixModeItem()
                  {
                      ItemKey = x.AssetKey,
                      Title = x.Title,
@@ -385,7 +385,7 @@ namespace RenriTec.Pages.AM
                 var childAnimation = new Animation(d => ((View)e.Element).TranslationX = d, deviceWidth, 0);
 
                 parentAnimation.Add(0, 1, childAnimation);
-                parentAnimation.Commit(((View)e.Element), "RightToLeftAnimation", 16, 400);
+                parentAnimation.Commit((View)e.Element, "RightToLeftAnimation", 16, 400);
             });
         }
 

@@ -106,7 +106,7 @@ namespace RenriTec.Pages.AM
         public Details()
         {
             InitializeComponent();
-            if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.iOS)
+            if (DeviceInfo.Platform == DevicePlatform.iOS)
             {
                 this.IconImageSource = "newspaper.png";
             }
@@ -229,7 +229,7 @@ namespace RenriTec.Pages.AM
                     {
                         // Records this edit against the running audit session with the same asset
                         // key and the current time.
-                        var record = new XAssetAuditSessionEntries() { AssetKey = item.AssetKey, AuditSessionKey = this.CurrentAuditSession.AuditSessionKey, IsUpdated = true, LastUpdated = DateTime.Now, TypeOfAction = (int)AuditingType.Edit };
+                        var record = new XAssetAuditSessionEntries() { AssetKey = item.AssetKey, AuditSessionKey = this.CurrentAuditSession.AuditSessionKey, IsUpdated = true, LastUpdated = DateTime.Now, TypeOfAction = AuditingType.Edit };
                         App.Database.AssetAuditSessionEntries_Save(record);
                     }
                     UserDialogs.Instance.HideLoading();

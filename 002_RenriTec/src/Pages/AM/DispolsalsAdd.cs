@@ -47,7 +47,7 @@ namespace RenriTec.Pages.AM
         public async Task<bool> Save()
         {
             UserDialogs.Instance.ShowLoading("Saving data...");
-            var item = (((XvmAssetDisposal)BindingContext).Disposal);
+            var item = ((XvmAssetDisposal)BindingContext).Disposal;
             // Validation checks that quantity is a whole number above zero and that proceeds, when
             // given, are a number; the date is read unchecked below.
             var validationErrors = await ValidateInput(item);
@@ -123,8 +123,8 @@ namespace RenriTec.Pages.AM
         {
             List<string> result = new List<string>();
             
-            int outNt = -1;
-            if (string.IsNullOrEmpty(txtQuantity.Text) || !Int32.TryParse(txtQuantity.Text, out outNt) || outNt <= 0)
+            int quantity = -1;
+            if (string.IsNullOrEmpty(txtQuantity.Text) || !Int32.TryParse(txtQuantity.Text, out quantity) || quantity <= 0)
             { 
                 result.Add(string.Format("Please enter valid quantity!"));
             }

@@ -74,9 +74,9 @@ namespace RenriTec.Pages.AM
             });
         }
 
-        public PriveRa.Offline.XvmAssetDisposals GetData()
+        public XvmAssetDisposals GetData()
         {
-            PriveRa.Offline.XvmAssetDisposals vm = this.GetModel(App.AssetKey);
+            XvmAssetDisposals vm = this.GetModel(App.AssetKey);
 
             // Title shows the count, e.g. "Disp. (3)" for three disposals.
             this.Title = string.Format("Disp. ({0})", vm.Disposals.Count);

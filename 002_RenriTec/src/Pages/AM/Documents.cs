@@ -183,14 +183,14 @@ namespace RenriTec.Pages.AM
                 // the view to restore.
                 this.preservedView = this.Content;
 
-                var saveButton = new Button {  Text = "All Documents", HorizontalOptions = LayoutOptions.Center };
-                saveButton.Clicked += ClosePreview_Clicked;
+                var closePreviewButton = new Button {  Text = "All Documents", HorizontalOptions = LayoutOptions.Center };
+                closePreviewButton.Clicked += ClosePreview_Clicked;
 
                 // The URL is HTML-encoded because it is placed inside an attribute.
                 var webView = new WebView { Source = new HtmlWebViewSource { Html = "<html><body><img src=\"" + WebUtility.HtmlEncode(url) + "\" width=\"100%\"/></body></html>" }, VerticalOptions = LayoutOptions.FillAndExpand, HorizontalOptions = LayoutOptions.FillAndExpand };
 
                 var stack = new StackLayout();
-                stack.Children.Add(saveButton);
+                stack.Children.Add(closePreviewButton);
                 stack.Children.Add(webView);
                 this.Content = stack;
             }

@@ -50,7 +50,7 @@ namespace RenriTec.Pages.AM
             {
                 // File names get a random suffix from 1 to 98, so two picks can produce the same
                 // name.
-                string guid = string.Format("AppAssetDocument_{0}.jpg", new Random().Next(1, 99));
+                string imageName = string.Format("AppAssetDocument_{0}.jpg", new Random().Next(1, 99));
                 btnPickLocal.IsEnabled = false;
                 // The picker returns null when the user cancels, in which case nothing is saved
                 // and the page stays open.
@@ -69,7 +69,7 @@ namespace RenriTec.Pages.AM
                     var newEntry = new XAssetDocument(App.AssetKey, App.CurrentSettings.CurrentPropertyKey.GetValueOrDefault());
                     // ResponseHtml holds just the file name for local entries; the documents list
                     // treats only values containing " href=" as links.
-                    newEntry.ResponseHtml = newEntry.Name = guid;
+                    newEntry.ResponseHtml = newEntry.Name = imageName;
                     newEntry.DataBase64 = Convert.ToBase64String(dataArray);
                     newEntry.Size = dataArray.Length;
                     // An unsaved asset (key 0) keeps the document in memory until the asset is

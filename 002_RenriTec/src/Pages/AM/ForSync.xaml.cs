@@ -112,8 +112,8 @@ namespace RenriTec.Pages.AM
             UserDialogs.Instance.ShowLoading("loading...");
 
             ((Button)sender).IsEnabled = false;
-            var item = int.Parse(((Button)sender).CommandParameter.ToString());
-            await Navigation.PushAsync(new Edit(item));
+            var assetKey = int.Parse(((Button)sender).CommandParameter.ToString());
+            await Navigation.PushAsync(new Edit(assetKey));
 
             ((Button)sender).IsEnabled = true;
         }
@@ -124,7 +124,7 @@ namespace RenriTec.Pages.AM
             btnComplete.IsEnabled = false;
 
             // The info text is stored HTML-encoded; a missing parameter shows an empty message.
-            await DisplayAlert("Info", System.Net.WebUtility.HtmlDecode(((Button)btnComplete).CommandParameter == null ? string.Empty : ((Button)btnComplete).CommandParameter.ToString()), "OK");
+            await DisplayAlert("Info", WebUtility.HtmlDecode(btnComplete.CommandParameter == null ? string.Empty : btnComplete.CommandParameter.ToString()), "OK");
 
             btnComplete.IsEnabled = true;
         }

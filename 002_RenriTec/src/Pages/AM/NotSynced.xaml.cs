@@ -97,7 +97,7 @@ namespace RenriTec.Pages.AM
             btnComplete.IsEnabled = false;
 
             // The info text is stored HTML-encoded; a missing parameter shows an empty message.
-            await DisplayAlert("Info", System.Net.WebUtility.HtmlDecode(((Button)btnComplete).CommandParameter == null ? string.Empty : ((Button)btnComplete).CommandParameter.ToString()), "OK");
+            await DisplayAlert("Info", System.Net.WebUtility.HtmlDecode(btnComplete.CommandParameter == null ? string.Empty : btnComplete.CommandParameter.ToString()), "OK");
 
             btnComplete.IsEnabled = true;
         }
@@ -109,8 +109,7 @@ namespace RenriTec.Pages.AM
 
             XAssetNotSynced item = (XAssetNotSynced)e.SelectedItem;
 
-            // The cast to XAsset requires the selected row to be an XAsset, or it throws.
-            Navigation.PushAsync(new Edit(((XAsset)item).AssetKey));
+            Navigation.PushAsync(new Edit(item.AssetKey));
         }
 
         #region SQLite Methods

@@ -138,7 +138,7 @@ namespace RenriTec.Pages.AM
             // Setup Flash Button
 
             // Get button
-            Button btn = (Button)((Grid)overlay)
+            Button btn = (Button)overlay
                                 .Children
                                 .FirstOrDefault(c => c.GetType() == typeof(Button));
 
@@ -195,7 +195,7 @@ namespace RenriTec.Pages.AM
         {
             base.OnAppearing();
             _isTorchOn = zxing.IsTorchOn;
-            // Scanning starts here rather than in the constructor, and line 229 stops it when the
+            // Scanning starts here rather than in the constructor, and OnDisappearing stops it when the
             // page leaves.
             zxing.IsScanning = true;
         }

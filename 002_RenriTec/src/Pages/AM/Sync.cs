@@ -39,10 +39,10 @@ namespace RenriTec.Pages.AM
             List<XAssetAuditSessions> audits = App.Database.AssetAuditSessions_GetAllForSyncByPropertyKey(App.CurrentSettings.CurrentPropertyKey.Value);
             // Every query is scoped to the current property key, so Value must be set before this
             // page appears.
-            List<XSync>                last            = App.Database.Sync_GetAll(App.CurrentSettings.CurrentPropertyKey.Value);
+            List<XSync>                syncs           = App.Database.Sync_GetAll(App.CurrentSettings.CurrentPropertyKey.Value);
 
             // build sync view model
-            XvmSync viewModel = new XvmSync(App.CurrentSettings, last, assets, notes, disposals, docs);
+            XvmSync viewModel = new XvmSync(App.CurrentSettings, syncs, assets, notes, disposals, docs);
 
             // Counts only the rows actually added, so the list height below fits them.
             int listItemCount = 0;
@@ -134,8 +134,8 @@ namespace RenriTec.Pages.AM
                     {
                         // save server data
                         UserDialogs.Instance.ShowLoading($"Saving data...");
-                        string x = await res.Response.Content.ReadAsStringAsync();
-                        model = JsonConvert.DeserializeObject<XvmAssetSync>(x);
+                        string content = await res.Response.Content.ReadAsStringAsync();
+                        model = JsonConvert.DeserializeObject<XvmAssetSync>(content);
 
                         // store data
                         App.Database.SaveAssetSyncModel(model);
