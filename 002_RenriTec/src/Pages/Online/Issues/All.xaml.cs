@@ -164,9 +164,7 @@ namespace RenriTec.Pages.Online.Issues
         {
             if (cachedItemsOnly)
             {
-                var cachedIssues = App.Database.Issues_Search(search).OrderByDescending(s => s.DateDue).ToList();
-
-                return cachedIssues;
+                return App.Database.Issues_Search(search).OrderByDescending(s => s.DateDue).ToList();
             }
 
 
@@ -179,7 +177,7 @@ namespace RenriTec.Pages.Online.Issues
             var issuesListUri = "issues/all";
 
             // Admin level 10 uses the full issue log endpoint instead of the user's own issues.
-            if (App.CurrentSettings.CurrentUserAdminLevel == 10)
+            if (App.CurrentSettings.CurrentUserAdminLevel == (int)XRest.Settings.AdminLevel.IssuesOnly)
             {
                 issuesListUri = "issues/AllIssueLog";
             }
@@ -187,9 +185,9 @@ namespace RenriTec.Pages.Online.Issues
 
 
 
-            var GetUri = App.WebApi.GenerateUri(issuesListUri);
+            var uri = App.WebApi.GenerateUri(issuesListUri);
 
-            var response = await App.WebApi.MakeApiCall(GetUri, System.Net.Http.HttpMethod.Get, this);
+            var response = await App.WebApi.MakeApiCall(uri, System.Net.Http.HttpMethod.Get, this);
 
             if (response.Status == WebApiResponse.Statuses.Ok)
             {

@@ -45,12 +45,12 @@ namespace RenriTec.Pages.Online.Issues
             set { _itemKey = value; }
         }
 
-        private string _activityTypeTitle;
+        private string _itemTitle;
 
         public Audit(int itemKey, string itemTitle)
         {
             ItemKey = itemKey;
-            _activityTypeTitle = itemTitle;
+            _itemTitle = itemTitle;
             InitializeComponent();
 
             // Setup the list view for the response

@@ -130,9 +130,7 @@ namespace RenriTec.Pages.Online.Issues
                 );
 
             // Any status other than Ok counts as a failed save.
-            var status = response.Status == WebApiResponse.Statuses.Ok;
-
-            return status;
+            return response.Status == WebApiResponse.Statuses.Ok;
         }
 
         async void OnClose(object sender, EventArgs e)
@@ -282,26 +280,26 @@ namespace RenriTec.Pages.Online.Issues
                 var label = new Label { Text = currentDoc.Name, VerticalTextAlignment = TextAlignment.Center };
                 label.HorizontalOptions = LayoutOptions.StartAndExpand;
 
-                var cancelImage = new Button
+                var btnCancel = new Button
                 {
                     FontFamily = "FA-S",
                     Text = (string)Application.Current.Resources["IconTrash"],
                     CommandParameter = currentDoc.Name
                 };
-                cancelImage.HorizontalOptions = LayoutOptions.End;
-                cancelImage.HeightRequest = 40;
-                cancelImage.WidthRequest = 50;
-                cancelImage.BackgroundColor = Color.FromHex("#fafafa");
-                cancelImage.FontSize = 18;
-                cancelImage.TextColor = Color.FromHex("#42a5bd");
-                cancelImage.Clicked += OnCancelDocument;
+                btnCancel.HorizontalOptions = LayoutOptions.End;
+                btnCancel.HeightRequest = 40;
+                btnCancel.WidthRequest = 50;
+                btnCancel.BackgroundColor = Color.FromHex("#fafafa");
+                btnCancel.FontSize = 18;
+                btnCancel.TextColor = Color.FromHex("#42a5bd");
+                btnCancel.Clicked += OnCancelDocument;
                 nStackLayout.Children.Add(label);
-                nStackLayout.Children.Add(cancelImage);
+                nStackLayout.Children.Add(btnCancel);
                 pnlShowDocuments.Children.Add(nStackLayout);
             }
         }
 
-        public async Task<List<string>> ValidateInput(XIssue activity)
+        public async Task<List<string>> ValidateInput(XIssue issue)
         {
             var errorList = new List<string>();
 

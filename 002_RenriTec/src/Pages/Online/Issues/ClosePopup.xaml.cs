@@ -195,7 +195,7 @@ namespace RenriTec.Pages.Online.Issues
                     });
                     // The suffix is random from 1 to 98, so two images can get the same name, and
                     // OnCancelDocument would then remove only the first match.
-                    var item = new XDocument($"AppImage_{new System.Random().Next(1, 99)}.jpg",
+                    var item = new XDocument($"AppImage_{new Random().Next(1, 99)}.jpg",
                         Convert.ToBase64String(dataArray));
                     Model.Issue.Documents.Add(item);
                     RefreshDocumentsXAML();
@@ -301,7 +301,7 @@ namespace RenriTec.Pages.Online.Issues
             }
         }
 
-        public async Task<List<string>> ValidateInput(XIssue activity)
+        public async Task<List<string>> ValidateInput(XIssue issue)
         {
             var missingMessages = new List<string>();
             if (Model.Issue != null && Model.Issue.Documents != null && Model.Issue.Documents.Count > 0)
@@ -345,7 +345,7 @@ namespace RenriTec.Pages.Online.Issues
                     return;
                 }
 
-                var imageName = $"CameraImage_{new System.Random().Next(1, 99)}.jpg";
+                var imageName = $"CameraImage_{new Random().Next(1, 99)}.jpg";
 
                 // Hidden before the camera opens so the dialog does not cover the camera UI; it is
                 // shown again afterwards while the image is saved.

@@ -76,7 +76,7 @@ namespace RenriTec.Pages.Online.Issues
             if (e.SelectedItem == null) return;
             UserDialogs.Instance.ShowLoading("loading...");
             var item = (XIssue)e.SelectedItem;
-            Navigation.PushAsync(new RenriTec.Pages.Online.Issues.Edit(item.IssueKey, item.Title));
+            Navigation.PushAsync(new Edit(item.IssueKey, item.Title));
         }
 
         private void SearchBar_OnTextChanged(object sender, TextChangedEventArgs e)
@@ -104,11 +104,11 @@ namespace RenriTec.Pages.Online.Issues
         public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
-            var b = (Button)sender;
-            b.IsEnabled = false;
-            var s = (XIssue)b.CommandParameter;
-            await Navigation.PushAsync(new RenriTec.Pages.Online.Issues.Edit(s.IssueKey, s.Title));
-            b.IsEnabled = true;
+            var btnEdit = (Button)sender;
+            btnEdit.IsEnabled = false;
+            var item = (XIssue)btnEdit.CommandParameter;
+            await Navigation.PushAsync(new Edit(item.IssueKey, item.Title));
+            btnEdit.IsEnabled = true;
         }
 
         public async void OnInfoClicked(object sender, EventArgs e)
@@ -132,7 +132,7 @@ namespace RenriTec.Pages.Online.Issues
             
             var apiName = "issues/closed";
             // Admin level 10 reads the closed issue log instead of the user's own closed issues.
-            if (App.CurrentSettings.CurrentUserAdminLevel == 10)
+            if (App.CurrentSettings.CurrentUserAdminLevel == (int)XRest.Settings.AdminLevel.IssuesOnly)
             {
                 apiName = "issues/ClosedIssueLog";
             }

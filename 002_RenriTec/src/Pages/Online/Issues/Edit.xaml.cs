@@ -47,10 +47,10 @@ namespace RenriTec.Pages.Online.Issues
         {
             Init();
             
-            var tmp = new XIssue(App.CurrentSettings.CurrentUserKey.Value);
-            tmp.CurrentOwnerKey = 0;
+            var newIssue = new XIssue(App.CurrentSettings.CurrentUserKey.Value);
+            newIssue.CurrentOwnerKey = 0;
 
-            Utils.SetToolBarOnlineIssue(this, IssueKey, tmp.Title);
+            Utils.SetToolBarOnlineIssue(this, IssueKey, newIssue.Title);
             
         }
 
@@ -59,7 +59,7 @@ namespace RenriTec.Pages.Online.Issues
         {
             Init();
             IssueKey = id;
-            var tmp = new XIssue(App.CurrentSettings.CurrentUserKey.Value);
+            var newIssue = new XIssue(App.CurrentSettings.CurrentUserKey.Value);
 
            
             Title = "Edit Issue";
@@ -88,14 +88,14 @@ namespace RenriTec.Pages.Online.Issues
             if (IssueKey > 0)
             {
                 pnlStatus.IsVisible = pnlComment.IsVisible = true;
-                if (App.CurrentSettings.CurrentUserAdminLevel != 10)
+                if (App.CurrentSettings.CurrentUserAdminLevel != (int)XRest.Settings.AdminLevel.IssuesOnly)
                 {
                     pnlSupplier.IsVisible = pnlAssignTo.IsVisible = pnlCost.IsVisible = true;
                 }
             }
             else
             {
-                if (App.CurrentSettings.CurrentUserAdminLevel > 10)
+                if (App.CurrentSettings.CurrentUserAdminLevel > (int)XRest.Settings.AdminLevel.IssuesOnly)
                 {
                     pnlAssignTo.IsVisible = pnlCost.IsVisible = true;
                 }
@@ -108,7 +108,7 @@ namespace RenriTec.Pages.Online.Issues
           
             // The due date stays visible for admins above level 10, or whenever the model allows
             // due dates on issues.
-            if ((Model.ShowDueDateToIssueOnly == false) && App.CurrentSettings.CurrentUserAdminLevel <= 10)
+            if ((Model.ShowDueDateToIssueOnly == false) && App.CurrentSettings.CurrentUserAdminLevel <= (int)XRest.Settings.AdminLevel.IssuesOnly)
             {
                 this.pnlDueDate.IsVisible = false;
             }
@@ -119,7 +119,6 @@ namespace RenriTec.Pages.Online.Issues
             if (_isAppearanceLoaded == false)
             {
                 UserDialogs.Instance.ShowLoading("loading...");
-                var model = new XvmIssue();
 
                 WebApiResponse response = await App.WebApi.
                     MakeApiCall(App.WebApi.GenerateUri($"issues/index/{IssueKey}"), HttpMethod.Get, this);
@@ -212,7 +211,7 @@ namespace RenriTec.Pages.Online.Issues
             // Only users above admin level 10, or level-10 users flagged AllowAssignToIssueOnly,
             // can be assignees. Save maps the chosen email back through the full Users list, so
             // emails need to be unique there.
-            var userList = Model.Users.Where(u => u.AdminLevel > 10 || (u.AdminLevel == 10 && u.AllowAssignToIssueOnly == true)).ToList();
+            var userList = Model.Users.Where(u => u.AdminLevel > (int)XRest.Settings.AdminLevel.IssuesOnly || (u.AdminLevel == (int)XRest.Settings.AdminLevel.IssuesOnly && u.AllowAssignToIssueOnly == true)).ToList();
             for (var i = 0; i < userList.Count; i++)
             {
                 var user = userList[i];
@@ -532,7 +531,7 @@ namespace RenriTec.Pages.Online.Issues
                         var btnCancel = new Button
                         {
                             FontFamily = "FA-S",
-                            Text = (string) Xamarin.Forms.Application.Current.Resources["IconTrash"],
+                            Text = (string) Application.Current.Resources["IconTrash"],
                             HorizontalOptions = LayoutOptions.End,
                             HeightRequest = 40,
                             WidthRequest = 50,
@@ -562,7 +561,7 @@ namespace RenriTec.Pages.Online.Issues
             {
                 if (this.ActivityKey == null || this.ActivityKey <= 0)
                 {
-                    if (App.CurrentSettings.CurrentUserAdminLevel > 10)
+                    if (App.CurrentSettings.CurrentUserAdminLevel > (int)XRest.Settings.AdminLevel.IssuesOnly)
                     {
                         if (Model.Issue.CurrentOwnerKey == App.CurrentSettings.CurrentUserKey)
                         {
@@ -578,7 +577,7 @@ namespace RenriTec.Pages.Online.Issues
                         App.IssueTab = App.IssuesSelectedTab.All;
                     }
 
-                    ((MasterPage)Xamarin.Forms.Application.Current.MainPage).RenderMenu(typeof(Index));
+                    ((MasterPage)Application.Current.MainPage).RenderMenu(typeof(Index));
                 }
                 else
                 {
@@ -673,10 +672,10 @@ namespace RenriTec.Pages.Online.Issues
                     pkrSubStatuses.SelectedIndex = 0;
                     for (var i = 0; i < subStatusList.Count; i++)
                     {
-                        var priority = subStatusList[i];
-                        pkrSubStatuses.Items.Add(priority.Name);
+                        var subStatus = subStatusList[i];
+                        pkrSubStatuses.Items.Add(subStatus.Name);
 
-                        if(priority.Key == Model.Issue.SubStatusKey)
+                        if(subStatus.Key == Model.Issue.SubStatusKey)
                         {
                             pkrSubStatuses.SelectedIndex = i + 1;
                         }
@@ -736,7 +735,7 @@ namespace RenriTec.Pages.Online.Issues
         }
 
 
-        public async Task<List<string>> ValidateInput(XIssue activity)
+        public async Task<List<string>> ValidateInput(XIssue issue)
         {
             var lstValidationErrors = new List<string>();
 

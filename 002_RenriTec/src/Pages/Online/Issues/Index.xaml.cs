@@ -20,7 +20,7 @@ namespace RenriTec.Pages.Online.Issues
 
             // Admin levels above 10 keep all four tabs and pick the starting tab from
             // App.IssueTab; any other value falls through to the second tab.
-            if (App.CurrentSettings.CurrentUserAdminLevel > 10)
+            if (App.CurrentSettings.CurrentUserAdminLevel > (int)XRest.Settings.AdminLevel.IssuesOnly)
             {
                 if (App.IssueTab == App.IssuesSelectedTab.All)
                 {

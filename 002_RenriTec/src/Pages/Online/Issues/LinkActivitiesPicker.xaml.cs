@@ -23,7 +23,7 @@ namespace RenriTec.Pages.Online.Issues
         private bool _isRefreshing;
         private List<XActivityType> _itemsList;
         private int _itemKey;
-        private string _activityTypeTitle;
+        private string _itemTitle;
 
         /// <summary>
         /// Gets or sets a value indicating whether IsRefreshing.
@@ -85,7 +85,7 @@ namespace RenriTec.Pages.Online.Issues
             // ItemKey must be set before any GetData call, because it is placed in the request
             // URI.
             this.ItemKey = itemKey;
-            this._activityTypeTitle = itemTitle;
+            this._itemTitle = itemTitle;
 
             this.InitializeComponent();
             // ItemsList is still null here, so this only shows the empty footer until OnAppearing
@@ -177,8 +177,8 @@ namespace RenriTec.Pages.Online.Issues
         public async void OnInfoClicked(object sender, EventArgs e)
         {
             ((IconButton)sender).IsEnabled = false;
-            var b = (IconButton)sender;
-            await this.DisplayAlert("Info", WebUtility.HtmlDecode(b.CommandParameter.ToString()), "OK");
+            var button = (IconButton)sender;
+            await this.DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter.ToString()), "OK");
             ((IconButton)sender).IsEnabled = true;
         }
 
@@ -189,7 +189,7 @@ namespace RenriTec.Pages.Online.Issues
             // CommandParameter must hold an integer activity key, or int.Parse throws inside this
             // async void handler.
             var actkey = int.Parse(btnDeleteAssignment.CommandParameter.ToString());
-            var response = (await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?activityKey={actkey}&fordelete=true"), System.Net.Http.HttpMethod.Delete, this));
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?activityKey={actkey}&fordelete=true"), System.Net.Http.HttpMethod.Delete, this);
 
             if (response.Status == WebApiResponse.Statuses.Ok)
             {
@@ -208,7 +208,7 @@ namespace RenriTec.Pages.Online.Issues
             var btnAddLink = (Button)sender;
             btnAddLink.IsEnabled = false;
             var actkey = int.Parse(btnAddLink.CommandParameter.ToString());
-            var response = (await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?activityKey={actkey}"), System.Net.Http.HttpMethod.Post, this));
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?activityKey={actkey}"), System.Net.Http.HttpMethod.Post, this);
 
             if (response.Status == WebApiResponse.Statuses.Ok)
             {

@@ -22,7 +22,7 @@ namespace RenriTec.Pages.Online.Issues
         private bool _isRefreshing;
         private List<XActivityType> _itemsList;
         private int _itemKey;
-        private string _activityTypeTitle;
+        private string _itemTitle;
 
         /// <summary>
         /// Gets or sets a value indicating whether IsRefreshing.
@@ -82,7 +82,7 @@ namespace RenriTec.Pages.Online.Issues
         public LinkedActivities(int itemKey, string itemTitle)
         {
             this.ItemKey = itemKey;
-            this._activityTypeTitle = itemTitle;
+            this._itemTitle = itemTitle;
             
             this.InitializeComponent();
             // ItemsList is null at construction, so the "no linked activities" footer shows until
@@ -164,8 +164,8 @@ namespace RenriTec.Pages.Online.Issues
         public async void OnInfoClicked(object sender, EventArgs e)
         {
             ((IconButton)sender).IsEnabled = false;
-            var b = (IconButton)sender;
-            await this.DisplayAlert("Info", WebUtility.HtmlDecode(b.CommandParameter.ToString()), "OK");
+            var button = (IconButton)sender;
+            await this.DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter.ToString()), "OK");
             ((IconButton)sender).IsEnabled = true;
         }
 
@@ -174,7 +174,7 @@ namespace RenriTec.Pages.Online.Issues
             var btnDeleteAssignment = (Button)sender;
             btnDeleteAssignment.IsEnabled = false;
             var actkey = int.Parse(btnDeleteAssignment.CommandParameter.ToString());
-            var response = (await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?activityKey={actkey}&fordelete=true"), System.Net.Http.HttpMethod.Delete, this));
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/activities/{this.ItemKey}?activityKey={actkey}&fordelete=true"), HttpMethod.Delete, this);
 
             if (response.Status == WebApiResponse.Statuses.Ok)
             {

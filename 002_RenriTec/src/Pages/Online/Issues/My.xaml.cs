@@ -179,8 +179,8 @@ namespace RenriTec.Pages.Online.Issues
         /// <param name="e">EventArgs.</param>
         public async void OnInfoClicked(object sender, EventArgs e)
         {
-            IconButton b = (IconButton)sender;
-            await this.DisplayAlert("Info", WebUtility.HtmlDecode(b.CommandParameter.ToString()), "OK");
+            IconButton button = (IconButton)sender;
+            await this.DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter.ToString()), "OK");
         }
 
         /// <summary>
