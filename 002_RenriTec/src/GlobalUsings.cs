@@ -1,3 +1,2 @@
-// Short names the files use for the shared model namespaces.
+// Short name the files use for the shared ZENRIREN.XRest namespace.
 global using XRest = ZENRIREN.XRest;
-global using RestfulApi = PriveRa;

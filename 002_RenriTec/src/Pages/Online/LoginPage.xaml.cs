@@ -69,8 +69,8 @@ namespace RenriTec.Pages.Online
 
                             // Admin level 5 is refused in every module, and level 10 is refused
                             // only in the Activities app.
-                            if ((model.AdminLevel == 10 && App.AppName == XRest.Settings.AppNames.Activities) ||
-                                model.AdminLevel == 5)
+                            if ((model.AdminLevel == (int)XRest.Settings.AdminLevel.IssuesOnly && App.AppName == XRest.Settings.AppNames.Activities) ||
+                                model.AdminLevel == (int)XRest.Settings.AdminLevel.Supplier)
                             {
                                 lblIncoorectPassword.IsVisible = true;
                                 lblIncoorectPassword.Text = $"You do not have permission to access this App. Please contact your System Administrator for more information or Support on {App.TeamTelephone}, {App.TeamEmail}.";
@@ -127,8 +127,8 @@ namespace RenriTec.Pages.Online
                 else
                 {
                     // The scheme is stripped so the message shows the bare host.
-                    var noAppendix = Regex.Replace(App.RestfulApiDomain, @"http[s]?\://", string.Empty);
-                    var msg = "Please check your internet connection and try again. Failed to PING " + noAppendix + ".";
+                    var host = Regex.Replace(App.RestfulApiDomain, @"http[s]?\://", string.Empty);
+                    var msg = "Please check your internet connection and try again. Failed to PING " + host + ".";
                     await DisplayAlert("Unable to connect to the server", msg, "OK");
                     // Reachability failures are sent to App Center as errors, although the app
                     // keeps running.

@@ -45,7 +45,7 @@ namespace RenriTec.Pages.Online
                 // Default startup page
                 if (App.CurrentSettings.CurrentUserKey != null)
                 {
-                    var versionModel = new RestfulApi.Offline.Models.XvmVersion
+                    var versionModel = new PriveRa.Offline.Models.XvmVersion
                     {
                         AppName = App.AppName,
                         OS = DeviceInfo.Platform.ToString()
@@ -95,7 +95,7 @@ namespace RenriTec.Pages.Online
                         }
                         else if (App.AppName == XRest.Settings.AppNames.Issues)
                         {
-                            RenderMenu(typeof(RenriTec.Pages.Online.Issues.Index));
+                            RenderMenu(typeof(Issues.Index));
                         }
                         else if (App.AppName == XRest.Settings.AppNames.Assets)
                         {
@@ -183,7 +183,7 @@ namespace RenriTec.Pages.Online
                     {
                         Title = "Issues",
                         IconSource = (string)Application.Current.Resources["IconLightbulbO"],
-                        TargetType = typeof(RenriTec.Pages.Online.Issues.Index)
+                        TargetType = typeof(Issues.Index)
                     });
                 }
 

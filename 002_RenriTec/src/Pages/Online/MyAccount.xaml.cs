@@ -103,7 +103,7 @@ namespace RenriTec.Pages.Online
                 {
                     // Any property change on the checkbox saves all app settings, not only a
                     // change to its checked state.
-                    var appSettings = (((XvmMyAccount) BindingContext).AppSettings);
+                    var appSettings = ((XvmMyAccount) BindingContext).AppSettings;
                     App.Database.AppSettings_Save(appSettings);
                 };
 
@@ -124,10 +124,10 @@ namespace RenriTec.Pages.Online
 
                 btnExportDb.Clicked += async (s, e) =>
                 {
-                    var b = (Xamarin.Forms.Button)s;
+                    var button = (Button)s;
                     // The button is disabled during the backup and re-enabled in finally, so
                     // repeated taps cannot start overlapping backups.
-                    b.IsEnabled = false;
+                    button.IsEnabled = false;
 
                     try
                     {
@@ -143,7 +143,7 @@ namespace RenriTec.Pages.Online
                     finally
                     {
                         UserDialogs.Instance.HideLoading();
-                        b.IsEnabled = true;
+                        button.IsEnabled = true;
                     }
                 };
             }

@@ -40,7 +40,7 @@ namespace RenriTec.Pages.Online
         /// </summary>
         protected void SetBindingContext(List<XMultiProp> items = null)
         {
-            var model = new XvmMultiProp { MultiProps = items ?? new System.Collections.Generic.List<XMultiProp>() };
+            var model = new XvmMultiProp { MultiProps = items ?? new List<XMultiProp>() };
 
             model.ShowActivities = App.AppName == Settings.AppNames.xVikingPlanning;
             model.ShowAssets = App.AppName == Settings.AppNames.xVikingAssetMgmt;
@@ -90,7 +90,7 @@ namespace RenriTec.Pages.Online
 
         public async Task<int> GetData()
         {
-            var model = new XvmMultiProp { MultiProps = new System.Collections.Generic.List<XMultiProp>() };
+            var model = new XvmMultiProp { MultiProps = new List<XMultiProp>() };
 
             //Online Data
             await GetDataOnline(model);
@@ -109,9 +109,9 @@ namespace RenriTec.Pages.Online
             // and AssetMgmt fall back to the cache.
             if (await App.WebApi.HasConnection() || App.AppName == Settings.AppNames.xVikingPlasant || App.AppName == Settings.AppNames.xVikingPlanning)
             {
-                var GetUri = App.WebApi.GenerateUri("properties/multisite");
+                var uri = App.WebApi.GenerateUri("properties/multisite");
 
-                var response = await App.WebApi.MakeApiCall(GetUri, System.Net.Http.HttpMethod.Get, this);
+                var response = await App.WebApi.MakeApiCall(uri, System.Net.Http.HttpMethod.Get, this);
 
 
                 if (response.Status == WebApiResponse.Statuses.Ok)

@@ -217,23 +217,23 @@ namespace RenriTec.Pages.Online
 
         private async void OnGet(object sender, EventArgs e)
         {
-            var GetUri = App.WebApi.GenerateUri("account/getuser");
+            var uri = App.WebApi.GenerateUri("account/getuser");
 
-            await App.WebApi.MakeApiCall(GetUri, System.Net.Http.HttpMethod.Get, this);
+            await App.WebApi.MakeApiCall(uri, System.Net.Http.HttpMethod.Get, this);
         }
 
         private async void OnPut(object sender, EventArgs e)
         {
-            var GetUri = App.WebApi.GenerateUri("activities/overdue");
+            var uri = App.WebApi.GenerateUri("activities/overdue");
 
-            await App.WebApi.MakeApiCall(GetUri, System.Net.Http.HttpMethod.Put, this);
+            await App.WebApi.MakeApiCall(uri, System.Net.Http.HttpMethod.Put, this);
         }
 
         private async void OnPost(object sender, EventArgs e)
         {
-            var GetUri = App.WebApi.GenerateUri("properties/PropertySummary");
+            var uri = App.WebApi.GenerateUri("properties/PropertySummary");
 
-            await App.WebApi.MakeApiCall(GetUri, System.Net.Http.HttpMethod.Post, this);
+            await App.WebApi.MakeApiCall(uri, System.Net.Http.HttpMethod.Post, this);
         }
         #endregion
     }

@@ -134,13 +134,13 @@ namespace RenriTec.Pages.Online.Activities
                 }
                 else
                 {
-                    await DisplayAlert("Note", System.Net.WebUtility.HtmlDecode(auditTrail.ActivityNotes), "OK");
+                    await DisplayAlert("Note", WebUtility.HtmlDecode(auditTrail.ActivityNotes), "OK");
                 }
             }
             else
             {
                 // Notes without a link are shown as HTML-decoded plain text.
-                var note = System.Net.WebUtility.HtmlDecode(auditTrail.ActivityNotes);
+                var note = WebUtility.HtmlDecode(auditTrail.ActivityNotes);
                 await DisplayAlert("Note", note, "OK");
             }
         }

@@ -37,8 +37,7 @@ namespace RenriTec.Pages.Online.Activities {
 
     protected override void OnAppearing() {
       base.OnAppearing();
-      var x = Acr.UserDialogs.UserDialogs.Instance;
-      x.HideLoading();
+      Acr.UserDialogs.UserDialogs.Instance.HideLoading();
     }
 
     protected void OnDateCompletedSelected(object sender, DateChangedEventArgs e) {
@@ -89,8 +88,8 @@ namespace RenriTec.Pages.Online.Activities {
 
       Acr.UserDialogs.UserDialogs.Instance.ShowLoading("Saving data...");
 
-      var x = (Button)sender;
-      x.IsEnabled = false;
+      var button = (Button)sender;
+      button.IsEnabled = false;
 
       var activityType = (XActivityType)BindingContext;
 
@@ -124,45 +123,45 @@ namespace RenriTec.Pages.Online.Activities {
             await PopupNavigation.Instance.PopAsync();
           }
         } catch (Exception) { }
-        x.IsEnabled = true;
+        button.IsEnabled = true;
       }
       Acr.UserDialogs.UserDialogs.Instance.HideLoading();
     }
 
     private async void OnClose(object sender, EventArgs e) {
-      var me = (Button)sender;
-      me.IsEnabled = false;
+      var button = (Button)sender;
+      button.IsEnabled = false;
       if (DeviceInfo.Platform == DevicePlatform.iOS) {
         await Navigation.PopAsync();
       } else {
         await PopupNavigation.Instance.PopAsync();
       }
-      me.IsEnabled = true;
+      button.IsEnabled = true;
     }
 
     private async void OnFromOriginal(object sender, EventArgs e) {
-      var me = (Button)sender;
-      me.IsEnabled = false;
+      var button = (Button)sender;
+      button.IsEnabled = false;
 
       var boundActivity = (XActivityType)BindingContext;
 
       // Throws if the activity has no suggested date, since Value is read without a check.
       dNextDue.Date = boundActivity.DateNextDueSuggested.Value;
-      me.IsEnabled = true;
+      button.IsEnabled = true;
     }
 
     private async void OnFromCompleted(object sender, EventArgs e) {
-      var me = (Button)sender;
-      me.IsEnabled = false;
+      var button = (Button)sender;
+      button.IsEnabled = false;
 
       var boundActivity = (XActivityType)BindingContext;
 
       // Also throws when DateNextDueSuggestedFromCompleted is null.
       dNextDue.Date = boundActivity.DateNextDueSuggestedFromCompleted.Value;
-      me.IsEnabled = true;
+      button.IsEnabled = true;
     }
 
-    private async void OnPickCamera(object triggeredObj, EventArgs e) {
+    private async void OnPickCamera(object sender, EventArgs e) {
       try {
         //load the camera...
         Acr.UserDialogs.UserDialogs.Instance.ShowLoading("loading camera...");
@@ -217,9 +216,9 @@ namespace RenriTec.Pages.Online.Activities {
       }
     }
 
-    private async void OnPickDocument(object triggeredObj, EventArgs e) {
-      var me = (Button)triggeredObj;
-      me.IsEnabled = false;
+    private async void OnPickDocument(object sender, EventArgs e) {
+      var button = (Button)sender;
+      button.IsEnabled = false;
 
       var activity = Model;
 
@@ -252,12 +251,12 @@ namespace RenriTec.Pages.Online.Activities {
           Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
         }
       }
-      me.IsEnabled = true;
+      button.IsEnabled = true;
     }
 
     private async void OnCancelDocument(object sender, EventArgs e) {
-      var me = (Button)sender;
-      me.IsEnabled = false;
+      var button = (Button)sender;
+      button.IsEnabled = false;
 
       var activity = Model;
 

@@ -25,7 +25,7 @@ namespace RenriTec.Pages.Online.Activities
     public partial class Edit : ContentPage
     {
         public string DocumentData;
-        RestfulApi.Online.Models.XvmActivityType _model = null;
+        XvmActivityType _model = null;
         protected XvmActivityType Model
         {
             get { return _model; }
@@ -234,9 +234,9 @@ namespace RenriTec.Pages.Online.Activities
         }
         private async void OnSave(object sender, EventArgs e)
         {
-            ((Button)(sender)).IsEnabled = false;
+            ((Button)sender).IsEnabled = false;
             await Save();
-            ((Button)(sender)).IsEnabled = true;
+            ((Button)sender).IsEnabled = true;
         }
 
         public async Task<bool> Save()
@@ -307,11 +307,11 @@ namespace RenriTec.Pages.Online.Activities
                     {
                         // int.Parse cannot see non-integer text here, because ValidateInput
                         // already rejected it. The value is stored as a double.
-                        activityType.NotifyNumber = (double)int.Parse(txtNotifyNumber.Text);
+                        activityType.NotifyNumber = int.Parse(txtNotifyNumber.Text);
                     }
                     if (!string.IsNullOrEmpty(txtFrequencyNumber.Text))
                     {
-                        activityType.FrequencyNumber = (double)int.Parse(txtFrequencyNumber.Text);
+                        activityType.FrequencyNumber = int.Parse(txtFrequencyNumber.Text);
                     }
 
                     activityType.Description = txtDescription.Text;
@@ -355,9 +355,9 @@ namespace RenriTec.Pages.Online.Activities
 
         private async void OnCancel(object sender, EventArgs e)
         {
-            ((Button)(sender)).IsEnabled = false;
+            ((Button)sender).IsEnabled = false;
             await Navigation.PopAsync();
-            ((Button)(sender)).IsEnabled = true;
+            ((Button)sender).IsEnabled = true;
         }
 
         protected void OnDateCompletedSelected(object sender, DateChangedEventArgs e)
@@ -382,7 +382,7 @@ namespace RenriTec.Pages.Online.Activities
                 // number stays in place for the suggestion.
                 if (!string.IsNullOrEmpty(txtFrequencyNumber.Text) && int.TryParse(txtFrequencyNumber.Text, out frequencyNumber))
                 {
-                    activity.FrequencyNumber = (double?)frequencyNumber;
+                    activity.FrequencyNumber = frequencyNumber;
                 }
 
                 if (pkrActFrequency.SelectedIndex >= 0)
@@ -404,7 +404,7 @@ namespace RenriTec.Pages.Online.Activities
                 int frequencyNumber;
                 if (!string.IsNullOrEmpty(txtFrequencyNumber.Text) && int.TryParse(txtFrequencyNumber.Text, out frequencyNumber))
                 {
-                    activity.FrequencyNumber = (double?)frequencyNumber;
+                    activity.FrequencyNumber = frequencyNumber;
                 }
 
                 if (pkrActFrequency.SelectedIndex >= 0)
@@ -659,8 +659,8 @@ namespace RenriTec.Pages.Online.Activities
 
         private async void OnPickDocument(object sender, EventArgs e)
         {
-            ((Button)(sender)).IsEnabled = false;
-            using var streamImage = await Xamarin.Forms.DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
+            ((Button)sender).IsEnabled = false;
+            using var streamImage = await DependencyService.Get<IPicturePicker>().GetImageStreamAsync();
             if (streamImage != null)
             {
                 byte[] myByteArray = null;
@@ -672,12 +672,12 @@ namespace RenriTec.Pages.Online.Activities
                 Model.Activity.Documents.Add(document);
                 RefreshDocumentsXAML(pnlShowDocuments, Model.Activity.Documents);
             }
-            ((Button)(sender)).IsEnabled = true;
+            ((Button)sender).IsEnabled = true;
         }
 
         private async void OnCancelDocument(object sender, EventArgs e)
         {
-            ((Button)(sender)).IsEnabled = false;
+            ((Button)sender).IsEnabled = false;
 
             var btnCancel = (Button)sender;
             // Removal is by display name, so only the first document with a matching name is

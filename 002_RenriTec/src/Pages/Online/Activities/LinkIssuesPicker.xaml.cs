@@ -87,8 +87,8 @@ namespace RenriTec.Pages.Online.Activities
 
                 if (!IsSearching)
                 {
-                    var items2 = await GetData(searchBar.Text);
-                    SetListViewSource(items2);
+                    var refreshedItems = await GetData(searchBar.Text);
+                    SetListViewSource(refreshedItems);
                 }
 
                 listView.IsRefreshing = false;
@@ -105,7 +105,7 @@ namespace RenriTec.Pages.Online.Activities
             var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"issues/all?lkey={ItemKey}&search={WebUtility.UrlEncode(search)}"), HttpMethod.Get, this);
             if (response.Status == WebApiResponse.Statuses.Ok)
             {
-                var result = JsonConvert.DeserializeObject<RestfulApi.Online.XvmIssuesList>(response.ResponseContent);
+                var result = JsonConvert.DeserializeObject<PriveRa.Online.XvmIssuesList>(response.ResponseContent);
                 ItemsList = result.Issues;
 
                 // An issue counts as linked only if ActivitiesLinked contains ItemKey. A null list
@@ -144,8 +144,8 @@ namespace RenriTec.Pages.Online.Activities
         public async void OnInfoClicked(object sender, EventArgs e)
         {
             ((Plugin.Iconize.IconButton)sender).IsEnabled = false;
-            var b = (Plugin.Iconize.IconButton)sender;
-            await DisplayAlert("Info", WebUtility.HtmlDecode(((Button)b).CommandParameter.ToString()), "OK");
+            var button = (Plugin.Iconize.IconButton)sender;
+            await DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter.ToString()), "OK");
             ((Plugin.Iconize.IconButton)sender).IsEnabled = true;
         }
 
@@ -154,8 +154,8 @@ namespace RenriTec.Pages.Online.Activities
             var btnDeleteAssignment = (Button)sender;
             ((Button)sender).IsEnabled = false;
             int key = Int32.Parse(btnDeleteAssignment.CommandParameter.ToString());
-            var response2 = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?issueKey={key}&fordelete=true"), HttpMethod.Delete, this);
-            if (response2.Status == WebApiResponse.Statuses.Ok)
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?issueKey={key}&fordelete=true"), HttpMethod.Delete, this);
+            if (response.Status == WebApiResponse.Statuses.Ok)
             {
                 // The row's two buttons are swapped in place, so the row shows Add again without
                 // reloading the list. Both buttons must share a name scope reachable from Parent,
@@ -173,8 +173,8 @@ namespace RenriTec.Pages.Online.Activities
             int key = Int32.Parse(btnAddLink.CommandParameter.ToString());
             // The link is created with POST and removed with DELETE on the same route; the delete
             // adds fordelete=true.
-            var response2 = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?issueKey={key}"), HttpMethod.Post, this);
-            if (response2.Status == WebApiResponse.Statuses.Ok)
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?issueKey={key}"), HttpMethod.Post, this);
+            if (response.Status == WebApiResponse.Statuses.Ok)
             {
                 // This mirrors OnDeleteClicked: after a successful link, only the remove button is
                 // shown.

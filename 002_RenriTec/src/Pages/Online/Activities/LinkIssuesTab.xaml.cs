@@ -16,13 +16,13 @@ namespace RenriTec.Pages.Online.Activities
         {
             InitializeComponent();
 
-            Issues.Edit page1 = new Issues.Edit(0, "", itemKey, itemTitle);
-            page1.Title = "New";
-            this.Children.Add(page1);
+            Issues.Edit newIssuePage = new Issues.Edit(0, "", itemKey, itemTitle);
+            newIssuePage.Title = "New";
+            this.Children.Add(newIssuePage);
 
-            LinkIssuesPicker page2 = new LinkIssuesPicker(itemKey, itemTitle);
+            LinkIssuesPicker linkIssuesPicker = new LinkIssuesPicker(itemKey, itemTitle);
 
-            this.Children.Add(page2);
+            this.Children.Add(linkIssuesPicker);
         }
         protected override async void OnAppearing()
         {                       

@@ -92,8 +92,8 @@ namespace RenriTec.Pages.Online.Activities
 
                 if (!IsSearching)
                 {
-                    var items2 = await GetData(searchBar.Text);
-                    SetListViewSource(items2);
+                    var refreshedItems = await GetData(searchBar.Text);
+                    SetListViewSource(refreshedItems);
                 }
 
                 listView.IsRefreshing = false;
@@ -148,8 +148,8 @@ namespace RenriTec.Pages.Online.Activities
         public async void OnInfoClicked(object sender, EventArgs e)
         {
             ((Plugin.Iconize.IconButton)sender).IsEnabled = false;
-            var b = (Plugin.Iconize.IconButton)sender;
-            await DisplayAlert("Info", WebUtility.HtmlDecode(((Button)b).CommandParameter.ToString()), "OK");
+            var button = (Plugin.Iconize.IconButton)sender;
+            await DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter.ToString()), "OK");
             ((Plugin.Iconize.IconButton)sender).IsEnabled = true;
         }
 
@@ -160,10 +160,10 @@ namespace RenriTec.Pages.Online.Activities
             // CommandParameter must hold the issue key as an integer string, or Int32.Parse throws
             // inside this async void handler. The button stays disabled in that case.
             int key = Int32.Parse(btnDeleteAssignment.CommandParameter.ToString());
-            var response2 = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?issueKey={key}&fordelete=true"), HttpMethod.Delete, this);
+            var response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri($"activities/issues/{ItemKey}?issueKey={key}&fordelete=true"), HttpMethod.Delete, this);
             // BeginRefresh runs the RefreshCommand, which reloads with the current search text, so
             // the unlinked issue leaves the list.
-            if (response2.Status == WebApiResponse.Statuses.Ok)
+            if (response.Status == WebApiResponse.Statuses.Ok)
                 listView.BeginRefresh();
             ((Button)sender).IsEnabled = true;
         }

@@ -98,8 +98,7 @@ namespace RenriTec.Pages.Online.Activities
         {
             Acr.UserDialogs.UserDialogs.Instance.ShowLoading("loading...");
             ((Button)sender).IsEnabled = false;
-            var use_for_edit = ((Button)sender).CommandParameter;
-            var activity = (XActivityType)use_for_edit;
+            var activity = (XActivityType)((Button)sender).CommandParameter;
 
             await Navigation.PushAsync(new Pages.Online.Activities.Edit(activity.ActivityKey, activity.Title, null, null));
             ((Button)sender).IsEnabled = true;
@@ -109,10 +108,9 @@ namespace RenriTec.Pages.Online.Activities
         {
             Acr.UserDialogs.UserDialogs.Instance.ShowLoading("loading...");
             ((Button)sender).IsEnabled = false;
-            var a = ((Button)sender).CommandParameter;
             // Complete loads the activity from the local cache by key. The key must come from the
             // cached list, or ActivityType_Get has nothing current to return.
-            int id = Int32.Parse(a.ToString());
+            int id = Int32.Parse(((Button)sender).CommandParameter.ToString());
             var activity = App.Database.ActivityType_Get(id);
 
             await Navigation.PushAsync(new Pages.Online.Activities.Complete(activity));
@@ -121,8 +119,8 @@ namespace RenriTec.Pages.Online.Activities
         public async void OnInfoClicked(object sender, EventArgs e)
         {
             ((IconButton)sender).IsEnabled = false;
-            var b = (IconButton)sender;
-            await DisplayAlert("Info", WebUtility.HtmlDecode(((Button)b).CommandParameter.ToString()), "OK");
+            var button = (IconButton)sender;
+            await DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter.ToString()), "OK");
             ((IconButton)sender).IsEnabled = true;
         }
 

@@ -100,7 +100,7 @@ namespace RenriTec.Pages.Online.Activities
         public async void OnEdit(object sender, EventArgs e)
         {
             UserDialogs.Instance.ShowLoading("loading...");
-            Button button = ((Button)sender);
+            Button button = (Button)sender;
             button.IsEnabled = false;
 
             XActivityType eSelectedActivityType = (XActivityType)button.CommandParameter;
@@ -111,14 +111,13 @@ namespace RenriTec.Pages.Online.Activities
 
         public async void OnComplete(object sender, EventArgs e)
         {
-            Button button = ((Button)sender);
+            Button button = (Button)sender;
             button.IsEnabled = false;
 
             // CommandParameter must hold an integer activity key; any other text makes int.Parse
             // throw and leaves the button disabled.
-            var s = ((Button)sender).CommandParameter.ToString();
-            var i = int.Parse(s);
-            XActivityType eSelectedActivityType = App.Database.ActivityType_Get(i);
+            var activityKey = int.Parse(((Button)sender).CommandParameter.ToString());
+            XActivityType eSelectedActivityType = App.Database.ActivityType_Get(activityKey);
 
             await this.Navigation.PushAsync(new Complete(eSelectedActivityType));
             button.IsEnabled = true;
@@ -126,13 +125,12 @@ namespace RenriTec.Pages.Online.Activities
 
         public async void OnInfoClicked(object sender, EventArgs e)
         {
-            Plugin.Iconize.IconButton btnComplete = ((Plugin.Iconize.IconButton)sender);
+            Plugin.Iconize.IconButton btnComplete = (Plugin.Iconize.IconButton)sender;
             btnComplete.IsEnabled = false;
 
-            Plugin.Iconize.IconButton button = ((Plugin.Iconize.IconButton)sender);
             // The info text is HTML-encoded in the data, so it is decoded before display; a null
             // CommandParameter throws here.
-            await this.DisplayAlert("Info", WebUtility.HtmlDecode(button.CommandParameter.ToString()), "OK");
+            await this.DisplayAlert("Info", WebUtility.HtmlDecode(btnComplete.CommandParameter.ToString()), "OK");
             btnComplete.IsEnabled = true;
         }
 
@@ -149,11 +147,11 @@ namespace RenriTec.Pages.Online.Activities
             }
 
             List<XActivityType> activities = new List<XActivityType>();
-            WebApiResponse loginResponse = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri("activities/weekly"), HttpMethod.Post, this);
+            WebApiResponse response = await App.WebApi.MakeApiCall(App.WebApi.GenerateUri("activities/weekly"), HttpMethod.Post, this);
 
-            if (loginResponse.Status == WebApiResponse.Statuses.Ok)
+            if (response.Status == WebApiResponse.Statuses.Ok)
             {
-                activities = JsonConvert.DeserializeObject<List<XActivityType>>(value: loginResponse.ResponseContent);
+                activities = JsonConvert.DeserializeObject<List<XActivityType>>(value: response.ResponseContent);
                 App.Database.ActivityType_DeleteAll();
                 App.Database.ActivityType_SaveAll(activities);
 
