@@ -55,7 +55,7 @@ namespace RenriTec
 		private static XProperty _CurrentProperty = null;
 
 		/* these are used when authed using RestfulAPI6 */
-		private static PriveRa.Online.Models.XSettings _Settings = null;
+		private static XSettings _Settings = null;
 		private static XAppSettings _AppSettings = null;
 
 		public enum IssuesSelectedTab
@@ -160,7 +160,7 @@ namespace RenriTec
 		/// Has no setter here, so the field stays null and each read queries the database unless it
 		/// is set elsewhere in this class.
 		/// </summary>
-		public static PriveRa.Online.Models.XSettings CurrentSettings
+		public static XSettings CurrentSettings
 		{
 			get
 			{

@@ -15,7 +15,7 @@ namespace RenriTec
         /// </summary>
         public static string Base64Encode(string plainText)
         {
-            return System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(plainText));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
         }
 
         /// <summary>
@@ -23,14 +23,14 @@ namespace RenriTec
         /// account entries to the overflow menu. Only the iOS, Android and UWP branches create the
         /// button.
         /// </summary>
-        public static void SetToolBarItemsDefault(Xamarin.Forms.Page page, ZENRIREN.XRest.Models.XIssue emptyIssue)
+        public static void SetToolBarItemsDefault(Page page, ZENRIREN.XRest.Models.XIssue emptyIssue)
         {
             if (emptyIssue != null)
             {
                 ToolbarItem itemAdd = null;
                 // The three branches differ only in whether a loading dialog is shown before the
                 // details page is pushed; on iOS it is not.
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.iOS)
+                if (DeviceInfo.Platform == DevicePlatform.iOS)
                 {
                     itemAdd = new ToolbarItem("+", null, () =>
                     {
@@ -39,7 +39,7 @@ namespace RenriTec
                         page.Navigation.PushAsync(new Pages.Issues.Details(emptyIssue));
                     }, ToolbarItemOrder.Primary, 0);
                 }
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+                if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
                     itemAdd = new ToolbarItem("+", null, () =>
                     {
@@ -47,7 +47,7 @@ namespace RenriTec
                         page.Navigation.PushAsync(new Pages.Issues.Details(emptyIssue));
                     }, ToolbarItemOrder.Primary, 0);
                 }
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.UWP)
+                if (DeviceInfo.Platform == DevicePlatform.UWP)
                 {
                     itemAdd = new ToolbarItem("+", null, () =>
                     {
@@ -77,7 +77,7 @@ namespace RenriTec
         /// A signed-in user is one whose UserKey is above zero; a null user or a key of zero or
         /// less gets only Login and News.
         /// </summary>
-        public static void SetToolBar(Xamarin.Forms.Page page)
+        public static void SetToolBar(Page page)
         {
             if (App.CurrentUser != null && App.CurrentUser.UserKey > 0)
             {
@@ -127,7 +127,7 @@ namespace RenriTec
         /// The signed-in test here and in the online helpers below reads CurrentUserKey from the
         /// settings, not from CurrentUser as SetToolBar does.
         /// </summary>
-        public static void SetToolBarOnline(Xamarin.Forms.Page page)
+        public static void SetToolBarOnline(Page page)
         {
             if (App.CurrentSettings != null && App.CurrentSettings.CurrentUserKey > 0)
             {
@@ -140,7 +140,7 @@ namespace RenriTec
                     await page.Navigation.PushAsync(new Pages.Online.Activities.Edit(0));
                 }, ToolbarItemOrder.Primary, 0));
 
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+                if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
                     page.ToolbarItems.Add(new ToolbarItem("Create Activity", null, async () =>
                     {
@@ -157,7 +157,7 @@ namespace RenriTec
                 }, ToolbarItemOrder.Secondary, 0));
             }
         }
-        public static void SetToolBarOnlineIssuesIndex(Xamarin.Forms.Page page)
+        public static void SetToolBarOnlineIssuesIndex(Page page)
         {
             if (App.CurrentSettings != null && App.CurrentSettings.CurrentUserKey > 0)
             {
@@ -166,7 +166,7 @@ namespace RenriTec
                     await page.Navigation.PushAsync(new Pages.Online.Issues.Edit());
                 }, ToolbarItemOrder.Primary, 0));
 
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+                if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
                     page.ToolbarItems.Add(new ToolbarItem("Add Issue", null, async () =>
                     {
@@ -186,7 +186,7 @@ namespace RenriTec
         /// Takes a ContentPage but needs an IScannablePage at scan time; the type system does not
         /// check this.
         /// </summary>
-        public static void SetToolBarAssetsIndex(Xamarin.Forms.ContentPage page)
+        public static void SetToolBarAssetsIndex(ContentPage page)
         {
             // Clearing first makes this method safe to call again on the same page, for example
             // after a sync changes whether the warning icon is needed; the other toolbar helpers
@@ -226,7 +226,7 @@ namespace RenriTec
                 // On Android the primary items are repeated as secondary items, so each action
                 // also appears as a labelled entry in the overflow menu. Keep each pair in step
                 // when changing a label, target page or condition.
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+                if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
                     page.ToolbarItems.Add(new ToolbarItem("Add Asset", null, async () =>
                     {
@@ -272,7 +272,7 @@ namespace RenriTec
                     await page.Navigation.PushAsync(customScanPage);
                 }, ToolbarItemOrder.Primary, 1));
 
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+                if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
                     page.ToolbarItems.Add(new ToolbarItem("Save Asset", null, async () =>
                     {
@@ -304,7 +304,7 @@ namespace RenriTec
                     await page.Navigation.PushAsync(new Pages.AM.SyncReport(new Pages.AM.ForSync()));
                 }, ToolbarItemOrder.Primary, 1));
 
-                if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+                if (DeviceInfo.Platform == DevicePlatform.Android)
                 {
                     page.ToolbarItems.Add(new ToolbarItem("Sync Report", null, async () =>
                     {
@@ -339,7 +339,7 @@ namespace RenriTec
                 await page.Navigation.PushAsync(new Pages.Online.Activities.LinkedIssues(activityTypeKey, activityTitle));
             }, ToolbarItemOrder.Primary, 1));
 
-            if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+            if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 page.ToolbarItems.Add(new ToolbarItem("Save", null, async () =>
                 {
@@ -376,7 +376,7 @@ namespace RenriTec
 
                 // Linked activities are offered only to users whose admin level is above 10;
                 // levels of 10 or less see just Save and Audit Trail.
-                if (App.CurrentSettings.CurrentUserAdminLevel > 10)
+                if (App.CurrentSettings.CurrentUserAdminLevel > (int)XRest.Settings.AdminLevel.IssuesOnly)
                 {
                     page.ToolbarItems.Add(new ToolbarItem("Linked Activities", "activitieswhite.png", async () =>
                     {
@@ -385,7 +385,7 @@ namespace RenriTec
                 }
             }
 
-            if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+            if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 page.ToolbarItems.Add(new ToolbarItem("Save", null, async () =>
                 {
@@ -400,7 +400,7 @@ namespace RenriTec
 
                     // The same admin check as above, so the overflow menu matches the primary
                     // items.
-                    if (App.CurrentSettings.CurrentUserAdminLevel > 10)
+                    if (App.CurrentSettings.CurrentUserAdminLevel > (int)XRest.Settings.AdminLevel.IssuesOnly)
                     {
                         page.ToolbarItems.Add(new ToolbarItem("Linked Activities", null, async () =>
                         {
@@ -423,7 +423,7 @@ namespace RenriTec
                 }, ToolbarItemOrder.Primary, 1));
             }
 
-            if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+            if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 if (itemKey > 0)
                 {
@@ -448,7 +448,7 @@ namespace RenriTec
                 }, ToolbarItemOrder.Primary, 1));
             }
 
-            if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+            if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 if (itemKey > 0)
                 {
@@ -463,13 +463,13 @@ namespace RenriTec
         /// Logging out here pushes the online Logoff page, unlike SetToolBar, which calls
         /// App.Instance.Logoff directly.
         /// </summary>
-        public static void SetToolBarOnlineMyAccount(Xamarin.Forms.Page page)
+        public static void SetToolBarOnlineMyAccount(Page page)
         {
             page.ToolbarItems.Add(new ToolbarItem("Log out", "logout.png", async () =>
             {
                 await page.Navigation.PushAsync(new Pages.Online.Logoff());
             }, ToolbarItemOrder.Primary, 0));
-            if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.Android)
+            if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 page.ToolbarItems.Add(new ToolbarItem("Log out", null, async () =>
                 {

@@ -36,9 +36,9 @@ namespace RenriTec
         {
             try
             {
-                var proxyInfoProvider = DependencyService.Get<ISQLite>();
+                var sqlite = DependencyService.Get<ISQLite>();
                 // The database connection is opened before the proxy settings are read.
-                proxyInfoProvider.GetConnection();
+                sqlite.GetConnection();
 
                 var proxyProvider = DependencyService.Get<IProxyInfoProvider>();
                 WebProxy proxy = proxyProvider.GetProxySettings();
@@ -273,7 +273,7 @@ namespace RenriTec
                             // reason phrase instead of treating them as an expired login.
                             return new HttpResponseMessage()
                             {
-                                StatusCode = System.Net.HttpStatusCode.RequestTimeout,
+                                StatusCode = HttpStatusCode.RequestTimeout,
                                 ReasonPhrase = "Unable to establish connection to the Contoso server."
                             };
 
@@ -283,14 +283,14 @@ namespace RenriTec
                             // are reported as 408 and do not end the login.
                             return new HttpResponseMessage()
                             {
-                                StatusCode = System.Net.HttpStatusCode.RequestTimeout,
+                                StatusCode = HttpStatusCode.RequestTimeout,
                                 ReasonPhrase = "Access to the Contoso server denied."
                             };
                     }
                 }
                 return new HttpResponseMessage()
                 {
-                    StatusCode = System.Net.HttpStatusCode.BadRequest,
+                    StatusCode = HttpStatusCode.BadRequest,
                     ReasonPhrase = ex.Message
                 };
             }
@@ -351,14 +351,12 @@ namespace RenriTec
 
                     if (webResponseObj.Response.IsSuccessStatusCode)
                     {
-                        {
-                            content = await webResponseObj.Response.Content.ReadAsStringAsync();
+                        content = await webResponseObj.Response.Content.ReadAsStringAsync();
 
-                            webResponseObj.ResponseContent = content;
-                        }
+                        webResponseObj.ResponseContent = content;
                     }
                     else if (webResponseObj.Response.StatusCode ==
-                             System.Net.HttpStatusCode.Unauthorized)
+                             HttpStatusCode.Unauthorized)
                     {
                         // Renewal is attempted only when a non-empty refresh token is stored.
                         if (!isRecursiveCall && settings.RefreshToken != null && settings.RefreshToken.Length > 0)
@@ -433,7 +431,7 @@ namespace RenriTec
                                 webResponseObj.RequireLogin = true;
                                 webResponseObj.Status = WebApiResponse.Statuses.RequireLogin;
 
-                                Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
+                                Crashes.TrackError(ex);
                             }
                         }
                         else
@@ -455,8 +453,7 @@ namespace RenriTec
                     }
                     else if ( webResponseObj.Status != WebApiResponse.Statuses.Ok )
                     {
-                        var result = webResponseObj.Response.ReasonPhrase;
-                        await page.DisplayAlert("Error", result, "Ok");
+                        await page.DisplayAlert("Error", webResponseObj.Response.ReasonPhrase, "Ok");
                     }
                 }
                 else

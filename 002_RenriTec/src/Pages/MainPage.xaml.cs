@@ -10,7 +10,7 @@ using Xamarin.Forms;
 
 namespace RenriTec.Pages
 {
-    public partial class Main : Xamarin.Forms.ContentPage
+    public partial class Main : ContentPage
     {
         #region CTOR
         /// <summary>
@@ -21,20 +21,20 @@ namespace RenriTec.Pages
             InitializeComponent();
             this.BackgroundColor = Color.FromHex("#E2E2DF");
 
-            // Default filter for the toolbar items. Its category is left unset when there is no
+            // Default issue for the toolbar items. Its category is left unset when there is no
             // current property or that property has no categories.
-            XIssue Filter = new XIssue();
+            XIssue emptyIssue = new XIssue();
 
             if (App.CurrentProperty != null && App.CurrentProperty.PL1Key > 0)
             {
                 var issuecat = App.Database.IssueCategories_GetFirstByPropertyKey(App.CurrentProperty.PL1Key);
                 if (issuecat != null)
                 {
-                    Filter.CategoryKey = issuecat.CategoryKey;
+                    emptyIssue.CategoryKey = issuecat.CategoryKey;
                 }
             }
 
-            Utils.SetToolBarItemsDefault(this, Filter);
+            Utils.SetToolBarItemsDefault(this, emptyIssue);
         }
 
         #endregion

@@ -54,8 +54,8 @@ namespace RenriTec.Pages
 
 
             // Activate
-            NavigationPage wood_nav = new NavigationPage(new Switchboard());
-            this.Detail = wood_nav;
+            NavigationPage navigationPage = new NavigationPage(new Switchboard());
+            this.Detail = navigationPage;
 
         }
 

@@ -5,7 +5,7 @@ using Xamarin.Forms.Xaml;
 
 namespace RenriTec.Pages
 {
-    public partial class News : Xamarin.Forms.ContentPage
+    public partial class News : ContentPage
     {
         #region CTOR
         /// <summary>

@@ -8,7 +8,7 @@ using Microsoft.AppCenter.Analytics;
 
 namespace RenriTec.Pages
 {
-    public partial class Switchboard : Xamarin.Forms.ContentPage
+    public partial class Switchboard : ContentPage
     {
         #region CTOR
         /// <summary>

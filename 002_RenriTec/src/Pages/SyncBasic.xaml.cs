@@ -47,8 +47,8 @@ namespace RenriTec.Pages
                 if (accessible)
                 {
                     lblStatus.Text = "Downloading data...";
-                    var viewModel = new XRestService();
-                    var result = await viewModel.SyncBasicDataAsync();
+                    var api = new XRestService();
+                    var result = await api.SyncBasicDataAsync();
 
                     if (result.Status == SyncStatus.Success)
                     {

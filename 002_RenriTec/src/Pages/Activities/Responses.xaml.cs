@@ -57,7 +57,6 @@ namespace RenriTec.Pages.Activities
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            var list = (List<XIssueResponse>)BindingContext;
             // Reassigned each time the page appears; the list itself is built once, in the
             // constructor.
             this.listView.ItemsSource = (List<XIssueResponse>)BindingContext;

@@ -50,7 +50,7 @@ namespace RenriTec.Pages.Issues
             }
             listView.ItemsSource = issues;
 
-            (((TabbedPage)Parent).Children[1]).Title = string.Format("All ({0})", issues.Count);
+            ((TabbedPage)Parent).Children[1].Title = string.Format("All ({0})", issues.Count);
             listView.EndRefresh();
         }
     }

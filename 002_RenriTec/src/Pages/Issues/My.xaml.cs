@@ -15,7 +15,7 @@ namespace RenriTec.Pages.Issues
         public My()
         {
             InitializeComponent();
-            var currentUser = (XUser)App.CurrentUser;
+            var currentUser = App.CurrentUser;
             var issues = App.Database.Issues_GetAllByUserKey(currentUser.UserKey);
             BindingContext = issues;
             Title = string.Format("My ({0})", issues.Count);
