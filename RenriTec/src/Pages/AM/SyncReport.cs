@@ -22,11 +22,6 @@ namespace RenriTec.Pages.AM
             if (page != null)
             {
                 this.CurrentPage = this.Children.FirstOrDefault(c => c.GetType() == page.GetType()) ?? page;
-                // This comparison assumes the tabbed page has at least two children.
-                if (page.GetType() == this.Children[1].GetType())
-                {
-                    this.CurrentPage = this.Children[1];
-                }
             }
         }
 
