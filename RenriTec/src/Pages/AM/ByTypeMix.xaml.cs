@@ -227,11 +227,11 @@ namespace RenriTec.Pages.AM
                 }
 
                 assets = (await App.Database.Assets_SearchAsync(search,
-                                                           App.CurrentSettings.CurrentPropertyKey,
-                                                           null,
-                                                           ChildrenKeys))
-                                                           .OrderBy(s => s.Title)
-                                                           .ToList();
+                                                                App.CurrentSettings.CurrentPropertyKey,
+                                                                null,
+                                                                ChildrenKeys))
+                                                                .OrderBy(s => s.Title)
+                                                                .ToList();
             }
 
             if (assets != null && assets.Count > 0)
@@ -290,11 +290,11 @@ namespace RenriTec.Pages.AM
                 }
 
                 assets = App.Database.Assets_Search(search,
-                                               App.CurrentSettings.CurrentPropertyKey,
-                                               null,
-                                               ChildrenKeys)
-                                               .OrderBy(s => s.Title)
-                                               .ToList();
+                                                    App.CurrentSettings.CurrentPropertyKey,
+                                                    null,
+                                                    ChildrenKeys)
+                                                    .OrderBy(s => s.Title)
+                                                    .ToList();
             }
 
             if (assets != null && assets.Count > 0)

@@ -195,8 +195,8 @@ namespace RenriTec.Pages.AM
         {
             base.OnAppearing();
             _isTorchOn = zxing.IsTorchOn;
-            // Scanning starts here rather than in the constructor, and OnDisappearing stops it when the
-            // page leaves.
+            // Scanning starts here rather than in the constructor, and OnDisappearing stops it when
+            // the page leaves.
             zxing.IsScanning = true;
         }
 
